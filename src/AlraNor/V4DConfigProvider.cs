@@ -1,0 +1,55 @@
+using Zenlelio.Micro.Application;
+using Zenlelio.Micro.Interfaces;
+
+namespace Zenlelio.Micro.AlraNor
+{
+    public class V4DConfigProvider : IV4DConfigProvider
+    {
+        private readonly string defaultZenAddress = "net.pipe://localhost/zenlelio.zen.remote/V4D/";
+
+        public V4DConfigProvider()
+        {
+        }
+
+        public string GetV4DPath()
+        {
+            var options = ApplicationServiceProvider.Instance.GetService<IOptionsService>();
+            return options.GetValue(OptionCategory.Processing, "V4D_Path", string.Empty);
+        }
+
+        /// <summary>
+        /// Returns null when no path is configured or its version info cannot be read. The version
+        /// info is read again on return.
+        /// </summary>
+        public System.Version GetV4DVersion()
+        {
+            var path = this.GetV4DPath();
+            System.Diagnostics.FileVersionInfo info = null;
+            try
+            {
+                info = System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
+            }
+            catch
+            {
+                // ignore exception
+            }
+
+            if (path == null || path == string.Empty || info == null)
+            {
+                return null;
+            }
+            // Throws if ProductVersion is not a parseable dotted version.
+            return new System.Version(System.Diagnostics.FileVersionInfo.GetVersionInfo(path).ProductVersion);
+        }
+
+        public string GetZenAddress()
+        {
+            string address;
+            var options = ApplicationServiceProvider.Instance.GetService<IOptionsService>();
+            // Falls back to the local named-pipe address when no address is configured.
+            address = options.GetValue(OptionCategory.Processing, "Zen_RemoteAddress", this.defaultZenAddress);
+
+            return address;
+        }
+    }
+}
