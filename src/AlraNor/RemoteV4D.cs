@@ -94,7 +94,7 @@ namespace Zenlelio.Micro.AlraNor
                     new ViewModel2d(HelperService.DocumentProvider.CurrentDocumentViewer as Image2dViewModel);
                 // The setting is cloned, so later changes in the viewer do not alter what is sent
                 // or stored for a deferred apply.
-                viewSetting = imageviewerarivis2d.Setting.Clone();
+                viewSetting = ((IViewModel2d)imageviewerarivis2d).Setting.Clone();
                 applySetting = V4DRemoteApply2DSettings;
             }
             else if (HelperService.DocumentProvider.CurrentViewName == "3D")
@@ -103,7 +103,7 @@ namespace Zenlelio.Micro.AlraNor
                     HelperService.DocumentProvider.CreateOrGetDocumentContext(ViewerType.Viewer3d, currentFile);
                 var imageviewerarivis3d =
                     new ViewModel3d(HelperService.DocumentProvider.CurrentDocumentViewer as Image3dViewModel);
-                viewSetting = imageviewerarivis3d.Setting.Clone();
+                viewSetting = ((IViewModel3d)imageviewerarivis3d).Setting.Clone();
                 applySetting = V4DRemoteApply3DSettings;
             }
             else return false;

@@ -99,9 +99,9 @@ namespace Zenlelio.Micro.AlraNor.Interop
       var entries = new arivis.browser.remote.interop.ColorGradientEntry[0];
       if (palette != null)
       {
-        // Each gradient entry is placed at its palette index (0, 1, 2, …), not at a normalized
-        // 0..1 position.
-        entries = palette.Items.Select((entry, i) => new arivis.browser.remote.interop.ColorGradientEntry((float)i,
+        // Entries are spaced at i/255, as in the 3D adapter, so a palette of 256 entries spans
+        // 0..1.
+        entries = palette.Items.Select((entry, i) => new arivis.browser.remote.interop.ColorGradientEntry(i / 255f,
           new arivis.browser.remote.interop.Color3(entry.Red / 255f, entry.Green / 255f, entry.Blue / 255f))).ToArray();
       }
 

@@ -190,16 +190,16 @@ namespace Zenlelio.Micro.AlraNor.Interop
                 return channelsettings.Select(
                     ch =>
                     {
-                        // The threshold and ramp are treated as percentages and are raised to the
-                        // channel gamma before being scaled to 0..1. For example, with threshold
-                        // 10, ramp 5 and gamma 1, the ramp runs from (0.10, 0) to (0.15, max/100).
-                        double threshold = Math.Pow(ch.TransparencyThreshold, ch.Channel.Gamma);
+                        // The threshold and ramp are percentages, scaled to 0..1 and then raised
+                        // to the channel gamma. For example, with threshold 10, ramp 5 and gamma
+                        // 1, the ramp runs from (0.10, 0) to (0.15, max/100).
+                        double threshold = Math.Pow(ch.TransparencyThreshold / 100d, ch.Channel.Gamma);
                         double ramp = modeWithMaximum ? 5 : ch.TransparencyRamp; //5 Percent 
-                        ramp = Math.Pow(ramp, ch.Channel.Gamma);
+                        ramp = Math.Pow(ramp / 100d, ch.Channel.Gamma);
                         double max = modeWithMaximum ? 100 : ch.TransparencyMaximum;
                         return
-                            new interop.OpacityGradation(new interop.Vector2((float) threshold/100f, 0f),
-                                new interop.Vector2((float)(threshold + ramp)/100f, (float)max/100f));
+                            new interop.OpacityGradation(new interop.Vector2((float) threshold, 0f),
+                                new interop.Vector2((float)(threshold + ramp), (float)max/100f));
                     }).ToList();
             }
             set { }

@@ -1,0 +1,34 @@
+// Stand-in for the host application's localizer and message box (Zenlelio.Micro.Controls).
+using System.Collections.Concurrent;
+using System.Windows;
+
+namespace Zenlelio.Micro.Controls
+{
+    public class Localizer
+    {
+        private readonly ConcurrentDictionary<string, string> texts = new ConcurrentDictionary<string, string>();
+
+        public static Localizer Instance { get; } = new Localizer();
+
+        /// <summary>
+        /// Returns the localised text for the id, or the given default when none is known.
+        /// </summary>
+        public string GetString(string id, string defaultText)
+        {
+            return this.texts.TryGetValue(id, out var text) ? text : defaultText;
+        }
+
+        public void SetString(string id, string text)
+        {
+            this.texts[id] = text;
+        }
+    }
+
+    public static class ExtendedMessageBox
+    {
+        public static MessageBoxResult Show(string message, string caption, MessageBoxButton button, MessageBoxImage image)
+        {
+            return MessageBox.Show(message, caption, button, image);
+        }
+    }
+}

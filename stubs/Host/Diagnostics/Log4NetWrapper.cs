@@ -1,0 +1,48 @@
+// Stand-in for the host application's logging wrapper; hands every call on to log4net.
+using System;
+using log4net;
+
+namespace Zenlelio.Micro.Diagnostics
+{
+    public interface ILog2
+    {
+        void Info(object message);
+
+        void Warn(object message);
+
+        void Error(object message);
+
+        void ErrorFormat(string format, params object[] args);
+    }
+
+    public static class Log4NetWrapper
+    {
+        public static ILog2 GetLogger(Type type)
+        {
+            return new Logger(LogManager.GetLogger(type));
+        }
+
+        private sealed class Logger : ILog2
+        {
+            private readonly ILog log;
+
+            public Logger(ILog log)
+            {
+                this.log = log;
+            }
+
+            public void Info(object message) => this.log.Info(message);
+
+            public void Warn(object message) => this.log.Warn(message);
+
+            public void Error(object message) => this.log.Error(message);
+
+            public void ErrorFormat(string format, params object[] args)
+            {
+                // The plug-in passes exceptions and messages as arguments that the text may not
+                // name, so they are appended rather than lost.
+                this.log.Error(args.Length == 0 ? format : format + " " + string.Join(" ", args));
+            }
+        }
+    }
+}

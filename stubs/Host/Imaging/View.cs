@@ -1,0 +1,68 @@
+// Stand-in for the host application's display settings (Zenlelio.Micro.Imaging.View). WPF-typed
+// values are kept in plain fields, so the classes still load where WPF is missing.
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Windows.Media;
+
+namespace Zenlelio.Micro.Imaging.View
+{
+    public enum ChannelColorModes
+    {
+        Fluorescence,
+        Palette
+    }
+
+    public partial class ImagePaletteEntry
+    {
+        public byte Red { get; set; }
+
+        public byte Green { get; set; }
+
+        public byte Blue { get; set; }
+    }
+
+    public partial class ImagePalette
+    {
+        public List<ImagePaletteEntry> Items { get; } = new List<ImagePaletteEntry>();
+    }
+
+    public partial class ChannelSetting
+    {
+        private object color;
+
+        private object splinePoints;
+
+        public string Name { get; set; }
+
+        public bool IsSelected { get; set; } = true;
+
+        public double Gamma { get; set; } = 1d;
+
+        public double Low { get; set; }
+
+        public double High { get; set; } = 1d;
+
+        public bool IsSplineMode { get; set; }
+
+        public ChannelColorModes ColorMode { get; set; }
+
+        public ImagePalette ActualPalette { get; set; }
+
+        public Color Color
+        {
+            get => this.color is Color c ? c : default(Color);
+            set => this.color = value;
+        }
+
+        public PointCollection SplinePoints
+        {
+            get => this.splinePoints as PointCollection;
+            set => this.splinePoints = value;
+        }
+    }
+
+    public partial class DisplaySetting
+    {
+        public ObservableCollection<ChannelSetting> Channels { get; } = new ObservableCollection<ChannelSetting>();
+    }
+}
