@@ -1,8 +1,9 @@
-// Stand-in for the host application's localizer and message box (Zenlelio.Micro.Controls).
+// Stand-in for the host application's localizer (Zenlelio.Micro) and message box
+// (Zenlelio.Micro.Controls).
 using System.Collections.Concurrent;
 using System.Windows;
 
-namespace Zenlelio.Micro.Controls
+namespace Zenlelio.Micro
 {
     public class Localizer
     {
@@ -23,7 +24,10 @@ namespace Zenlelio.Micro.Controls
             this.texts[id] = text;
         }
     }
+}
 
+namespace Zenlelio.Micro.Controls
+{
     public static class ExtendedMessageBox
     {
         public static MessageBoxResult Show(string message, string caption, MessageBoxButton button, MessageBoxImage image)

@@ -13,6 +13,24 @@ namespace Zenlelio.Micro.Diagnostics
         void Error(object message);
 
         void ErrorFormat(string format, params object[] args);
+
+        void Debug(object message);
+
+        void DebugFormat(string format, params object[] args);
+
+        void InfoFormat(string format, params object[] args);
+
+        void WarnFormat(string format, params object[] args);
+
+        /// <summary>
+        /// Logs at debug level that the named method starts.
+        /// </summary>
+        void DebugEntry(string methodName);
+
+        /// <summary>
+        /// Logs at debug level that the named method ends.
+        /// </summary>
+        void DebugExit(string methodName);
     }
 
     public static class Log4NetWrapper
@@ -43,6 +61,18 @@ namespace Zenlelio.Micro.Diagnostics
                 // name, so they are appended rather than lost.
                 this.log.Error(args.Length == 0 ? format : format + " " + string.Join(" ", args));
             }
+
+            public void Debug(object message) => this.log.Debug(message);
+
+            public void DebugFormat(string format, params object[] args) => this.log.DebugFormat(format, args);
+
+            public void InfoFormat(string format, params object[] args) => this.log.InfoFormat(format, args);
+
+            public void WarnFormat(string format, params object[] args) => this.log.WarnFormat(format, args);
+
+            public void DebugEntry(string methodName) => this.log.Debug("Entering " + methodName);
+
+            public void DebugExit(string methodName) => this.log.Debug("Leaving " + methodName);
         }
     }
 }

@@ -38,10 +38,6 @@ namespace Zenlelio.Micro.Imaging.View
 
         public double Gamma { get; set; } = 1d;
 
-        public double Low { get; set; }
-
-        public double High { get; set; } = 1d;
-
         public bool IsSplineMode { get; set; }
 
         public ChannelColorModes ColorMode { get; set; }

@@ -42,8 +42,8 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         XY,
         XZ,
         YZ,
-        Coronal,
-        Sagittal
+        Coronal = XZ,
+        Sagittal = YZ
     }
 
     public partial class Image3dViewModel : ImageViewModel
