@@ -29,7 +29,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 return null;
             }
 
-            PerformanceProfile profile = ExecuteGfxPerformanceAssessment(new EveLogger(null));
+            PerformanceProfile profile = ExecuteGfxPerformanceAssessment(new EveLogger(new VideoHardwareInfoService()));
 
             Dictionary<string, object> resultDictionary = new Dictionary<string, object>();
             // The values are boxed with fixed types (double or long);
