@@ -125,10 +125,9 @@ namespace Zenlelio.Micro.AlraNor
         public void RemovePipelineDirectory(string directory)
         {
             RemovePipelineDirectoryFromItemRoot(directory);
-            // Replace drops every occurrence of the text, so removing a path that is also a prefix
-            // of another stored path damages the other one. Collapsing ";;" keeps the list from
-            // gaining empty entries, which LoadPipelines skips anyway.
-            var tmp = PipelineDirectories.Replace(directory, string.Empty).Replace(";;", ";");
+            // Only entries equal to the directory are dropped, so a stored path that contains it
+            // stays whole.
+            var tmp = string.Join(";", PipelineDirectories.Split(';').Where(d => d != directory));
             PipelineDirectories = tmp;
         }
 
@@ -300,7 +299,7 @@ namespace Zenlelio.Micro.AlraNor
             foreach (Pipeline pipeline in pg.Pipelines)
             {
                 var func = new PipelineTreeItem("Zenlelio.Micro.ArivisViewer;Zenlelio.Micro.AlraNor.PipelineFunction",
-                     dir + pipeline.Name);
+                     dir + pipeline.Name, true, null, null, null);
                 func.Name = pipeline.Name;
                 func.Pipeline = pipeline;
                 func.IsAvailable = true;
@@ -429,6 +428,10 @@ namespace Zenlelio.Micro.AlraNor
 
         private void Init()
         {
+            // The host's command that sends the current image is bound here, where the plug-in
+            // starts, for every window.
+            CommandManager.RegisterClassCommandBinding(typeof(Window), new CommandBinding(
+                V4DRemoteCommands.SendToV4DCommand, V4DRemoteCommands.SendToVision4D, V4DRemoteCommands.CanSendToVision4D));
         }
     }
 }

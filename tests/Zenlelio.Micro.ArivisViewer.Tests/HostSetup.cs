@@ -2,6 +2,7 @@ using System.IO;
 using Xunit;
 using Zenlelio.Micro.Application;
 using Zenlelio.Micro.Interfaces;
+using Zenlelio.Micro.Reflection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -16,13 +17,17 @@ namespace Zenlelio.Micro.ArivisViewer.Tests
 
         public static DocumentService Documents;
 
+        public static PlugInProvider PlugIns;
+
         public static void Reset()
         {
             Options = new OptionsService();
             Documents = new DocumentService();
+            PlugIns = new PlugInProvider();
             ApplicationServiceProvider.Instance.RegisterService(Options);
             ApplicationServiceProvider.Instance.RegisterService<IDocumentService>(Documents);
             ApplicationServiceProvider.Instance.RegisterService<IDocumentContainerService>(Documents);
+            ApplicationServiceProvider.Instance.RegisterService<IPlugInProvider>(PlugIns);
         }
 
         public static string NewFolder()

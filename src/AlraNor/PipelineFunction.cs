@@ -1,0 +1,25 @@
+using Zenlelio.Micro.Imaging;
+using Zenlelio.Micro.Processing;
+using Zenlelio.Micro.Reflection;
+
+namespace Zenlelio.Micro.AlraNor
+{
+    /// <summary>
+    /// The processing function behind every pipeline tree item. Running it sends the current
+    /// image to Vision4D with the pipeline of the item selected in the pipeline view model.
+    /// </summary>
+    public class PipelineFunction : FunctionBase
+    {
+        /// <summary>
+        /// The image the pipeline is applied to.
+        /// </summary>
+        public ImageDocument Input { get; set; }
+
+        protected override void ExecuteCore()
+        {
+            var viewModel = (PipelineViewModel)ObjectNamespaceDictionary.Instance.GetDataContext(PipelineViewModel.ObjectNamespaceDictionaryKey);
+            var item = (PipelineTreeItem)viewModel.SelectedFunctionTreeItem;
+            RemoteV4D.Instance.OpenDocumentAsync(item.Pipeline).GetAwaiter().GetResult();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for the host application's code annotations (Zenlelio.Micro.Reflection).
+using System;
+
+namespace Zenlelio.Micro.Reflection
+{
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class NotNullAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class CanBeNullAttribute : Attribute
+    {
+    }
+}
