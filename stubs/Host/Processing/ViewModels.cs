@@ -1,7 +1,7 @@
 // Stand-in for the host application's processing view models
 // (Zenlelio.Micro.Processing.ViewModels): the base of a processing tool, which follows the
-// selection in its function tree and runs the selected function, and the view model of one
-// function with its parameters.
+// function selected in its function tree and runs it, and the view model of one function with
+// its parameters.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,10 +25,12 @@ namespace Zenlelio.Micro.Processing.ViewModels
 
         protected ProcessingViewModelBase()
         {
+            // Selecting an item that names a function selects that function; selecting a group
+            // does not.
             this.FunctionsTree.SelectedItemChanged += (sender, e) =>
             {
                 var item = (FunctionTreeItem)sender;
-                if (item.IsSelected)
+                if (item.IsSelected && (item.Value != null || !string.IsNullOrEmpty(item.DataContext)))
                 {
                     this.SelectedFunctionTreeItem = item;
                 }
