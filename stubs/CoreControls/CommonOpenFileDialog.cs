@@ -12,7 +12,7 @@ namespace Zenlelio.Micro.CoreControls.CommonFileDialog
         Cancel
     }
 
-    public class CommonOpenFileDialog
+    public partial class CommonOpenFileDialog
     {
         public bool IsFolderPicker { get; set; }
 

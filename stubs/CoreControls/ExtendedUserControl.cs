@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace Zenlelio.Micro.CoreControls
 {
-    public class ExtendedUserControl : UserControl
+    public partial class ExtendedUserControl : UserControl
     {
     }
 }

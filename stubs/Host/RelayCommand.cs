@@ -5,7 +5,7 @@ using System.Windows.Input;
 
 namespace Zenlelio.Micro
 {
-    public class RelayCommand : ICommand
+    public partial class RelayCommand : ICommand
     {
         private readonly Action<object> execute;
 

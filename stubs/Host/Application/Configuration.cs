@@ -6,14 +6,14 @@ using System.Linq;
 
 namespace Zenlelio.Micro.Application.Configuration
 {
-    public class ConfigurationManager
+    public partial class ConfigurationManager
     {
         public static ConfigurationManager Instance { get; } = new ConfigurationManager();
 
         public UIConfiguration UIConfiguration { get; } = new UIConfiguration();
     }
 
-    public class UIConfiguration
+    public partial class UIConfiguration
     {
         public List<UIProcessingMethodsItem> ProcessingMethods { get; } = new List<UIProcessingMethodsItem>();
     }
@@ -22,7 +22,7 @@ namespace Zenlelio.Micro.Application.Configuration
     /// A configured processing method, or a group of them when it names no function, source or
     /// data context.
     /// </summary>
-    public class UIProcessingMethodsItem
+    public partial class UIProcessingMethodsItem
     {
         public string Name { get; set; }
 
@@ -43,7 +43,7 @@ namespace Zenlelio.Micro.Application.Configuration
         public List<UIProcessingMethodsItem> Items { get; } = new List<UIProcessingMethodsItem>();
     }
 
-    public interface IInitializationSettings
+    public partial interface IInitializationSettings
     {
         string GetValue(string section, string key, string defaultValue);
 
@@ -52,7 +52,7 @@ namespace Zenlelio.Micro.Application.Configuration
         void ClearAllValuesStartingFromIndex(string section, int index);
     }
 
-    public class InitializationSettings : IInitializationSettings
+    public partial class InitializationSettings : IInitializationSettings
     {
         private readonly ConcurrentDictionary<string, ConcurrentDictionary<string, string>> sections =
             new ConcurrentDictionary<string, ConcurrentDictionary<string, string>>();

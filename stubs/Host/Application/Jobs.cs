@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 
 namespace Zenlelio.Micro
 {
-    public class ProgressJob
+    public partial class ProgressJob
     {
         private Func<bool> isCompleted;
 
@@ -26,7 +26,7 @@ namespace Zenlelio.Micro
         }
     }
 
-    public class ApplicationJobManager
+    public partial class ApplicationJobManager
     {
         public static ApplicationJobManager Instance { get; } = new ApplicationJobManager();
 

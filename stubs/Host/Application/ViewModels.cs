@@ -4,7 +4,7 @@ using System.ComponentModel;
 
 namespace Zenlelio.Micro.Application.ViewModels
 {
-    public class ViewModelBase : INotifyPropertyChanged
+    public partial class ViewModelBase : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -26,7 +26,7 @@ namespace Zenlelio.Micro.Application.ViewModels
     /// A tab of the host's tool area: the host shows the control named by Source with the entry as
     /// its data context.
     /// </summary>
-    public interface IApplicationTabEntry
+    public partial interface IApplicationTabEntry
     {
         bool IsAvailable { get; }
 

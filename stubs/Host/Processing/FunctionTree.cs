@@ -13,7 +13,7 @@ using Zenlelio.Micro.Utilities;
 
 namespace Zenlelio.Micro.Processing.ViewModels
 {
-    public class FunctionTreeItem : ObservableCollection<FunctionTreeItem>
+    public partial class FunctionTreeItem : ObservableCollection<FunctionTreeItem>
     {
         private string name;
 
@@ -125,6 +125,11 @@ namespace Zenlelio.Micro.Processing.ViewModels
 
         private FunctionTreeItem Root => this.parent == null ? this : this.parent.Root;
 
+        /// <summary>
+        /// Orders the item in sorted lists before its name does.
+        /// </summary>
+        public string SortKey { get; set; }
+
         public IEnumerable<DocumentBase> GetInputs() => this.inputs;
 
         public void SetInputs(IEnumerable<DocumentBase> documents) => this.inputs = documents;
@@ -179,7 +184,7 @@ namespace Zenlelio.Micro.Processing.ViewModels
     /// A plug-in that adds functions to a function tree. InitializePlugIns creates every plug-in
     /// registered for the tree's key and lets it fill the tree.
     /// </summary>
-    public abstract class FunctionTreePlugInBase
+    public abstract partial class FunctionTreePlugInBase
     {
         public event EventHandler<DataEventArgs<IEnumerable<FunctionTreeItem>>> FunctionsRemoved;
 

@@ -29,12 +29,12 @@ namespace Zenlelio.Micro.Processing
     /// <summary>
     /// A view model that supplies the function it edits.
     /// </summary>
-    public interface IGetFunction
+    public partial interface IGetFunction
     {
         FunctionBase GetFunction();
     }
 
-    public class FunctionManager
+    public partial class FunctionManager
     {
         public static FunctionManager Instance { get; } = new FunctionManager();
 
@@ -102,7 +102,7 @@ namespace Zenlelio.Micro.Processing
         }
     }
 
-    public static class ProcessingExceptionHandler
+    public static partial class ProcessingExceptionHandler
     {
         private static readonly ILog2 Logger = Log4NetWrapper.GetLogger(typeof(ProcessingExceptionHandler));
 

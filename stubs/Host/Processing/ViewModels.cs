@@ -15,7 +15,7 @@ using Zenlelio.Micro.Utilities;
 
 namespace Zenlelio.Micro.Processing.ViewModels
 {
-    public abstract class ProcessingViewModelBase : ViewModelBase
+    public abstract partial class ProcessingViewModelBase : ViewModelBase
     {
         protected static readonly ILog2 Log = Log4NetWrapper.GetLogger(typeof(ProcessingViewModelBase));
 
@@ -96,7 +96,7 @@ namespace Zenlelio.Micro.Processing.ViewModels
     /// <summary>
     /// The live preview of the selected function.
     /// </summary>
-    public class Preview
+    public partial class Preview
     {
         public bool IsActive { get; set; }
 
@@ -106,7 +106,7 @@ namespace Zenlelio.Micro.Processing.ViewModels
         }
     }
 
-    public interface IParametersViewModel
+    public partial interface IParametersViewModel
     {
         /// <summary>
         /// The "assembly;type" text of the control that edits the function's parameters.
@@ -114,7 +114,7 @@ namespace Zenlelio.Micro.Processing.ViewModels
         string FunctionParametersControlSource { get; set; }
     }
 
-    public class ParametersViewModel : ViewModelBase, IParametersViewModel
+    public partial class ParametersViewModel : ViewModelBase, IParametersViewModel
     {
         public string FunctionParametersControlSource { get; set; }
     }
@@ -122,7 +122,7 @@ namespace Zenlelio.Micro.Processing.ViewModels
     /// <summary>
     /// Creates the view models of a function's properties.
     /// </summary>
-    public interface IFunctionPropertyViewModelFactory
+    public partial interface IFunctionPropertyViewModelFactory
     {
     }
 
@@ -130,7 +130,7 @@ namespace Zenlelio.Micro.Processing.ViewModels
     /// The view model of one function. Its settings are the function's public read-write
     /// properties of simple types; its documents are the ones named Input... and Output....
     /// </summary>
-    public class FunctionViewModel : ViewModelBase
+    public partial class FunctionViewModel : ViewModelBase
     {
         public FunctionViewModel(bool isInteractive)
             : this(null, isInteractive)
@@ -146,7 +146,7 @@ namespace Zenlelio.Micro.Processing.ViewModels
         /// <summary>
         /// Changes how a function is built for a run, and how its properties are shown.
         /// </summary>
-        public interface IFunctionViewModelExtension
+        public partial interface IFunctionViewModelExtension
         {
             GeneralizedFunctionBuilder Decorate(GeneralizedFunctionBuilder builder);
 

@@ -4,12 +4,12 @@ using System;
 namespace Zenlelio.Micro.Reflection
 {
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class NotNullAttribute : Attribute
+    public sealed partial class NotNullAttribute : Attribute
     {
     }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class CanBeNullAttribute : Attribute
+    public sealed partial class CanBeNullAttribute : Attribute
     {
     }
 }

@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace Zenlelio.Micro.Reflection
 {
-    public static class Helpers
+    public static partial class Helpers
     {
         /// <summary>
         /// Creates an instance of the type named by "assembly;type", or null when the text names
@@ -25,7 +25,7 @@ namespace Zenlelio.Micro.Reflection
         }
     }
 
-    public class ObjectNamespaceDictionary
+    public partial class ObjectNamespaceDictionary
     {
         private readonly ConcurrentDictionary<string, object> dataContexts = new ConcurrentDictionary<string, object>();
 

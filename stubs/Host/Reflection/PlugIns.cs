@@ -12,7 +12,7 @@ namespace Zenlelio.Micro.Reflection
     /// Marks a type as a plug-in of the given kind, optionally under a key.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
-    public class PlugInAttribute : Attribute
+    public partial class PlugInAttribute : Attribute
     {
         public PlugInAttribute(Type plugInType, object key = null)
         {
@@ -29,7 +29,7 @@ namespace Zenlelio.Micro.Reflection
     /// Marks a view model the host may create as the data context of a function under a key.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
-    public class DataContextEntryAttribute : Attribute
+    public partial class DataContextEntryAttribute : Attribute
     {
         public DataContextEntryAttribute(string key)
         {
@@ -47,7 +47,7 @@ namespace Zenlelio.Micro.Reflection
     /// <summary>
     /// A registered plug-in type with one of its plug-in attributes.
     /// </summary>
-    public class TypeInformation
+    public partial class TypeInformation
     {
         public TypeInformation(Type type, Attribute attribute)
         {
@@ -60,21 +60,21 @@ namespace Zenlelio.Micro.Reflection
         public Attribute Attribute { get; }
     }
 
-    public interface IPlugInProvider
+    public partial interface IPlugInProvider
     {
         void RegisterPlugInType(Type type);
 
         IEnumerable<TypeInformation> GetPlugInTypes(Type attributeType);
     }
 
-    public interface IPlugInCatalog
+    public partial interface IPlugInCatalog
     {
         string Id { get; }
 
         void RegisterPlugIns(IPlugInProvider pluginProvider);
     }
 
-    public class PlugInProvider : IPlugInProvider
+    public partial class PlugInProvider : IPlugInProvider
     {
         private readonly ConcurrentQueue<TypeInformation> entries = new ConcurrentQueue<TypeInformation>();
 

@@ -9,11 +9,11 @@ namespace Zenlelio.Micro.Utilities
     /// <summary>
     /// An observable collection; the host's holds its listeners weakly, which this one does not.
     /// </summary>
-    public class WeakObservableCollection<T> : ObservableCollection<T>
+    public partial class WeakObservableCollection<T> : ObservableCollection<T>
     {
     }
 
-    public static class CollectionExtensions
+    public static partial class CollectionExtensions
     {
         public static void AddEnumerable<T>(this ICollection<T> collection, IEnumerable<T> items)
         {
@@ -28,7 +28,7 @@ namespace Zenlelio.Micro.Utilities
     /// Walks a tree whose nodes are the collections of their children, depth first, each node
     /// before its children.
     /// </summary>
-    public static class TreeExtensions
+    public static partial class TreeExtensions
     {
         public static IEnumerable<T> Descendants<T>(this T node)
             where T : IEnumerable<T>
@@ -54,7 +54,7 @@ namespace Zenlelio.Micro.Utilities
         }
     }
 
-    public static class PropertyConverter
+    public static partial class PropertyConverter
     {
         public static string GetInvariantStringFromInt32(int value)
         {
@@ -62,7 +62,7 @@ namespace Zenlelio.Micro.Utilities
         }
     }
 
-    public class DataEventArgs<T> : EventArgs
+    public partial class DataEventArgs<T> : EventArgs
     {
         public DataEventArgs(T data)
         {

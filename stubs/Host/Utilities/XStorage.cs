@@ -6,7 +6,7 @@ using System.Xml.Linq;
 
 namespace Zenlelio.Micro.Utilities
 {
-    public interface IXStorage
+    public partial interface IXStorage
     {
         void SetElementValue(string name, object value);
 
@@ -16,7 +16,7 @@ namespace Zenlelio.Micro.Utilities
         string GetElementValue(string name);
     }
 
-    public class XStorage : IXStorage
+    public partial class XStorage : IXStorage
     {
         private readonly XElement element = new XElement("Storage");
 
