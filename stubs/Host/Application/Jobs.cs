@@ -1,45 +1,72 @@
-// Stand-in for the host application's job list (Zenlelio.Micro): progress jobs and the manager
-// that holds the running ones.
+// Stand-in for the host application's background jobs: a job with its progress, and the job
+// manager that lists the running jobs.
 using System;
-using System.Collections.ObjectModel;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace Zenlelio.Micro
 {
     public partial class ProgressJob
     {
-        private Func<bool> isCompleted;
+        private readonly Func<double> progress;
 
-        private Func<Exception> error;
+        private ProgressJob(Task task, Action cancel, Func<double> progress)
+        {
+            this.Task = task;
+            this.Cancel = cancel;
+            this.progress = progress;
+        }
 
-        private Action finished;
+        public Task Task { get; }
+
+        public Action Cancel { get; }
 
         public string Name { get; set; }
 
-        /// <summary>
-        /// A service job runs for as long as the application does and is not offered for cancel.
-        /// </summary>
-        public bool IsService { get; set; }
+        public string Message { get; set; }
 
-        public static ProgressJob Create(Func<bool> isCompleted, Func<Exception> error, Action finished)
+        /// <summary>
+        /// The job's progress in percent.
+        /// </summary>
+        public double Progress => this.progress();
+
+        public static ProgressJob Create(Task task, Action cancel, Func<double> progress)
         {
-            return new ProgressJob { isCompleted = isCompleted, error = error, finished = finished };
+            return new ProgressJob(task, cancel, progress);
         }
     }
 
-    public partial class ApplicationJobManager
+    public class ApplicationJobManager
     {
+        private readonly List<ProgressJob> jobs = new List<ProgressJob>();
+
         public static ApplicationJobManager Instance { get; } = new ApplicationJobManager();
 
-        public ObservableCollection<ProgressJob> Jobs { get; } = new ObservableCollection<ProgressJob>();
+        public IReadOnlyList<ProgressJob> Jobs
+        {
+            get
+            {
+                lock (this.jobs)
+                {
+                    return this.jobs.ToArray();
+                }
+            }
+        }
 
         public void Add(ProgressJob job)
         {
-            this.Jobs.Add(job);
+            lock (this.jobs)
+            {
+                this.jobs.Add(job);
+            }
         }
 
         public void Remove(ProgressJob job)
         {
-            this.Jobs.Remove(job);
+            lock (this.jobs)
+            {
+                this.jobs.Remove(job);
+            }
         }
     }
 }

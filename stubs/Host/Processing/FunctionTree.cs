@@ -195,7 +195,7 @@ namespace Zenlelio.Micro.Processing.ViewModels
             var plugInProvider = ApplicationServiceProvider.Instance.GetService<IPlugInProvider>();
             var plugIns = plugInProvider.GetPlugInTypes(typeof(PlugInAttribute))
                 .Where(entry => ((PlugInAttribute)entry.Attribute).PlugInType == typeof(FunctionTreePlugInBase)
-                                && Equals(((PlugInAttribute)entry.Attribute).Key, key))
+                                && ((PlugInAttribute)entry.Attribute).Key == key)
                 .Select(entry => (FunctionTreePlugInBase)Activator.CreateInstance(entry.Type, true))
                 .ToList();
 

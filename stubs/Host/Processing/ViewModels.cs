@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Zenlelio.Micro.Application.ViewModels;
 using Zenlelio.Micro.Diagnostics;
 using Zenlelio.Micro.Document;
-using Zenlelio.Micro.Utilities;
 
 namespace Zenlelio.Micro.Processing.ViewModels
 {
@@ -171,12 +170,12 @@ namespace Zenlelio.Micro.Processing.ViewModels
 
         public IXStorage StoreFunctionProperties(IXStorage storage, out IEnumerable<DocumentBase> inputs, out IEnumerable<DocumentBase> outputs)
         {
-            var store = storage ?? new XStorage();
+            var store = storage ?? new XStorage("Function");
             inputs = this.Documents("Input").Select(p => (DocumentBase)p.GetValue(this.Function)).ToList();
             outputs = this.Documents("Output").Select(p => (DocumentBase)p.GetValue(this.Function)).ToList();
             foreach (var property in this.Settings())
             {
-                store.SetElementValue(property.Name, property.GetValue(this.Function));
+                store.SetAttributeValue(property.Name, property.GetValue(this.Function));
             }
 
             return store;
@@ -192,7 +191,7 @@ namespace Zenlelio.Micro.Processing.ViewModels
 
             foreach (var property in this.Settings())
             {
-                var text = storage.GetElementValue(property.Name);
+                var text = storage.GetAttributeValue<string>(property.Name, null);
                 if (text != null)
                 {
                     var value = property.PropertyType.IsEnum

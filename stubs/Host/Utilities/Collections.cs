@@ -13,17 +13,6 @@ namespace Zenlelio.Micro.Utilities
     {
     }
 
-    public static partial class CollectionExtensions
-    {
-        public static void AddEnumerable<T>(this ICollection<T> collection, IEnumerable<T> items)
-        {
-            foreach (var item in items)
-            {
-                collection.Add(item);
-            }
-        }
-    }
-
     /// <summary>
     /// Walks a tree whose nodes are the collections of their children, depth first, each node
     /// before its children.

@@ -24,8 +24,8 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.AlraNor
                 .ToList();
 
             Assert.Equal(2, registered.Count);
-            Assert.Contains((typeof(V4DBridgePipelineToolViewModel), typeof(Zenlelio.Micro.Application.ViewModels.IApplicationTabEntry), (object)null), registered);
-            Assert.Contains((typeof(PipelineViewModelPlugin), typeof(FunctionTreePlugInBase), (object)"PipelineViewModel"), registered);
+            Assert.Contains((typeof(V4DBridgePipelineToolViewModel), typeof(Zenlelio.Micro.Application.ViewModels.IApplicationTabEntry), (string)null), registered);
+            Assert.Contains((typeof(PipelineViewModelPlugin), typeof(FunctionTreePlugInBase), "PipelineViewModel"), registered);
         }
 
         [Fact]
