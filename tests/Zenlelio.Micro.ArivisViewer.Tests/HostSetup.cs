@@ -1,7 +1,11 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using Xunit;
 using Zenlelio.Micro.Application;
 using Zenlelio.Micro.Interfaces;
+using Zenlelio.Micro.Reflection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -16,13 +20,32 @@ namespace Zenlelio.Micro.ArivisViewer.Tests
 
         public static DocumentService Documents;
 
+        public static PlugInProvider PlugIns;
+
         public static void Reset()
         {
             Options = new OptionsService();
             Documents = new DocumentService();
+            PlugIns = new PlugInProvider();
             ApplicationServiceProvider.Instance.RegisterService(Options);
             ApplicationServiceProvider.Instance.RegisterService<IDocumentService>(Documents);
             ApplicationServiceProvider.Instance.RegisterService<IDocumentContainerService>(Documents);
+            ApplicationServiceProvider.Instance.RegisterService<IPlugInProvider>(PlugIns);
+        }
+
+        /// <summary>
+        /// The plug-in's types as the host finds them: types built on WPF do not load under Mono.
+        /// </summary>
+        public static Type[] LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null).ToArray();
+            }
         }
 
         public static string NewFolder()

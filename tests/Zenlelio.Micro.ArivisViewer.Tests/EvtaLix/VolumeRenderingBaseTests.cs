@@ -25,7 +25,7 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.EvtaLix
         [Fact]
         public void HostFindsTheGpuCheckAndGetsAClassAndMinimumPrecision()
         {
-            var plugIn = typeof(GfxHwAssessment).Assembly.GetTypes()
+            var plugIn = HostSetup.LoadableTypes(typeof(GfxHwAssessment).Assembly)
                 .Single(t => t.GetCustomAttributes(typeof(PlugInAttribute), false).Cast<PlugInAttribute>().Any(a => a.PlugInType == typeof(I3Dxl)));
             var check = (I3Dxl)Activator.CreateInstance(plugIn);
 
