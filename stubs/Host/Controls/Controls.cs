@@ -30,5 +30,10 @@ namespace Zenlelio.Micro.Controls
         {
             return MessageBox.Show(message, caption, button, image);
         }
+
+        public static MessageBoxResult Show(Window owner, string message, string caption, MessageBoxButton button)
+        {
+            return MessageBox.Show(owner, message, caption, button);
+        }
     }
 }

@@ -23,7 +23,7 @@ namespace Zenlelio.Micro.Imaging.View
 
     public partial class ImagePalette
     {
-        public List<ImagePaletteEntry> Items { get; } = new List<ImagePaletteEntry>();
+        public ImagePaletteEntry[] Items { get; set; } = new ImagePaletteEntry[0];
     }
 
     public partial class ChannelSetting

@@ -1,0 +1,74 @@
+// Stand-in for the host application's image opening, stack rotation metadata and the dispatcher a
+// document belongs to.
+using System;
+using System.IO;
+using System.Windows.Threading;
+using Zenlelio.Micro.xClr.Core.Metadata;
+
+namespace Zenlelio.Micro.Document
+{
+    public partial class DocumentBase
+    {
+        /// <summary>
+        /// The dispatcher whose thread the document's views and notifications use.
+        /// </summary>
+        public Dispatcher Dispatcher { get; set; }
+    }
+}
+
+namespace Zenlelio.Micro.Imaging
+{
+    public class ImageOpeningOptions
+    {
+        public bool IsReadOnly { get; set; }
+
+        public bool IsLoadOnDemand { get; set; }
+    }
+
+    public partial class ImageDocument
+    {
+        public ImageOpeningOptions OpeningOptions { get; private set; }
+
+        /// <summary>
+        /// Binds the document to the file; a missing file throws FileNotFoundException.
+        /// </summary>
+        public void Open(string fileName, ImageOpeningOptions options)
+        {
+            var file = new FileInfo(fileName);
+            if (!file.Exists)
+            {
+                throw new FileNotFoundException("Image file not found.", fileName);
+            }
+
+            this.FileInfo = file;
+            this.Name = Path.GetFileNameWithoutExtension(fileName);
+            this.OpeningOptions = options;
+            this.CanSave = !options.IsReadOnly;
+        }
+    }
+
+    public partial class ImageInformationImage
+    {
+        public ImageSpatialRelations SpatialRelations { get; } = new ImageSpatialRelations();
+    }
+
+    public partial class ImageSpatialRelations
+    {
+        public StackRotation StackRotation { get; set; }
+    }
+}
+
+namespace Zenlelio.Micro.xClr.Core.Metadata
+{
+    /// <summary>
+    /// The rotation of an image stack about an axis, by an angle in radians.
+    /// </summary>
+    public class StackRotation
+    {
+        public bool HasAxisOfRotation => this.AxisOfRotation != null;
+
+        public Tuple<double, double, double> AxisOfRotation { get; set; }
+
+        public double Angle { get; set; }
+    }
+}
