@@ -1,5 +1,5 @@
-// Stand-in for the host application's job list, open-document list, commands and the localizer
-// under its second name (Zenlelio.Micro).
+// Stand-in for the host application's job updates, open-document list, commands and the
+// localizer under its second name (Zenlelio.Micro).
 using System;
 using System.Collections.Generic;
 using System.Windows.Input;
@@ -7,59 +7,25 @@ using Zenlelio.Micro.Document;
 
 namespace Zenlelio.Micro
 {
-    /// <summary>
-    /// A running job the host lists with its name, message and progress in percent.
-    /// </summary>
-    public class ProgressJob
+    public partial class ProgressJob
     {
-        private Func<double> progress;
         private Func<string> details;
 
-        public string Name { get; set; }
+        public event EventHandler Updated;
 
-        public string Message { get; set; }
-
-        public double Progress { get; private set; }
-
-        public string Details { get; private set; }
-
-        public Action Cancel { get; private set; }
+        public string Details => this.details?.Invoke();
 
         public static ProgressJob Create(Func<double> progress, Func<string> details, Action cancel = null)
         {
-            return new ProgressJob { progress = progress, details = details, Cancel = cancel };
+            return new ProgressJob(null, cancel, progress) { details = details };
         }
 
         /// <summary>
-        /// Reads the progress and details again.
+        /// Tells the host's job list to read the progress and details again.
         /// </summary>
         public void Update()
         {
-            this.Progress = this.progress?.Invoke() ?? 0d;
-            this.Details = this.details?.Invoke();
-        }
-    }
-
-    public class ApplicationJobManager
-    {
-        public static ApplicationJobManager Instance { get; } = new ApplicationJobManager();
-
-        public List<ProgressJob> Jobs { get; } = new List<ProgressJob>();
-
-        public void Add(ProgressJob job)
-        {
-            lock (this.Jobs)
-            {
-                this.Jobs.Add(job);
-            }
-        }
-
-        public void Remove(ProgressJob job)
-        {
-            lock (this.Jobs)
-            {
-                this.Jobs.Remove(job);
-            }
+            this.Updated?.Invoke(this, EventArgs.Empty);
         }
     }
 
