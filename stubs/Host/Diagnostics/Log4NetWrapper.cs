@@ -6,8 +6,6 @@ namespace Zenlelio.Micro.Diagnostics
 {
     public interface ILog2
     {
-        void Debug(object message);
-
         void Info(object message);
 
         void Warn(object message);
@@ -50,8 +48,6 @@ namespace Zenlelio.Micro.Diagnostics
             {
                 this.log = log;
             }
-
-            public void Debug(object message) => this.log.Debug(message);
 
             public void Info(object message) => this.log.Info(message);
 

@@ -23,7 +23,7 @@ namespace Zenlelio.Micro.Imaging
         public long TotalMemorySize { get; }
     }
 
-    public class ImageAccessor : IDisposable
+    public partial class ImageAccessor : IDisposable
     {
         private readonly ImageDocument document;
 

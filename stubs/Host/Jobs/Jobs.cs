@@ -1,5 +1,5 @@
-// Stand-in for the host application's job updates, open-document list, commands and the
-// localizer under its second name (Zenlelio.Micro).
+// Stand-in for the host application's job updates, open-document list and commands
+// (Zenlelio.Micro).
 using System;
 using System.Collections.Generic;
 using System.Windows.Input;
@@ -39,11 +39,6 @@ namespace Zenlelio.Micro
         {
             this.OpenDocuments.Add(document);
         }
-    }
-
-    public static class Localizer
-    {
-        public static Controls.Localizer Instance => Controls.Localizer.Instance;
     }
 
     public class RelayCommand : ICommand
