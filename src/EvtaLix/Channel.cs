@@ -40,9 +40,7 @@ namespace Zenlelio.Micro.EvtaLix
                 if (transparencyThreshold != value)
                 {
                     transparencyThreshold = value;
-                    // The raised name is the field name, with a lowercase first letter, not the
-                    // property name, so bindings on TransparencyThreshold receive no notification.
-                    OnPropertyChanged(nameof(transparencyThreshold));
+                    OnPropertyChanged(nameof(TransparencyThreshold));
                 }
             }
         }
@@ -57,7 +55,7 @@ namespace Zenlelio.Micro.EvtaLix
                 if (transparencyMaximum != value)
                 {
                     transparencyMaximum = value;
-                    OnPropertyChanged(nameof(transparencyMaximum));
+                    OnPropertyChanged(nameof(TransparencyMaximum));
                 }
             }
         }
@@ -72,7 +70,7 @@ namespace Zenlelio.Micro.EvtaLix
                 if (transparencyRamp != value)
                 {
                     transparencyRamp = value;
-                    OnPropertyChanged(nameof(transparencyRamp));
+                    OnPropertyChanged(nameof(TransparencyRamp));
                 }
             }
         }

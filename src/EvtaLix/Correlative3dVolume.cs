@@ -175,7 +175,7 @@ namespace Zenlelio.Micro.EvtaLix
             if (lighting != null)
             {
                 // Brightness is left unchanged when there is no Lighting element.
-                Brightness = lighting.GetAttributeValue("Brightness", 100);
+                Brightness = lighting.GetAttributeValue("Brightness", 100f);
             }
         }
 

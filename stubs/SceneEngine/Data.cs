@@ -52,9 +52,9 @@ namespace arivis.amber.data
         public Int3 Size { get; }
     }
 
-    public class DataBuffer
+    public class RequestResult
     {
-        public DataBuffer(IntPtr dataPointer)
+        public RequestResult(IntPtr dataPointer)
         {
             this.DataPointer = dataPointer;
         }
@@ -67,7 +67,7 @@ namespace arivis.amber.data
     /// </summary>
     public class DataSourceRequest
     {
-        public DataSourceRequest(DataRegion readRegion, int channel, int timepoint, DataBuffer result)
+        public DataSourceRequest(DataRegion readRegion, int channel, int timepoint, RequestResult result)
         {
             this.ReadRegion = readRegion;
             this.Channel = channel;
@@ -81,7 +81,7 @@ namespace arivis.amber.data
 
         public int Timepoint { get; }
 
-        public DataBuffer Result { get; }
+        public RequestResult Result { get; }
     }
 
     /// <summary>

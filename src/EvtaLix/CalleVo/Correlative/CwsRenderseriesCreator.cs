@@ -118,6 +118,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
             if (resultSeries == null)
             {
                 ApplicationJobManager.Instance.Remove(newJob);
+                dialog.Close();
                 return;
             }
 

@@ -39,9 +39,8 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
             ChannelCount = image.Bounds.SizeC;
             TimepointCount = image.Bounds.SizeT;
             Size = new Int3(image.Bounds.SizeX, image.Bounds.SizeY, image.Bounds.SizeZ);
-            // Y spacing is read from the Width scaling, so X and Y always get the same value.
             var pixelSizeX = (float)((DistanceUnitItem)image.Metadata.Scaling[ImageDimension.Width]).TotalMicrometers;
-            var pixelSizeY = (float)((DistanceUnitItem)image.Metadata.Scaling[ImageDimension.Width]).TotalMicrometers;
+            var pixelSizeY = (float)((DistanceUnitItem)image.Metadata.Scaling[ImageDimension.Height]).TotalMicrometers;
             var pixelSizeZ = default(double);
 
             // With no depth scaling, Z spacing is taken as three times the X pixel size.
