@@ -1,8 +1,6 @@
-// Stand-in for the host application's job updates, open-document list and commands
-// (Zenlelio.Micro).
+// Stand-in for the host application's job updates and open-document list (Zenlelio.Micro).
 using System;
 using System.Collections.Generic;
-using System.Windows.Input;
 using Zenlelio.Micro.Document;
 
 namespace Zenlelio.Micro
@@ -40,29 +38,4 @@ namespace Zenlelio.Micro
             this.OpenDocuments.Add(document);
         }
     }
-
-    public class RelayCommand : ICommand
-    {
-        private readonly Action<object> execute;
-        private readonly Func<object, bool> canExecute;
-
-        public RelayCommand(Action<object> execute, Func<object, bool> canExecute = null)
-        {
-            this.execute = execute;
-            this.canExecute = canExecute;
-        }
-
-        public event EventHandler CanExecuteChanged
-        {
-            add => CommandManager.RequerySuggested += value;
-            remove => CommandManager.RequerySuggested -= value;
-        }
-
-        public bool CanExecute(object parameter) => this.canExecute?.Invoke(parameter) ?? true;
-
-        public void Execute(object parameter) => this.execute(parameter);
-    }
 }
-
-namespace Zenlelio.Micro.Processing.GUI.Jobs { internal static class NamespaceMarker { } }
-namespace Zenlelio.Micro.Processing.Analysis.Logger { internal static class NamespaceMarker { } }
