@@ -7,3 +7,5 @@ namespace Zenlelio.Micro.GUI.ViewEngine { internal static class NamespaceMarker 
 namespace Zenlelio.Micro.Processing.GUI { internal static class NamespaceMarker { } }
 namespace Zenlelio.Micro.Processing.Reflection { internal static class NamespaceMarker { } }
 namespace Zenlelio.Micro.Eve.Utilities { internal static class NamespaceMarker { } }
+namespace Zenlelio.Micro.Processing.GUI.Jobs { internal static class NamespaceMarker { } }
+namespace Zenlelio.Micro.Processing.Analysis.Logger { internal static class NamespaceMarker { } }
