@@ -1,5 +1,6 @@
 // Stand-in for the volume rendering engine's core: the data reader and logger contracts it calls
-// back, the transfer-function contract, and the controller that runs the renderer in a window.
+// back, the transfer-function contract, render modes, and the controller that runs the renderer
+// in a window.
 using System;
 using System.Drawing;
 using arivis.eve.model;
@@ -15,12 +16,17 @@ namespace arivis.eve
 
     public enum CtfMapping
     {
-        SINGLE
+        SINGLE,
+        ColorAndTransparency,
+        ITFOverride
     }
 
     public enum RenderMode
     {
-        MAXIMUM_INTENSITY_PROJECTION
+        MaximumIntensity,
+        MAXIMUM_INTENSITY_PROJECTION,
+        MaximumIntensityProjection = MAXIMUM_INTENSITY_PROJECTION,
+        Isosurface
     }
 
     public class DataSetProperties
@@ -84,9 +90,11 @@ namespace arivis.eve
 
     /// <summary>
     /// Runs the renderer for a model in the window it is given. The stand-in draws nothing: it
-    /// keeps the window handle and hands it back as the render window.
+    /// keeps the window handle and hands it back as the render window, renders at the size of the
+    /// window's control when there is one, and keeps the interactor, the cursor and whether data
+    /// loading and online rendering are held.
     /// </summary>
-    public class EveController
+    public partial class EveController
     {
         private IntPtr windowHandle;
 
@@ -95,6 +103,7 @@ namespace arivis.eve
             this.Model = model;
             this.GpuProperties = gpuProperties;
             this.RenderPath = renderPath;
+            model.Controller = this;
         }
 
         public EveModel Model { get; }
@@ -104,6 +113,12 @@ namespace arivis.eve
         public RenderPath RenderPath { get; }
 
         public bool IsRunning { get; private set; }
+
+        public Interactor ActiveInteractor { get; set; }
+
+        public System.Windows.Forms.Cursor Cursor { get; private set; }
+
+        public bool IsOnlineRenderingSuspended { get; private set; }
 
         /// <summary>
         /// The stand-in's test measures nothing and hands back the profile's plain values.
@@ -126,12 +141,59 @@ namespace arivis.eve
         public RenderWindow startRenderer()
         {
             this.IsRunning = true;
+            var size = System.Windows.Forms.Control.FromHandle(this.windowHandle)?.ClientSize ?? Size.Empty;
+            this.Model.RenderSettings.RenderWidth = size.Width;
+            this.Model.RenderSettings.RenderHeight = size.Height;
             return new RenderWindow(this.windowHandle);
         }
 
         public void shutdown()
         {
             this.IsRunning = false;
+        }
+
+        public void setCursor(System.Windows.Forms.Cursor cursor)
+        {
+            this.Cursor = cursor;
+        }
+
+        /// <summary>
+        /// What lies under the view's pixel. The stand-in draws nothing, so nothing is hit.
+        /// </summary>
+        public PickingResult getPickingInfo(int x, int y)
+        {
+            return new PickingResult();
+        }
+
+        /// <summary>
+        /// The view as a bitmap of the render size; the stand-in's is blank.
+        /// </summary>
+        public Bitmap getFullScreenshot()
+        {
+            return new Bitmap(this.Model.RenderSettings.RenderWidth, this.Model.RenderSettings.RenderHeight);
+        }
+
+        public void pauseDataloading()
+        {
+            this.Model.PauseLoading();
+        }
+
+        public void resumeDataloading()
+        {
+            this.Model.ResumeLoading();
+        }
+
+        public void SuspendOnlineRendering()
+        {
+            this.IsOnlineRenderingSuspended = true;
+        }
+
+        /// <summary>
+        /// Lets the view render again; the stand-in has no frame to redraw.
+        /// </summary>
+        public void ResumeOnlineRendering(bool redraw)
+        {
+            this.IsOnlineRenderingSuspended = false;
         }
     }
 }

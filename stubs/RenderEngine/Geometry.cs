@@ -1,6 +1,6 @@
 // Stand-in for the volume rendering engine's scene geometry (arivis.eve, arivis.eve.Rendering.Geometry,
 // arivis.eve.support): geometric objects keep the vertices, normals and faces they are given,
-// instances keep how they are shown, and the engine's helpers.
+// instances keep how and where they are shown, and the engine's helpers.
 using System.Collections.Generic;
 using arivis.eve.Rendering.Geometry;
 using SharpDX;
@@ -55,15 +55,6 @@ namespace arivis.eve.Rendering.Geometry
         public int[] Normals { get; }
     }
 
-    public class GeometryClipState
-    {
-        public bool ClipOnPlane1 { get; set; }
-
-        public bool ClipOnPlane2 { get; set; }
-
-        public bool ClipOnPlane3 { get; set; }
-    }
-
     public class GeometricObject
     {
         public GeometricObject(bool isDynamic)
@@ -97,6 +88,15 @@ namespace arivis.eve.Rendering.Geometry
 
 namespace arivis.eve
 {
+    public class GeometryClipState
+    {
+        public bool ClipOnPlane1 { get; set; }
+
+        public bool ClipOnPlane2 { get; set; }
+
+        public bool ClipOnPlane3 { get; set; }
+    }
+
     /// <summary>
     /// A geometric object placed in the scene, with how it is shown.
     /// </summary>
@@ -109,7 +109,22 @@ namespace arivis.eve
 
         public GeometricObject Geometry { get; }
 
+        /// <summary>
+        /// The id picking reports for the instance, given when it is added to the scene.
+        /// </summary>
+        public int Id { get; internal set; }
+
         public string Name { get; set; }
+
+        /// <summary>
+        /// Where the object's origin is placed, in the stack's normalised space.
+        /// </summary>
+        public Vector3 Position { get; set; }
+
+        /// <summary>
+        /// Drawn over the volume rather than hidden inside it.
+        /// </summary>
+        public bool DrawOnTop { get; set; }
 
         public bool Visible { get; set; }
 
@@ -120,6 +135,8 @@ namespace arivis.eve
         public Color3 BackdropColor { get; set; }
 
         public float AmbientStrength { get; set; }
+
+        public float SpecularStrength { get; set; }
 
         public float Shininess { get; set; }
 
@@ -171,6 +188,23 @@ namespace arivis.eve.support
         }
     }
 
+    public static class VectorEx
+    {
+        /// <summary>
+        /// The angle between the two vectors, in radians.
+        /// </summary>
+        public static float Angle(Vector3 a, Vector3 b)
+        {
+            var cosine = Vector3.Dot(a, b) / (a.Length() * b.Length());
+            return (float)System.Math.Acos(System.Math.Max(-1f, System.Math.Min(1f, cosine)));
+        }
+    }
+
+    public static class GeometryOperations
+    {
+        public const float RadToDeg = (float)(180.0 / System.Math.PI);
+    }
+
     public static class Utilities
     {
         /// <summary>
@@ -194,6 +228,15 @@ namespace arivis.eve.support
             }
 
             return System.Drawing.Color.FromArgb((int)((r + m) * 255f), (int)((g + m) * 255f), (int)((b + m) * 255f));
+        }
+
+        /// <summary>
+        /// The legend that shows depth as colour, the given width wide. The stand-in draws nothing
+        /// on it: it is a blank bitmap of the width and a tenth of it high.
+        /// </summary>
+        public static System.Drawing.Bitmap CreateRainbowInfoOverlay(float depth, int width, string unit, System.Drawing.Color textColor)
+        {
+            return new System.Drawing.Bitmap(width, width / 10);
         }
     }
 }

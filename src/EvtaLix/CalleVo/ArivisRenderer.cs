@@ -2171,8 +2171,8 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
       var zDimensionInBestReadableUnit = zDimensionInMicroMeters.FormattedValue;
       // Dark and bright legends are built together, so a background change only needs to swap
       // which one is visible.
-      var rainbowDarkImage = Utilities.CreateRainbowInfoOverlay((float)zDimensionInBestReadableUnit.Value, 500, zDimensionInBestReadableUnit.UnitText, System.Drawing.Color.FromArgb(255, 60, 60, 60));
-      var rainbowLightImage = Utilities.CreateRainbowInfoOverlay((float)zDimensionInBestReadableUnit.Value, 500, zDimensionInBestReadableUnit.UnitText, System.Drawing.Color.LightGray);
+      var rainbowDarkImage = arivis.eve.support.Utilities.CreateRainbowInfoOverlay((float)zDimensionInBestReadableUnit.Value, 500, zDimensionInBestReadableUnit.UnitText, System.Drawing.Color.FromArgb(255, 60, 60, 60));
+      var rainbowLightImage = arivis.eve.support.Utilities.CreateRainbowInfoOverlay((float)zDimensionInBestReadableUnit.Value, 500, zDimensionInBestReadableUnit.UnitText, System.Drawing.Color.LightGray);
       this.rainbowLegendDark = UIImage.FromBitmap(rainbowDarkImage);
       this.helper.Model.RenderSettings.UI.addUIElement(this.rainbowLegendDark);
       this.rainbowLegendDark.CenterOnX = true;
@@ -2253,7 +2253,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         {
           var channel = this.helper.Model.RenderSettings.Channels[ch];
           var iTF = (EveIntensityTransferFunction)channel.ITF;
-          var rainbowItf = (EveIntensityTransferFunction)baseRainbowItf.getDeepCopy();
+          var rainbowItf = (EveIntensityTransferFunction)((IntensityTransferFunction)baseRainbowItf).getDeepCopy();
           rainbowItf.LowerThreshold = iTF.LowerThreshold;
           rainbowItf.DataMapping = iTF.DataMapping;
           // This assumes that this.channels has at least as many entries as the engine has
@@ -2303,7 +2303,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
     private ISeriesPreview MakeSeriesPreview()
     {
-      var preview = new ArivisSeriesPreview();
+      var preview = new CalneraSeriesPreview();
       // Previews run in interactive mode are bracketed by the start and end of an interactive
       // operation in the model.
       preview.PreviewStarting += (sender, args) =>

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Zenlelio.Micro
 {
-    public class ProgressJob
+    public partial class ProgressJob
     {
         private readonly Func<double> progress;
 

@@ -5,7 +5,7 @@ using System.Windows;
 
 namespace Zenlelio.Micro
 {
-    public class Localizer
+    public partial class Localizer
     {
         private readonly ConcurrentDictionary<string, string> texts = new ConcurrentDictionary<string, string>();
 

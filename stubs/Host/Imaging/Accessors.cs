@@ -13,7 +13,7 @@ namespace Zenlelio.Micro.Imaging
         Origin
     }
 
-    public class ImageSubBlockCollection
+    public partial class ImageSubBlockCollection
     {
         public ImageSubBlockCollection(long totalMemorySize)
         {
@@ -23,7 +23,7 @@ namespace Zenlelio.Micro.Imaging
         public long TotalMemorySize { get; }
     }
 
-    public class ImageAccessor : IDisposable
+    public partial class ImageAccessor : IDisposable
     {
         private readonly ImageDocument document;
 

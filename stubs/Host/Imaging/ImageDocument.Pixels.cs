@@ -7,7 +7,9 @@ namespace Zenlelio.Micro.Imaging
     public enum PixelType
     {
         Gray8,
-        Gray16
+        Gray16,
+        Rgb32,
+        Bgra8888
     }
 
     public static class PixelTypeExtensions
@@ -19,7 +21,7 @@ namespace Zenlelio.Micro.Imaging
 
         internal static int GetBytesPerPixel(this PixelType pixelType)
         {
-            return pixelType.GetComponentBitCount() / 8;
+            return pixelType == PixelType.Rgb32 || pixelType == PixelType.Bgra8888 ? 4 : pixelType.GetComponentBitCount() / 8;
         }
     }
 

@@ -1,13 +1,16 @@
-// Stand-in for the host application's local event log (Zenlelio.Micro.Imaging.SystemEvents): it
-// keeps the messages shown to the user and the events written to the log.
+// Stand-in for the host application's local event log (Zenlelio.Micro): it keeps the messages shown
+// to the user and the events written to the log.
 using System;
 using System.Collections.Concurrent;
 
-namespace Zenlelio.Micro.Imaging.SystemEvents
+namespace Zenlelio.Micro
 {
     public enum UserInformationType
     {
         Status,
+        Information,
+        Warning,
+        UserError,
         UserInteractionRequested
     }
 
@@ -45,6 +48,11 @@ namespace Zenlelio.Micro.Imaging.SystemEvents
         public void Add(LocalEventType type, string message)
         {
             this.Events.Enqueue(Tuple.Create(type, message));
+        }
+
+        public void Add(LocalEventType type, Exception exception)
+        {
+            this.Add(type, exception?.ToString());
         }
     }
 }

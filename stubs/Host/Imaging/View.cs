@@ -23,7 +23,7 @@ namespace Zenlelio.Micro.Imaging.View
 
     public partial class ImagePalette
     {
-        public List<ImagePaletteEntry> Items { get; } = new List<ImagePaletteEntry>();
+        public ImagePaletteEntry[] Items { get; set; } = new ImagePaletteEntry[0];
     }
 
     public partial class ChannelSetting
@@ -32,9 +32,13 @@ namespace Zenlelio.Micro.Imaging.View
 
         private object splinePoints;
 
-        public string Name { get; set; }
+        private string name;
 
-        public bool IsSelected { get; set; } = true;
+        private bool isSelected = true;
+
+        public string Name { get => this.name; set => this.Set(ref this.name, value); }
+
+        public bool IsSelected { get => this.isSelected; set => this.Set(ref this.isSelected, value); }
 
         public double Gamma { get; set; } = 1d;
 
@@ -47,7 +51,7 @@ namespace Zenlelio.Micro.Imaging.View
         public Color Color
         {
             get => this.color is Color c ? c : default(Color);
-            set => this.color = value;
+            set => this.Set(ref this.color, value);
         }
 
         public PointCollection SplinePoints
@@ -59,6 +63,6 @@ namespace Zenlelio.Micro.Imaging.View
 
     public partial class DisplaySetting
     {
-        public ObservableCollection<ChannelSetting> Channels { get; } = new ObservableCollection<ChannelSetting>();
+        public ChannelSettingCollection Channels { get; } = new ChannelSettingCollection();
     }
 }

@@ -37,14 +37,6 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
     {
         public PlaneIndexedObject<bool> IsClippedInSurfaceMode { get; } = new PlaneIndexedObject<bool>();
 
-        public bool IsSurfaceVisibleInMixedMode { get; set; }
-
-        public double AmbientLightIntensity { get; set; }
-
-        public double SpecularLightIntensity { get; set; }
-
-        public double Shininess { get; set; }
-
         /// <summary>
         /// A change of the channel setting's property, raised again by this setting.
         /// </summary>

@@ -14,5 +14,17 @@ namespace Zenlelio.Micro.Utilities
 
             return defaultValue;
         }
+
+        public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> source)
+            where T : class
+        {
+            foreach (var item in source)
+            {
+                if (item != null)
+                {
+                    yield return item;
+                }
+            }
+        }
     }
 }

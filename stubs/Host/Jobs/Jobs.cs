@@ -1,0 +1,41 @@
+// Stand-in for the host application's job updates and open-document list (Zenlelio.Micro).
+using System;
+using System.Collections.Generic;
+using Zenlelio.Micro.Document;
+
+namespace Zenlelio.Micro
+{
+    public partial class ProgressJob
+    {
+        private Func<string> details;
+
+        public event EventHandler Updated;
+
+        public string Details => this.details?.Invoke();
+
+        public static ProgressJob Create(Func<double> progress, Func<string> details, Action cancel = null)
+        {
+            return new ProgressJob(null, cancel, progress) { details = details };
+        }
+
+        /// <summary>
+        /// Tells the host's job list to read the progress and details again.
+        /// </summary>
+        public void Update()
+        {
+            this.Updated?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public class OpenDocumentsManager
+    {
+        public static OpenDocumentsManager Instance { get; } = new OpenDocumentsManager();
+
+        public List<DocumentBase> OpenDocuments { get; } = new List<DocumentBase>();
+
+        public void AddDocument(DocumentBase document)
+        {
+            this.OpenDocuments.Add(document);
+        }
+    }
+}
