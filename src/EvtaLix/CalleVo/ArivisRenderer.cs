@@ -1846,13 +1846,14 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
     private void OnEveModelChanged(object sender, arivis.eve.model.EveModelChangedEventArgs e)
     {
-      this.OnInternalRenderPropertyChanged();
       if (e.HasChange(EveModelChanges.CameraSettingsChanged))
       {
         // The cached camera follows changes made inside the engine, for example by mouse rotation.
         var newCameraProperties = this.helper.Model.RenderSettings.Camera.getCameraProperties();
         this.m_camera = newCameraProperties.ToCamera();
       }
+
+      this.OnInternalRenderPropertyChanged();
 
       if (e.HasChange(EveModelChanges.GeometryData))
       {
