@@ -43,8 +43,13 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         {
             this.renderer = new ArivisRenderer(new HandleRef(this, parentWindow), useDirectX, maxRenderResolution, followAcquisition);
             this.viewModel = viewModel;
-            this.renderer.Apply(viewModel);
+
+            // The image is loaded before the view model is applied: the engine has the image's
+            // channels only once it is loaded, and a load leaves every channel hidden until the
+            // channel settings are applied.
+            this.renderer.Image = viewModel.Data as ImageDocument;
             this.renderer.EndInit();
+            this.renderer.Apply(viewModel);
             this.Follow(viewModel.RenderSettings);
             this.Follow(viewModel.Measurements);
             viewModel.PropertyChanged += this.OnViewModelChanged;

@@ -1109,7 +1109,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                         progressPositions.Add(relativeTimeSpan.TotalSeconds);
 
                         // Report progress
-                        this.ProgressPercentage = (int)((i) * progressFactor);
+                        this.ProgressPercentage = (int)((i + 1) * progressFactor);
                     }
 
                     // Store progress meta

@@ -16,18 +16,21 @@ using Zenlelio.Micro.Processing.GUI.Interactor;
 
 namespace Zenlelio.Micro.Imaging3D.ViewModels
 {
+    /// <summary>
+    /// How the volume is drawn; Mip and Surface are other names of MIP and SurfaceRendering.
+    /// </summary>
     public enum Render3dMode
     {
         MIP,
-        Mip,
+        Mip = MIP,
         MIPDepthCoding,
         Min_Int,
         Max_Int,
         Brightest,
         Iso_Surface,
         Iso_Volume,
-        Surface,
         SurfaceRendering,
+        Surface = SurfaceRendering,
         Mixed
     }
 
@@ -235,7 +238,7 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
     public partial class Render3dProjection : ObservableObject
     {
         private double projectionAngle;
-        private double scaleZ = 1d;
+        private double scaleZ = 100d;
         private bool isZAxisInverted;
         private bool isStereoEnabled;
         private double stereoCameraOffset;
@@ -244,6 +247,9 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
 
         public double ProjectionAngle { get => this.projectionAngle; set => this.Set(ref this.projectionAngle, value); }
 
+        /// <summary>
+        /// The stretch of Z, in percent.
+        /// </summary>
         public double ScaleZ { get => this.scaleZ; set => this.Set(ref this.scaleZ, value); }
 
         public bool IsZAxisInverted { get => this.isZAxisInverted; set => this.Set(ref this.isZAxisInverted, value); }

@@ -25,7 +25,18 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.EvtaLix
         [Fact]
         public void HostFindsTheGpuCheckAndGetsAClassAndMinimumPrecision()
         {
-            var plugIn = typeof(GfxHwAssessment).Assembly.GetTypes()
+            Type[] types;
+            try
+            {
+                types = typeof(GfxHwAssessment).Assembly.GetTypes();
+            }
+            catch (System.Reflection.ReflectionTypeLoadException e)
+            {
+                // The WPF controls do not load here; the plug-ins do.
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+
+            var plugIn = types
                 .Single(t => t.GetCustomAttributes(typeof(PlugInAttribute), false).Cast<PlugInAttribute>().Any(a => a.PlugInType == typeof(I3Dxl)));
             var check = (I3Dxl)Activator.CreateInstance(plugIn);
 
