@@ -98,7 +98,7 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         private SubsetBounds imageAccessorBounds;
         private Scaling scaling;
         private ViewOperationModes operationMode;
-        private Render3dMeasurableCollection measurements;
+        private Render3dMeasurableCollection measurements = new Render3dMeasurableCollection();
 
         public Image3dViewModel()
         {
