@@ -82,11 +82,6 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
         public bool LabelsVisible
         {
-            get
-            {
-                return this.labelsVisible;
-            }
-
             set
             {
                 this.labelsVisible = value;

@@ -1,6 +1,6 @@
 // Stand-in for the host application's 3D view values the rendering engine's settings are made
 // from (Zenlelio.Micro.Imaging3D.ViewModels): performance classes, per-plane flags, a channel's
-// surface material, and a camera built from its values.
+// changes told again, and a camera built from its values.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Media.Media3D;
