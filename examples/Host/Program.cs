@@ -51,6 +51,13 @@ namespace ExampleHost
                 Console.WriteLine("  " + entry.Type.FullName + " as " + attribute.PlugInType.Name + key);
             }
 
+            // The 3D view's start, found by its plug-in attribute as the GPU check is; the host's 3D
+            // viewer creates it on its window, which needs WPF (see README).
+            foreach (var type in types.Where(t => t.GetCustomAttributes<PlugInAttribute>(false).Any(a => a.PlugInType == typeof(I3DxlView))))
+            {
+                Console.WriteLine("3D view " + type.FullName + " (created by the 3D viewer on its window)");
+            }
+
             // The GPU check: every type the plug-in marks as an I3Dxl plug-in is run.
             foreach (var type in types.Where(t => t.GetCustomAttributes<PlugInAttribute>(false).Any(a => a.PlugInType == typeof(I3Dxl))))
             {

@@ -13,7 +13,7 @@ namespace Zenlelio.Micro.Imaging
         Origin
     }
 
-    public class ImageSubBlockCollection
+    public partial class ImageSubBlockCollection
     {
         public ImageSubBlockCollection(long totalMemorySize)
         {

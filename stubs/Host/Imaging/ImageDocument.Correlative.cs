@@ -125,7 +125,7 @@ namespace Zenlelio.Micro.Imaging
     /// <summary>
     /// A pixel size as a distance, in micrometres.
     /// </summary>
-    public class DistanceUnitItem : ScalingItem
+    public partial class DistanceUnitItem : ScalingItem
     {
         public DistanceUnitItem(double micrometers)
             : base(micrometers)

@@ -8,7 +8,8 @@ namespace Zenlelio.Micro.Imaging
     {
         Gray8,
         Gray16,
-        Rgb32
+        Rgb32,
+        Bgra8888
     }
 
     public static class PixelTypeExtensions
@@ -20,7 +21,7 @@ namespace Zenlelio.Micro.Imaging
 
         internal static int GetBytesPerPixel(this PixelType pixelType)
         {
-            return pixelType == PixelType.Rgb32 ? 4 : pixelType.GetComponentBitCount() / 8;
+            return pixelType == PixelType.Rgb32 || pixelType == PixelType.Bgra8888 ? 4 : pixelType.GetComponentBitCount() / 8;
         }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for the host application's 3D view values the rendering engine's settings are made
 // from (Zenlelio.Micro.Imaging3D.ViewModels): performance classes, per-plane flags, a channel's
-// surface material, and a camera built from its values.
+// changes told again, and a camera built from its values.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Media.Media3D;
@@ -36,14 +36,6 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
     public partial class Render3dChannelSetting
     {
         public PlaneIndexedObject<bool> IsClippedInSurfaceMode { get; } = new PlaneIndexedObject<bool>();
-
-        public bool IsSurfaceVisibleInMixedMode { get; set; }
-
-        public double AmbientLightIntensity { get; set; }
-
-        public double SpecularLightIntensity { get; set; }
-
-        public double Shininess { get; set; }
 
         /// <summary>
         /// A change of the channel setting's property, raised again by this setting.

@@ -8,7 +8,7 @@ using System.Xml.Linq;
 
 namespace Zenlelio.Micro
 {
-    public interface IXStorage
+    public partial interface IXStorage
     {
         string Name { get; }
 
@@ -43,7 +43,7 @@ namespace Zenlelio.Micro
     {
     }
 
-    public class XStorage : IXStorage
+    public partial class XStorage : IXStorage
     {
         public XStorage(string name)
             : this(new XElement(name))

@@ -98,7 +98,7 @@ namespace Zenlelio.Micro.Processing
         /// </summary>
         public Task StartTaskAsync(CancellationToken token)
         {
-            return Task.Run(() => this.function.Execute(), token);
+            return Task.Run(() => this.function.Run(token), token);
         }
     }
 
