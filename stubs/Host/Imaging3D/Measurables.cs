@@ -21,7 +21,7 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         Polygon
     }
 
-    public partial class Render3dMeasurable : ObservableObject, INotifyCollectionChanged
+    public partial class Render3dMeasurable : BindableObject, INotifyCollectionChanged
     {
         private readonly List<object> points = new List<object>();
 

@@ -69,28 +69,6 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         RedCyan
     }
 
-    /// <summary>
-    /// Tells listeners of a property's change when it gets a new value.
-    /// </summary>
-    public abstract class ObservableObject : INotifyPropertyChanged
-    {
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (!Equals(field, value))
-            {
-                field = value;
-                this.OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
-            }
-        }
-
-        protected void OnPropertyChanged(PropertyChangedEventArgs e)
-        {
-            this.PropertyChanged?.Invoke(this, e);
-        }
-    }
-
     public partial class Image3dViewModel : ImageViewModel, INotifyPropertyChanged
     {
         private Render3dSettings renderSettings = new Render3dSettings();
@@ -145,7 +123,7 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         }
     }
 
-    public partial class Render3dSettings : ObservableObject
+    public partial class Render3dSettings : BindableObject
     {
         private object background;
         private Render3dCamera camera = new Render3dCamera();
@@ -235,7 +213,7 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         public Quaternion Rotation { get => this.rotation is Quaternion q ? q : Quaternion.Identity; set => this.rotation = value; }
     }
 
-    public partial class Render3dProjection : ObservableObject
+    public partial class Render3dProjection : BindableObject
     {
         private double projectionAngle;
         private double scaleZ = 100d;
@@ -284,7 +262,7 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         public double Brightness { get; set; }
     }
 
-    public partial class Render3dClipping : ObservableObject
+    public partial class Render3dClipping : BindableObject
     {
         private object fill;
         private ImagePlane plane;
@@ -379,7 +357,7 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
     /// <summary>
     /// How the renderer works while the view is moved, in percent, and where the logo shows.
     /// </summary>
-    public partial class Render3dRendererConfiguration : ObservableObject
+    public partial class Render3dRendererConfiguration : BindableObject
     {
         private double interactiveAccuracy = 100d;
         private double interactivePrecision = 100d;
@@ -397,7 +375,7 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         public bool IsLogoInViewer { get => this.isLogoInViewer; set => this.Set(ref this.isLogoInViewer, value); }
     }
 
-    public partial class Render3dChannelSetting : ObservableObject
+    public partial class Render3dChannelSetting : BindableObject
     {
         private ChannelSetting channel;
         private bool isSelected = true;
