@@ -94,20 +94,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         /// </summary>
         public void AddLabelForMeasurable(Render3dMeasurable measurable)
         {
-            Representation representation;
-            if (measurable.Count == 0 || !this.representations.TryGetValue(measurable, out representation))
-            {
-                return;
-            }
-
-            if (representation.Label == null)
-            {
-                representation.Label = new UILabel();
-                this.model.RenderSettings.UI.addUIElement(representation.Label);
-            }
-
-            representation.Label.Text = measurable.Name;
-            representation.Label.Position = this.WorldspaceToNormalizedDataspace(measurable[measurable.Count - 1]);
+            this.Label(measurable);
             this.UpdateVisibility();
         }
 
@@ -151,8 +138,10 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             foreach (var measurable in this.zenCollection ?? Enumerable.Empty<Render3dMeasurable>())
             {
                 this.Add(measurable);
-                this.AddLabelForMeasurable(measurable);
+                this.Label(measurable);
             }
+
+            this.Refresh();
         }
 
         /// <summary>
@@ -196,6 +185,8 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 {
                     this.Add(measurable);
                 }
+
+                this.Refresh();
             }
 
             this.CollectionChanged?.Invoke(this, EventArgs.Empty);
@@ -209,8 +200,41 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             this.Add(measurable);
             if (label != null)
             {
-                this.AddLabelForMeasurable(measurable);
+                this.Label(measurable);
             }
+
+            this.Refresh();
+        }
+
+        /// <summary>
+        /// Brings visibility, draw-on-top and selection up to date once the measurements changed.
+        /// </summary>
+        private void Refresh()
+        {
+            this.UpdateVisibility();
+            this.UpdateMeasurableRenderMode();
+            this.UpdateSelection();
+        }
+
+        /// <summary>
+        /// Puts the measurement's name at its last point, creating the label on first use.
+        /// </summary>
+        private void Label(Render3dMeasurable measurable)
+        {
+            Representation representation;
+            if (measurable.Count == 0 || !this.representations.TryGetValue(measurable, out representation))
+            {
+                return;
+            }
+
+            if (representation.Label == null)
+            {
+                representation.Label = new UILabel();
+                this.model.RenderSettings.UI.addUIElement(representation.Label);
+            }
+
+            representation.Label.Text = measurable.Name;
+            representation.Label.Position = this.WorldspaceToNormalizedDataspace(measurable[measurable.Count - 1]);
         }
 
         private void Add(Render3dMeasurable measurable)
@@ -242,9 +266,6 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
             this.representations[measurable] = representation;
             measurable.CollectionChanged += this.OnMeasurableChanged;
-            this.UpdateVisibility();
-            this.UpdateMeasurableRenderMode();
-            this.UpdateSelection();
         }
 
         private void Remove(Render3dMeasurable measurable)
@@ -268,7 +289,6 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             }
 
             this.representations.Remove(measurable);
-            this.model.RaiseModelChanges(EveModelChanges.GeometryInstance);
         }
 
         private void UpdateVisibility()
