@@ -46,17 +46,20 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
             // The image is loaded before the view model is applied: the engine has the image's
             // channels only once it is loaded, and a load leaves every channel hidden until the
-            // channel settings are applied.
+            // channel settings are applied. The reader is built with the view model's bounds and
+            // scaling, and the renderer's changes on the first apply reach the view model.
+            this.renderer.Bounds = viewModel.ImageAccessorBounds;
+            this.renderer.Scaling = viewModel.Scaling;
             this.renderer.Image = viewModel.Data as ImageDocument;
             this.renderer.EndInit();
-            this.renderer.Apply(viewModel);
             this.Follow(viewModel.RenderSettings);
             this.Follow(viewModel.Measurements);
-            viewModel.PropertyChanged += this.OnViewModelChanged;
             this.renderer.ChannelVisibilityChanged += this.OnChannelVisibilityChanged;
             this.renderer.ClipPlaneChanged += this.OnClipPlaneChanged;
             this.renderer.RenderPropertyChanged += this.OnRenderPropertyChanged;
             this.renderer.MeasurementToolChanged += this.OnMeasurementToolChanged;
+            this.renderer.Apply(viewModel);
+            viewModel.PropertyChanged += this.OnViewModelChanged;
         }
 
         public void Rotate(ImageDimension axis, double angle)

@@ -1,15 +1,23 @@
 // Stand-in for the host application's data mapping: the Low and High of a channel's display,
-// as fractions of the pixel type's range, which map its values to 8 bits.
+// as fractions of the pixel type's range, which map its values to 8 bits, telling of their changes.
 using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using Zenlelio.Micro.Imaging.View;
 
 namespace Zenlelio.Micro.Imaging
 {
-    public partial class DataMapping
+    public partial class DataMapping : INotifyPropertyChanged
     {
-        public double Low { get; set; }
+        private double low;
 
-        public double High { get; set; } = 1d;
+        private double high = 1d;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public double Low { get => this.low; set => this.Set(ref this.low, value); }
+
+        public double High { get => this.high; set => this.Set(ref this.high, value); }
 
         /// <summary>
         /// The 8-bit value of each 8-bit value.
@@ -23,6 +31,12 @@ namespace Zenlelio.Micro.Imaging
             }
 
             return table;
+        }
+
+        protected void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+        {
+            field = value;
+            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         /// <summary>

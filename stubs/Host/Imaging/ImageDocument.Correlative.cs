@@ -4,8 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
 using Zenlelio.Micro.Imaging.View;
@@ -163,16 +161,8 @@ namespace Zenlelio.Micro.Imaging.View
     {
     }
 
-    public partial class ChannelSetting : INotifyPropertyChanged
+    public partial class ChannelSetting
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-
         public string Id { get; set; }
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            field = value;
-            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
     }
 }
