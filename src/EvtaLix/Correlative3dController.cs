@@ -142,7 +142,7 @@ namespace Zenlelio.Micro.EvtaLix
 			ICorrelativeWorkspaceInfoService correlativeWorkspaceInfoService = ApplicationServiceProvider.Instance.GetService<ICorrelativeWorkspaceInfoService> ();
 			var cwsDocument = correlativeWorkspaceInfoService.CorrelativeWorkspace as CwsDocument;
 
-            var directory = ((Document.DocumentBase)cwsDocument).FileInfo.Directory.FullName;
+            var directory = ((Document.DocumentBase)cwsDocument).FileInfo?.Directory?.FullName;
 
 			// Without a workspace directory there is nowhere to look for saved settings, and the
 			// defaults are kept.

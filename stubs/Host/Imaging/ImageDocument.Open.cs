@@ -1,7 +1,8 @@
-// Stand-in for the host application's image opening, stack rotation metadata and the dispatcher a
-// document belongs to.
+// Stand-in for the host application's image opening (from the documents the host holds), stack
+// rotation metadata and the dispatcher a document belongs to.
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Threading;
 using Zenlelio.Micro.xClr.Core.Metadata;
 
@@ -30,12 +31,17 @@ namespace Zenlelio.Micro.Imaging
         public ImageOpeningOptions OpeningOptions { get; private set; }
 
         /// <summary>
-        /// Binds the document to the file; a missing file throws FileNotFoundException.
+        /// Binds the document to the file and takes the pixel type, bounds, pixels, scaling and
+        /// display settings of the image document the host holds open under that file. The
+        /// file's own reader is not part of the stand-in; a file that the host doesn't hold and
+        /// that isn't on disk throws FileNotFoundException.
         /// </summary>
         public void Open(string fileName, ImageOpeningOptions options)
         {
             var file = new FileInfo(fileName);
-            if (!file.Exists)
+            var held = OpenDocumentsManager.Instance.OpenDocuments.OfType<ImageDocument>()
+                .FirstOrDefault(d => string.Equals(d.FileInfo?.FullName, file.FullName, StringComparison.OrdinalIgnoreCase));
+            if (held == null && !file.Exists)
             {
                 throw new FileNotFoundException("Image file not found.", fileName);
             }
@@ -44,6 +50,13 @@ namespace Zenlelio.Micro.Imaging
             this.Name = Path.GetFileNameWithoutExtension(fileName);
             this.OpeningOptions = options;
             this.CanSave = !options.IsReadOnly;
+            if (held != null)
+            {
+                this.PixelType = held.PixelType;
+                this.Bounds = held.Bounds.Clone();
+                this.Pixels = held.Pixels;
+                this.Metadata.Merge(held.Metadata);
+            }
         }
     }
 

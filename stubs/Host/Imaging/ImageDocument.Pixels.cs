@@ -101,14 +101,14 @@ namespace Zenlelio.Micro.Imaging
             this.Pixels = new byte[this.GetByteCount(this.Bounds)];
         }
 
-        public PixelType PixelType { get; }
+        public PixelType PixelType { get; private set; }
 
-        public SubsetBounds Bounds { get; }
+        public SubsetBounds Bounds { get; private set; }
 
         /// <summary>
         /// The pixels, X running fastest, then Y, Z, C and T; 16-bit values are little-endian.
         /// </summary>
-        public byte[] Pixels { get; }
+        public byte[] Pixels { get; private set; }
 
         public ImageAccessor CreateAccessor(SubsetBounds bounds = null)
         {

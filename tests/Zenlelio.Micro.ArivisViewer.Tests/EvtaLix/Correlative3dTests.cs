@@ -79,22 +79,38 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.EvtaLix
         }
 
         [Fact]
-        public void SavedVolumeSettingsAreReadBackFromTheWorkspaceDataFolder()
+        public void NodePairIsLoadedFromTheHeldImagesWithItsSavedSettings()
         {
             var folder = HostSetup.NewFolder();
+            var workspace = new CwsDocument { FileInfo = new FileInfo(Path.Combine(folder, "ws.cws")) };
             ApplicationServiceProvider.Instance.RegisterService<ICorrelativeWorkspaceInfoService>(
-                new CorrelativeWorkspaceInfoService { CorrelativeWorkspace = new CwsDocument { FileInfo = new FileInfo(Path.Combine(folder, "ws.cws")) } });
-            var saved = new Correlative3dVolume(Image(0), 7, "M", null, Transform.Identity, false) { Brightness = 42.5f };
-            this.model.Volumes = new List<Correlative3dVolume> { saved };
-            this.model.HasChanges = true;
+                new CorrelativeWorkspaceInfoService { CorrelativeWorkspace = workspace });
+            var master = Image(1);
+            var slave = new ImageDocument(PixelType.Gray8, new SubsetBounds(6, 5) { SizeZ = 3, SizeC = 1 });
+            slave.Metadata.Scaling[ImageDimension.Width] = new DistanceUnitItem(2);
+            slave.Metadata.Scaling[ImageDimension.Height] = new DistanceUnitItem(3);
+            OpenDocumentsManager.Instance.OpenDocuments.Clear();
+            foreach (var (id, image) in new[] { (7, master), (8, slave) })
+            {
+                image.FileInfo = new FileInfo(Path.Combine(folder, id + ".czi"));
+                OpenDocumentsManager.Instance.AddDocument(image);
+                workspace.Nodes[id] = new CwsNode { Name = "N" + id, FileName = image.FileInfo.FullName };
+            }
 
+            // Saved without channel settings: a channel's change raises a WPF colour, which Mono lacks.
+            this.model.Volumes = new List<Correlative3dVolume> { new Correlative3dVolume(Image(0), 7, "M", null, Transform.Identity, false) { Brightness = 42.5f } };
+            this.model.HasChanges = true;
             this.model.Save3dSettings();
 
-            var file = Path.Combine(folder, "ws_data", "7.cz3dr");
-            var loaded = new Correlative3dVolume(Image(0), 7, "M", null, Transform.Identity, false);
-            loaded.LoadFromXml(new XStorage(XElement.Load(file)));
-            Assert.Equal(42.5f, loaded.Brightness);
-            Assert.False(this.model.HasChanges);
+            this.controller.LoadVolume(7, 8, AutomaticAlignmentHelper.GatherAlignmentInformation(workspace, 7, 8));
+
+            var loaded = this.model.Volumes;
+            Assert.Equal(new[] { "N7", "N8" }, loaded.Select(v => v.Name));
+            Assert.Equal(new Int3(4, 3, 2), loaded[0].DataSource.Size);
+            Assert.Equal(new Vector3(0.5f, 0.25f, 1.5f), loaded[0].DataSource.Spacing);
+            Assert.Equal(new Int3(6, 5, 3), loaded[1].DataSource.Size);
+            Assert.Equal(new Vector3(2, 3, 6), loaded[1].DataSource.Spacing);
+            Assert.Equal(42.5f, loaded[0].Brightness);
         }
 
         [Fact]
