@@ -19,7 +19,10 @@ namespace Zenlelio.Micro.AlraNor
         {
             var viewModel = (PipelineViewModel)ObjectNamespaceDictionary.Instance.GetDataContext(PipelineViewModel.ObjectNamespaceDictionaryKey);
             var item = (PipelineTreeItem)viewModel.SelectedFunctionTreeItem;
-            RemoteV4D.Instance.OpenDocumentAsync(item.Pipeline).GetAwaiter().GetResult();
+
+            // The host runs functions on a worker thread; the send reads the viewer's WPF objects,
+            // so it runs on the application's UI thread while this thread waits for it.
+            System.Windows.Application.Current.Dispatcher.Invoke(() => RemoteV4D.Instance.OpenDocumentAsync(item.Pipeline)).GetAwaiter().GetResult();
         }
     }
 }
