@@ -5,7 +5,6 @@ namespace Zenlelio.Micro.Frameserver.Interface.InteropBits { internal static cla
 namespace Zenlelio.Micro.ImageR { internal static class NamespaceMarker { } }
 namespace Zenlelio.Micro.GUI.ViewEngine { internal static class NamespaceMarker { } }
 namespace Zenlelio.Micro.Processing.GUI { internal static class NamespaceMarker { } }
-namespace Zenlelio.Micro.Processing.Reflection { internal static class NamespaceMarker { } }
 namespace Zenlelio.Micro.Eve.Utilities { internal static class NamespaceMarker { } }
 namespace Zenlelio.Micro.Processing.GUI.Jobs { internal static class NamespaceMarker { } }
 namespace Zenlelio.Micro.Processing.Analysis.Logger { internal static class NamespaceMarker { } }

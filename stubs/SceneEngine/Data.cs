@@ -43,11 +43,8 @@ namespace arivis.amber.data
     {
         public DataRegion(Int3 offset, Int3 size)
         {
-            this.Offset = offset;
             this.Size = size;
         }
-
-        public Int3 Offset { get; }
 
         public Int3 Size { get; }
     }

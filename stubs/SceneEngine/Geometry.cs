@@ -8,8 +8,7 @@ namespace arivis.amber
 {
     public enum ColorSpace
     {
-        sRGB,
-        Linear
+        sRGB
     }
 
     public struct LinearColor3

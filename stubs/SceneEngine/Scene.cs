@@ -32,15 +32,11 @@ namespace arivis.amber
 
         public IVolumeCommands VolumeCommands => this;
 
-        public IReadOnlyList<IVolume> Volumes => this.volumes;
-
         public SceneState SceneState { get; } = new SceneState();
 
         public CameraState CameraState { get; } = new CameraState();
 
         public RenderState RenderState { get; } = new RenderState();
-
-        public bool IsLiveUpdateSuspended => this.suspendCount > 0;
 
         public IntPtr RenderTarget { get; private set; }
 
@@ -128,8 +124,6 @@ namespace arivis.amber
             public OutlineStyle OutlineStyle { get; set; }
 
             public Dictionary<int, ColorTransferData> ColorTransferData { get; } = new Dictionary<int, ColorTransferData>();
-
-            IReadOnlyDictionary<int, ColorTransferData> IVolume.ColorTransferData => this.ColorTransferData;
         }
     }
 
@@ -165,15 +159,7 @@ namespace arivis.amber.contracts
 
         IVolumeCommands VolumeCommands { get; }
 
-        IReadOnlyList<IVolume> Volumes { get; }
-
         SceneState SceneState { get; }
-
-        CameraState CameraState { get; }
-
-        RenderState RenderState { get; }
-
-        bool IsLiveUpdateSuspended { get; }
 
         /// <summary>
         /// The window the scene is drawn into and takes its mouse input from.
@@ -251,8 +237,6 @@ namespace arivis.amber.scene
         int[] VisibleChannels { get; }
 
         OutlineStyle OutlineStyle { get; }
-
-        IReadOnlyDictionary<int, ColorTransferData> ColorTransferData { get; }
     }
 }
 

@@ -16,12 +16,11 @@ namespace Zenlelio.Micro
         public bool IsService { get; set; }
 
         /// <summary>
-        /// The job shows 100 percent once isCompleted holds; error and finished are kept for the
-        /// job list.
+        /// The job's error and finished action are kept for the job list.
         /// </summary>
         public static ProgressJob Create(Func<bool> isCompleted, Func<Exception> error, Action finished)
         {
-            return new ProgressJob(null, null, () => isCompleted() ? 100d : 0d) { error = error, finished = finished };
+            return new ProgressJob(null, null) { error = error, finished = finished };
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the host application's background jobs: a job with its progress, and the job
+// Stand-in for the host application's background jobs: a job with its task and cancel, and the job
 // manager that lists the running jobs.
 using System;
 using System.Collections.Generic;
@@ -8,13 +8,10 @@ namespace Zenlelio.Micro
 {
     public partial class ProgressJob
     {
-        private readonly Func<double> progress;
-
-        private ProgressJob(Task task, Action cancel, Func<double> progress)
+        private ProgressJob(Task task, Action cancel)
         {
             this.Task = task;
             this.Cancel = cancel;
-            this.progress = progress;
         }
 
         public Task Task { get; }
@@ -25,14 +22,9 @@ namespace Zenlelio.Micro
 
         public string Message { get; set; }
 
-        /// <summary>
-        /// The job's progress in percent.
-        /// </summary>
-        public double Progress => this.progress();
-
         public static ProgressJob Create(Task task, Action cancel, Func<double> progress)
         {
-            return new ProgressJob(task, cancel, progress);
+            return new ProgressJob(task, cancel);
         }
     }
 

@@ -18,11 +18,6 @@ namespace Zenlelio.Micro
         {
             return this.texts.TryGetValue(id, out var text) ? text : defaultText;
         }
-
-        public void SetString(string id, string text)
-        {
-            this.texts[id] = text;
-        }
     }
 }
 

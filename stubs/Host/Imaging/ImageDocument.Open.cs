@@ -28,8 +28,6 @@ namespace Zenlelio.Micro.Imaging
 
     public partial class ImageDocument
     {
-        public ImageOpeningOptions OpeningOptions { get; private set; }
-
         /// <summary>
         /// Binds the document to the file and takes the pixel type, bounds, pixels, scaling and
         /// display settings of the image document the host holds open under that file. The
@@ -48,7 +46,6 @@ namespace Zenlelio.Micro.Imaging
 
             this.FileInfo = file;
             this.Name = Path.GetFileNameWithoutExtension(fileName);
-            this.OpeningOptions = options;
             this.CanSave = !options.IsReadOnly;
             if (held != null)
             {

@@ -19,18 +19,6 @@ namespace Zenlelio.Micro.Imaging
         private readonly HashSet<string> flags = new HashSet<string>();
 
         public bool HasFlag(string flag) => this.flags.Contains(flag);
-
-        public void SetFlag(string flag, bool value)
-        {
-            if (value)
-            {
-                this.flags.Add(flag);
-            }
-            else
-            {
-                this.flags.Remove(flag);
-            }
-        }
     }
 
     public partial class ImageDocument : IDisposable

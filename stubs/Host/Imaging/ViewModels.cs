@@ -24,11 +24,6 @@ namespace Zenlelio.Micro.Imaging.ViewModels
 
     public partial class Image2dViewModel : ImageViewModel
     {
-        public Image2dViewModel()
-        {
-            this.CurrentViewName = "2D";
-        }
-
         public DisplaySetting DisplaySetting { get; set; } = new DisplaySetting();
 
         public double Zoom { get; set; } = 1d;

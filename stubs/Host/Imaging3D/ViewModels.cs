@@ -78,11 +78,6 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         private ViewOperationModes operationMode;
         private Render3dMeasurableCollection measurements = new Render3dMeasurableCollection();
 
-        public Image3dViewModel()
-        {
-            this.CurrentViewName = "3D";
-        }
-
         public event PropertyChangedEventHandler PropertyChanged;
 
         public Render3dSettings RenderSettings { get => this.renderSettings; set => this.Set(ref this.renderSettings, value); }
@@ -388,11 +383,6 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         private double ambientLightIntensity;
         private double specularLightIntensity;
         private double shininess;
-
-        public Render3dChannelSetting()
-        {
-            this.Channel = new ChannelSetting();
-        }
 
         /// <summary>
         /// The channel's display setting; its changes are told again as changes of Channel.

@@ -7,15 +7,11 @@ namespace Zenlelio.Micro
 {
     public partial class ProgressJob
     {
-        private Func<string> details;
-
         public event EventHandler Updated;
-
-        public string Details => this.details?.Invoke();
 
         public static ProgressJob Create(Func<double> progress, Func<string> details, Action cancel = null)
         {
-            return new ProgressJob(null, cancel, progress) { details = details };
+            return new ProgressJob(null, cancel);
         }
 
         /// <summary>

@@ -40,8 +40,6 @@ namespace Zenlelio.Micro.Processing
         /// </summary>
         public CancellationToken CancellationToken { get; private set; }
 
-        public IReadOnlyCollection<string> Decorations => this.decorations;
-
         /// <summary>
         /// The function's audit trail entry, written after a run built with one succeeded.
         /// </summary>

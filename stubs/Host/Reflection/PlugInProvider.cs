@@ -14,11 +14,6 @@ namespace Zenlelio.Micro.Reflection
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
     public partial class DataContextEntryAttribute : Attribute
     {
-        public DataContextEntryAttribute(string key)
-        {
-            this.Key = key;
-        }
-
         public string Key { get; }
 
         public bool IsOfKey(string key)

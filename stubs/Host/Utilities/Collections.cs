@@ -53,11 +53,6 @@ namespace Zenlelio.Micro.Utilities
 
     public partial class DataEventArgs<T> : EventArgs
     {
-        public DataEventArgs(T data)
-        {
-            this.Data = data;
-        }
-
         public T Data { get; }
     }
 }
