@@ -1,19 +1,15 @@
 // Stand-in for the host application's data mapping: the Low and High of a channel's display,
 // as fractions of the pixel type's range, which map its values to 8 bits, telling of their changes.
 using System;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Zenlelio.Micro.Imaging.View;
 
 namespace Zenlelio.Micro.Imaging
 {
-    public partial class DataMapping : INotifyPropertyChanged
+    public partial class DataMapping : BindableObject
     {
         private double low;
 
         private double high = 1d;
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public double Low { get => this.low; set => this.Set(ref this.low, value); }
 
@@ -31,12 +27,6 @@ namespace Zenlelio.Micro.Imaging
             }
 
             return table;
-        }
-
-        protected void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            field = value;
-            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         /// <summary>

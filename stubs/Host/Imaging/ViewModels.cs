@@ -12,7 +12,7 @@ namespace Zenlelio.Micro.Imaging.ViewModels
         public int Current { get; set; }
     }
 
-    public partial class ImageViewModel
+    public partial class ImageViewModel : BindableObject
     {
         /// <summary>
         /// The name of the view the viewer shows, such as "2D" or "3D".

@@ -3,7 +3,6 @@
 // are kept in plain fields, so the classes still load where WPF is missing.
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -69,7 +68,7 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         RedCyan
     }
 
-    public partial class Image3dViewModel : ImageViewModel, INotifyPropertyChanged
+    public partial class Image3dViewModel : ImageViewModel
     {
         private Render3dSettings renderSettings = new Render3dSettings();
         private object data;
@@ -77,8 +76,6 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         private Scaling scaling;
         private ViewOperationModes operationMode;
         private Render3dMeasurableCollection measurements = new Render3dMeasurableCollection();
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public Render3dSettings RenderSettings { get => this.renderSettings; set => this.Set(ref this.renderSettings, value); }
 
@@ -94,15 +91,6 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         public ViewOperationModes OperationMode { get => this.operationMode; set => this.Set(ref this.operationMode, value); }
 
         public Render3dMeasurableCollection Measurements { get => this.measurements; set => this.Set(ref this.measurements, value); }
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (!Equals(field, value))
-            {
-                field = value;
-                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }
-        }
 
         /// <summary>
         /// What the viewer's snapshot command is given: the size wanted (none for the view's own),
