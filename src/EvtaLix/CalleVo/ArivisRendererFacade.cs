@@ -47,7 +47,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             // The image is loaded before the view model is applied: the engine has the image's
             // channels only once it is loaded, and a load leaves every channel hidden until the
             // channel settings are applied. The reader is built with the view model's bounds and
-            // scaling, and the renderer's changes on the first apply reach the view model.
+            // scaling. A channel that the renderer turns off on the first apply reaches the view
+            // model; its clip planes and camera are written back only after that apply, so that
+            // the view model's own values are not overwritten by the engine's before they reach it.
             this.renderer.Bounds = viewModel.ImageAccessorBounds;
             this.renderer.Scaling = viewModel.Scaling;
             this.renderer.Image = viewModel.Data as ImageDocument;
@@ -55,10 +57,10 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             this.Follow(viewModel.RenderSettings);
             this.Follow(viewModel.Measurements);
             this.renderer.ChannelVisibilityChanged += this.OnChannelVisibilityChanged;
-            this.renderer.ClipPlaneChanged += this.OnClipPlaneChanged;
-            this.renderer.RenderPropertyChanged += this.OnRenderPropertyChanged;
             this.renderer.MeasurementToolChanged += this.OnMeasurementToolChanged;
             this.renderer.Apply(viewModel);
+            this.renderer.ClipPlaneChanged += this.OnClipPlaneChanged;
+            this.renderer.RenderPropertyChanged += this.OnRenderPropertyChanged;
             viewModel.PropertyChanged += this.OnViewModelChanged;
         }
 

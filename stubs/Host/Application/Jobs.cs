@@ -49,7 +49,11 @@ namespace Zenlelio.Micro
         {
             lock (this.jobs)
             {
-                this.jobs.Add(job);
+                // A job that is already listed stays listed once.
+                if (!this.jobs.Contains(job))
+                {
+                    this.jobs.Add(job);
+                }
             }
         }
 

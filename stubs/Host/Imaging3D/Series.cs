@@ -11,6 +11,16 @@ namespace Zenlelio.Micro.Imaging3D.ViewModels
         private readonly Render3dSettings view;
 
         /// <summary>
+        /// A series of the given frames, previewed on the view's settings.
+        /// </summary>
+        public Render3dSeries(string name, Render3dSettings view, IEnumerable<Render3dSettings> frames)
+        {
+            this.Name = name;
+            this.view = view;
+            this.Frames = new List<Render3dSettings>(frames);
+        }
+
+        /// <summary>
         /// Shows the frame with the index.
         /// </summary>
         public delegate void SetFrame(int frame);
