@@ -124,11 +124,8 @@ namespace Zenlelio.Micro.AlraNor
                     CopyFile = newFileName
                 };
 
-                // If another thread added the file first, the stored context stays in the
-                // dictionary but this call still returns its own new one.
-                DocumentContexts.AddOrUpdate(file, doc, (f, d) => d);
-
-                return doc;
+                // If another thread added the file first, its stored context is returned instead.
+                return DocumentContexts.GetOrAdd(file, doc);
             }
 
         }
@@ -162,7 +159,7 @@ namespace Zenlelio.Micro.AlraNor
             }
             catch (Exception ex)
             {
-                Logger.ErrorFormat("Could not create a unique filename for original file " + originalFileName + " ", ex);
+                Logger.ErrorFormat("Could not create a unique filename for original file {0} {1}", originalFileName, ex);
                 throw new Exception("Could not create a unique filename for original file " + originalFileName + " ", ex);
             }
         }

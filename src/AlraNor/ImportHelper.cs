@@ -77,12 +77,11 @@ namespace Zenlelio.Micro.AlraNor
 
             var isNoCzi = imgDoc.FileInfo.Extension.ToLower() != ".czi";
 
-            // Reads SubBlocks[0] without a count check, so an image with no sub-blocks throws here
-            // instead of returning a message.
+            // Only the first sub-block is checked; an image with no sub-blocks has none to check.
             var hasCompressedData = imgDoc.Metadata.Information.Image.OriginalCompressionMethod == "JpgXr"
                                         || imgDoc.Metadata.Information.Image.OriginalCompressionMethod == "Jpg"
-                                        || imgDoc.SubBlocks[0].OriginalCompressionMethod == "JpgXr"
-                                        || imgDoc.SubBlocks[0].OriginalCompressionMethod == "Jpg";
+                                        || imgDoc.SubBlocks.FirstOrDefault()?.OriginalCompressionMethod == "JpgXr"
+                                        || imgDoc.SubBlocks.FirstOrDefault()?.OriginalCompressionMethod == "Jpg";
 
             // The non-czi check runs before the raw check, so a ".raw" file always gets the
             // non-czi message.

@@ -52,7 +52,7 @@ namespace Zenlelio.Micro.AlraNor
             }
             catch (Exception ex)
             {
-                Logger.ErrorFormat("Could not load pipeline sample " + xmlFileName + ".", ex);
+                Logger.ErrorFormat("Could not load pipeline sample {0}. {1}", xmlFileName, ex);
             }
             return result;
         }
@@ -116,7 +116,7 @@ namespace Zenlelio.Micro.AlraNor
             }
             catch (Exception ex)
             {
-                Logger.ErrorFormat("Could not load pipeline " + path + ".", ex);
+                Logger.ErrorFormat("Could not load pipeline {0}. {1}", path, ex);
             }
             return null;
         }
@@ -142,7 +142,7 @@ namespace Zenlelio.Micro.AlraNor
                         string caption = Localizer.Instance.GetString("Vision4DRemoting_CantLoadPipelineFolderCaption", title);
                         string text = "Please select a subfolder of drive {0}.";
                         string message = string.Format(Localizer.Instance.GetString("Vision4DRemoting_CantLoadPipelineFolderMessage", text), drive);
-                        ExtendedMessageBox.Show(message, caption, MessageBoxButton.OKCancel, MessageBoxImage.Warning);
+                        ExtendedMessageBox.Show(message, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
                     string pipelineName = "";
@@ -178,7 +178,7 @@ namespace Zenlelio.Micro.AlraNor
             }
             catch (Exception ex)
             {
-                Logger.ErrorFormat("Could not load pipelines from Directory " + path + ".", ex);
+                Logger.ErrorFormat("Could not load pipelines from Directory {0}. {1}", path, ex);
             }
             return null;
         }

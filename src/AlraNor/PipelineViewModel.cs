@@ -673,9 +673,9 @@ namespace Zenlelio.Micro.AlraNor
 
             this.SuspendPropertyChanged = true;
 
-            // An unavailable item leaves the selection and the function unchanged; only the
+            // A null or unavailable item leaves the selection and the function unchanged; only the
             // recently-used cursor is updated.
-            if (value.IsAvailable)
+            if (value != null && value.IsAvailable)
             {
                 // Saves the outgoing item's settings, inputs and outputs so they come back when it
                 // is selected again; on the first selection the previous item is null and nothing

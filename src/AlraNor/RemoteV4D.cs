@@ -161,6 +161,7 @@ namespace Zenlelio.Micro.AlraNor
             {
                 // The started process is kept so later remote calls can bring its window to the
                 // front.
+                v4dInstance?.Dispose();
                 v4dInstance = Process.Start(HelperService.GetProcessStartInfo(documentContext));
                 HelperService.SetForeground(v4dInstance);
             }
@@ -209,13 +210,13 @@ namespace Zenlelio.Micro.AlraNor
             catch (TimeoutException ex)
             {
                 stub.Abort();
-                Logger.ErrorFormat("Ping on Vision4D timed out", ex.Message);
+                Logger.ErrorFormat("Ping on Vision4D timed out: {0}", ex.Message);
                 return false;
             }
             catch (CommunicationException cex2)
             {
                 stub.Abort();
-                Logger.ErrorFormat("Communication error while attempting to ping V4D", cex2.Message);
+                Logger.ErrorFormat("Communication error while attempting to ping V4D: {0}", cex2.Message);
                 return false;
             }
             finally
@@ -346,7 +347,7 @@ namespace Zenlelio.Micro.AlraNor
                     catch (Exception e)
                     {
                         stubViewer.Abort();
-                        Logger.ErrorFormat("Could not connect to Service", e);
+                        Logger.ErrorFormat("Could not connect to Service: {0}", e);
                     }
                     finally
                     {
@@ -369,7 +370,7 @@ namespace Zenlelio.Micro.AlraNor
                     catch (Exception e)
                     {
                         stubViewer.Abort();
-                        Logger.ErrorFormat("Could not connect to Service", e);
+                        Logger.ErrorFormat("Could not connect to Service: {0}", e);
                     }
                     finally
                     {
@@ -418,7 +419,7 @@ namespace Zenlelio.Micro.AlraNor
                 catch (Exception e)
                 {
                     imageViewer.Abort();
-                    Logger.ErrorFormat("Error while sending settings to V4D", e);
+                    Logger.ErrorFormat("Error while sending settings to V4D: {0}", e);
                     return false;
                 }
                 finally
@@ -464,7 +465,7 @@ namespace Zenlelio.Micro.AlraNor
                 catch (Exception e)
                 {
                     imageViewer.Abort();
-                    Logger.ErrorFormat("Error while sending settings to V4D", e);
+                    Logger.ErrorFormat("Error while sending settings to V4D: {0}", e);
                     return false;
                 }
                 finally
@@ -520,7 +521,7 @@ namespace Zenlelio.Micro.AlraNor
                 catch (Exception e)
                 {
                     imageViewer.Abort();
-                    Logger.ErrorFormat("Error while sending settings to V4D", e.Message);
+                    Logger.ErrorFormat("Error while sending settings to V4D: {0}", e.Message);
                     return false;
                 }
                 finally
@@ -557,7 +558,7 @@ namespace Zenlelio.Micro.AlraNor
                 catch (Exception e)
                 {
                     pipelineService.Abort();
-                    Logger.ErrorFormat("Error while sending settings to V4D", e.Message);
+                    Logger.ErrorFormat("Error while sending settings to V4D: {0}", e.Message);
                     return false;
                 }
                 finally

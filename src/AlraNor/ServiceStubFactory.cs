@@ -77,7 +77,7 @@ namespace Zenlelio.Micro.AlraNor
                 // A factory that fails to close is aborted so its resources are still released;
                 // the error is logged, not rethrown.
                 factory.Abort();
-                Logger.ErrorFormat($"Could not close ChannelFactory for type {typeof(IService)}", e.Message);
+                Logger.ErrorFormat($"Could not close ChannelFactory for type {typeof(IService)}: {{0}}", e.Message);
             }
         }
         public static XmlQualifiedName GetXMLQualifiedName(Type serviceInterface)

@@ -18,8 +18,8 @@ namespace Zenlelio.Micro.AlraNor
         }
 
         /// <summary>
-        /// Returns null when no path is configured or its version info cannot be read. The version
-        /// info is read again on return.
+        /// Returns null when no path is configured, its version info cannot be read or its product
+        /// version is not a dotted version. The version info is read again on return.
         /// </summary>
         public System.Version GetV4DVersion()
         {
@@ -38,8 +38,8 @@ namespace Zenlelio.Micro.AlraNor
             {
                 return null;
             }
-            // Throws if ProductVersion is not a parseable dotted version.
-            return new System.Version(System.Diagnostics.FileVersionInfo.GetVersionInfo(path).ProductVersion);
+            System.Version.TryParse(System.Diagnostics.FileVersionInfo.GetVersionInfo(path).ProductVersion, out var version);
+            return version;
         }
 
         public string GetZenAddress()

@@ -93,7 +93,7 @@ namespace Zenlelio.Micro.AlraNor
                 return true;
             }
 
-            Logger.ErrorFormat("No writable location for the copy of " + copyFile);
+            Logger.ErrorFormat("No writable location for the copy of {0}", copyFile);
             return false;
         }
 
@@ -145,7 +145,7 @@ namespace Zenlelio.Micro.AlraNor
             }
             catch (Exception e)
             {
-                Logger.ErrorFormat("Could not bring Vision4D to the front", e.Message);
+                Logger.ErrorFormat("Could not bring Vision4D to the front: {0}", e.Message);
             }
         }
 
@@ -161,7 +161,7 @@ namespace Zenlelio.Micro.AlraNor
             }
             catch (Exception e)
             {
-                Logger.ErrorFormat("Could not read the Vision4D version", e.Message);
+                Logger.ErrorFormat("Could not read the Vision4D version: {0}", e.Message);
                 return null;
             }
         }

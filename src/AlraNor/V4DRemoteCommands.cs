@@ -48,11 +48,13 @@ namespace Zenlelio.Micro.AlraNor
             try
             {
                 // A null argument lets the remote side choose the document. Any failure is
-                // swallowed, because an async void handler would otherwise crash the UI thread.
+                // shown as a warning, because an async void handler would otherwise crash the UI thread.
                 await remote.OpenDocumentAsync(null);                
             }
-            catch (Exception)
+            catch (Exception ex)
             {              
+                var caption = Localizer.Instance.GetString("Vision4DRemoting_ImageNotSupportedCaption", "Image can't be transfered!");
+                ExtendedMessageBox.Show(ex.Message, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
       

@@ -45,7 +45,7 @@ namespace Zenlelio.Micro.AlraNor.Interop
             }
             catch (Exception e)
             {
-                Logger.ErrorFormat("Could not start ServiceHost", e);
+                Logger.ErrorFormat("Could not start ServiceHost: {0}", e);
             }
         }
 
@@ -53,12 +53,13 @@ namespace Zenlelio.Micro.AlraNor.Interop
         {
             try
             {
-                // Close exceptions are logged and swallowed, so Stop never throws.
+                // A host that fails to close is aborted; the error is logged and swallowed, so Stop never throws.
                 serviceHost.Close();
             }
             catch (Exception e)
             {
-                Logger.ErrorFormat("Could not stop ServiceHost", e);
+                serviceHost.Abort();
+                Logger.ErrorFormat("Could not stop ServiceHost: {0}", e);
             }
         }
 

@@ -220,7 +220,7 @@ namespace Zenlelio.Micro.AlraNor.Interop
                                   Threshold = (float)channel.SurfaceLevel /100f,
                                   Time = ((remote.IViewModel3d) this).Time,
                                   IsVisible = 
-                                  (renderMode == Render3dMode.Iso_Surface || renderMode == Render3dMode.Min_Int) 
+                                  (renderMode == Render3dMode.Iso_Surface || renderMode == Render3dMode.Iso_Volume) 
                                   && channel.IsSelected,
                                   Color = new interop.Color3(channel.Channel.Color.R/255f, channel.Channel.Color.G/255f, channel.Channel.Color.B/255f)
                               }).ToList();

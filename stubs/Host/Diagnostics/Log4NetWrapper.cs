@@ -55,12 +55,7 @@ namespace Zenlelio.Micro.Diagnostics
 
             public void Error(object message) => this.log.Error(message);
 
-            public void ErrorFormat(string format, params object[] args)
-            {
-                // The plug-in passes exceptions and messages as arguments that the text may not
-                // name, so they are appended rather than lost.
-                this.log.Error(args.Length == 0 ? format : format + " " + string.Join(" ", args));
-            }
+            public void ErrorFormat(string format, params object[] args) => this.log.ErrorFormat(format, args);
 
             public void Debug(object message) => this.log.Debug(message);
 

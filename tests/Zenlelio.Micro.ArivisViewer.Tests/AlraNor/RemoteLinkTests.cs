@@ -80,6 +80,9 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.AlraNor
             var tiff = NewImage("b.tif");
             Assert.False(ImportHelper.CanImportFile(new DocumentContainer(tiff), out message));
             Assert.Contains("not a .czi file", message);
+            tiff.SubBlocks.Clear();
+            Assert.False(ImportHelper.CanImportFile(new DocumentContainer(tiff), out message));
+            Assert.Contains("not a .czi file", message);
 
             var czi = NewImage("b.czi");
             Assert.True(ImportHelper.CanImportFile(new DocumentContainer(czi), out message));
@@ -102,6 +105,11 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.AlraNor
             Assert.Equal("net.pipe://localhost/zen/", config.GetZenAddress());
             Assert.Equal("net.pipe://localhost/v4d/", ServiceStubFactory.V4DBaseAddress);
             Assert.Equal("IRemoteApp", ServiceStubFactory.GetXMLQualifiedName(typeof(IRemoteApp)).Name);
+
+            var unversioned = Path.Combine(HostSetup.NewFolder(), "v4d.exe");
+            File.WriteAllText(unversioned, "no version resource");
+            HostSetup.Options.SetValue(OptionCategory.Processing, "V4D_Path", unversioned);
+            Assert.Null(config.GetV4DVersion());
         }
 
         [Fact]
