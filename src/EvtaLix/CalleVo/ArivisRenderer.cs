@@ -519,10 +519,10 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
         // An active measurable interactor is replaced by its base interactor before the new mode
         // is set, so measurement interactors are never stacked.
-        if (this.helper.Controller.ActiveInteractor.GetType().BaseType == typeof(MeasurableInteractor))
+        if (this.interactorWrapper.ActiveInteractor?.GetType().BaseType == typeof(MeasurableInteractor))
         {
           // Disengage the currently active MeasurableInteractor but remember the base interactor
-          this.helper.Controller.ActiveInteractor = ((MeasurableInteractor)this.helper.Controller.ActiveInteractor).BaseInteractor;
+          this.interactorWrapper.ActiveInteractor = ((MeasurableInteractor)this.interactorWrapper.ActiveInteractor).BaseInteractor;
         }
 
         // EditMode modes correspond to our MeasurableInteractors
@@ -534,7 +534,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             this.interactorWrapper.ActiveInteractor = this.editMeasurableInteractor;
             break;
           case ViewOperationModes.CreateMyToolMeasure:
-            this.createMeasurableInteractor.BaseInteractor = this.helper.Controller.ActiveInteractor;
+            this.createMeasurableInteractor.BaseInteractor = this.interactorWrapper.ActiveInteractor;
             this.createMeasurableInteractor.ProvideBaseInteractor = false;
             this.interactorWrapper.ActiveInteractor = this.createMeasurableInteractor;
             break;
@@ -1721,14 +1721,13 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
       // reset to 0. A report of exactly 0 or 1 does not start one.
       var startCurrentTimePointLoadingProgress = this.currentTimepointLoadingProgress == 0 && (e.Progress > 0f && e.Progress < 1f);
       var startPrefetchingLoadingProgress = this.prefetchLoadingProgress == 0 && (e.ProgressPrefetch > 0f && e.ProgressPrefetch < 1f);
-      // When both kinds of loading start in the same report, only the current time point job is
-      // created now. The prefetch job follows on a later report, because its stored progress is
-      // still 0.
+      // When both kinds of loading start in the same report, both jobs are created now.
       if (startCurrentTimePointLoadingProgress)
       {
         this.OnCurrentTimepointLoadingStarted(this, EventArgs.Empty);
       }
-      else if (startPrefetchingLoadingProgress)
+
+      if (startPrefetchingLoadingProgress)
       {
         this.OnPrefetchingStarted(this, EventArgs.Empty);
       }

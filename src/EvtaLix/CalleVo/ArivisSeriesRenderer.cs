@@ -189,8 +189,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                     .GetFunction();
 
                 var task = function.StartTaskAsync(cts.Token);
-                // The continuation takes the cts token, so a cancel before it runs leaves this
-                // task canceled. FinishSeries still runs and reports the cancellation.
+                // The continuation takes the cts token lazily, so a cancel leaves this task
+                // canceled only once the job has ended. FinishSeries then runs and reports the
+                // cancellation.
                 var renderTask = task.ContinueWith(
                     t =>
                         {
@@ -198,7 +199,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                             // decides from CompletionStatus whether the document is used.
                             return renderTheSeries.Output;
                         },
-                    cts.Token);
+                    cts.Token,
+                    TaskContinuationOptions.LazyCancellation,
+                    TaskScheduler.Default);
 
                 lock (this.runningTasks)
                 {
@@ -496,7 +499,8 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                     var cancelMessage = Localizer.Instance.GetStringFormat("Image3dViewControl_RenderSeriesLogCancelFormat", "Rendering series {0} ({1}) was canceled.", seriesName, sourceDocumentName);
                     LocalEventLog.Instance.Add(new UserInformation(UserInformationType.Information, cancelMessage));
                     // Throwing makes the result task end without a document once the cancellation
-                    // has been logged.
+                    // has been logged; the unused output is released.
+                    function.Output.Dispose();
                     throw new OperationCanceledException();
                 }
 
@@ -515,14 +519,15 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 LocalEventLog.Instance.Add(new UserInformation(UserInformationType.UserError, message));
                 LocalEventLog.Instance.Add(LocalEventType.Error, function.LastError);
                 // Reached when the job neither succeeded nor was canceled. LastError is logged and
-                // rethrown wrapped.
+                // rethrown wrapped; the unused output is released.
+                function.Output.Dispose();
                 throw new AggregateException(function.LastError);
             }
             finally
             {
                 // The function is disposed on every path. This deactivates its offline model. The
-                // output document is not disposed, because on success it belongs to the open
-                // documents.
+                // output document is disposed above only on failure or cancel, because on success
+                // it belongs to the open documents.
                 function.Dispose();
             }
         }
@@ -556,6 +561,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                         graphics.DrawImage(screenshot, 0, 0, newBitmap.Width, newBitmap.Height);
                     }
 
+                    screenshot.Dispose();
                     screenshot = newBitmap;
                 }
 
@@ -566,6 +572,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 // Snapshots use the default depth of 1, so the document holds a single frame.
                 var imd = CreateNewImageDocument(uniqueDocumentName, screenshot.Width, screenshot.Height, this.owner.Image.Metadata);
                 WriteBitmapToImageDocument(imd, screenshot);
+                screenshot.Dispose();
 
                 return imd;
             }
@@ -1038,6 +1045,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             {
                 var imageDocument = this.Output;
                 OfflineEveController controller = null;
+                System.Windows.Forms.Control dummyControl = null;
                 ISet<Surface> isoSurfaces = new HashSet<Surface>();
                 EveModel offModel = null;
                 try
@@ -1048,7 +1056,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                     offModel = this.offlineModel.CreateOfflineModel(false);
                     // The controller needs a host control. The control's size does not set the
                     // output size, which is passed to each render call.
-                    var dummyControl = new System.Windows.Forms.Control() { Width = 100, Height = 100 };
+                    dummyControl = new System.Windows.Forms.Control() { Width = 100, Height = 100 };
                     controller = new OfflineEveController(this.offlineModel, dummyControl);
                     controller.beginOfflineExportOperation(1024, true);
 
@@ -1102,6 +1110,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                         // Frame i is written to T index i, so the frame order matches the series
                         // order.
                         WriteBitmapToImageDocument(imageDocument, bitmap, new ImageDimensionRange(FrameDimension, i, 1));
+                        bitmap.Dispose();
 
                         // Write progress meta
                         var timingAccessor = GetTimingImageAccessor(dataReader, currentSettings.ChannelSettings);
@@ -1121,6 +1130,8 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                     {
                         controller.endOfflineExportOperation();
                     }
+
+                    dummyControl?.Dispose();
 
                     // Both models are deactivated even after a failure. A model is null only if
                     // its creation did not run.

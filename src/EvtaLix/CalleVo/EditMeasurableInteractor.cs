@@ -166,9 +166,12 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             Model.RaiseModelChanges(EveModelChanges.SliceSelection);
 
             // Releases after more than 2 pixels of travel on either axis count as a drag, so no
-            // deselect or point edit happens.
+            // deselect or point edit happens, and a deselect asked for by the press is dropped.
             if (MouseDistance.X > 2 || MouseDistance.Y > 2)
+            {
+                deselectOnMouseUp = false;
                 return;
+            }
 
             PickingResult pr = Controller.getPickingInfo(location.X, location.Y);
 

@@ -86,7 +86,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
             this.imageDocument = imageDocument;
             this.subblockCachingStrategy = null;
-            this.accessor = this.CreateAccessor(imageDocument.Bounds.Clone());
+            this.accessor = this.CreateAccessor((bounds ?? imageDocument.Bounds).Clone());
             Logger.DebugExit(".ctor");
         }
 
@@ -278,7 +278,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             b.SizeY = (int)(b.SizeY * (region.Height / (float)scaledBounds.Height));
             b.StartC = channel;
             b.SizeC = 1;
-            b.StartZ = this.IsXyzRightHanded ? plane : this.MaxZ - plane;
+            b.StartZ = this.IsXyzRightHanded ? b.StartZ + plane : this.MaxZ - plane;
             b.SizeZ = 1;
             b.StartT = frame;
             b.SizeT = 1;
@@ -293,13 +293,15 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                     strategy.BeginAccess(this.accessor, b);
 
                     access.CopyPixelsToArray(b, Int32Rect.Empty, targetBuffer, region.Width, 0, PixelType.Gray8, new Int32Rect(0, 0, region.Width, region.Height), Int32Rect.Empty, mapping, BoundsOrigin.Origin);
-
-                    strategy.EndAccess(this.accessor, b);
                 }
                 catch (Exception e)
                 {
                     var message = string.Format("bounds: {0}", b);
                     Logger.ErrorFormat("{0}\n{1}", message, e);
+                }
+                finally
+                {
+                    strategy.EndAccess(this.accessor, b);
                 }
             }
 
@@ -428,6 +430,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         /// <param name="bounds"></param>
         internal void ChangeBounds(SubsetBounds bounds)
         {
+            this.accessor.Dispose();
             this.accessor = this.CreateAccessor(bounds);
         }
 
@@ -619,8 +622,10 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             /// </param>
             public void EndAccess(ImageAccessor accessor, SubsetBounds bounds)
             {
-                var neighborhood = accessor.CreateAccessor(bounds);
-                neighborhood.MakeSpace(2);
+                using (var neighborhood = accessor.CreateAccessor(bounds))
+                {
+                    neighborhood.MakeSpace(2);
+                }
             }
 
             #endregion
@@ -660,7 +665,15 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             public void EndAccess(ImageAccessor accessor, SubsetBounds bounds)
             {
                 var neighborhood = accessor.CreateAccessor(bounds);
-                Task.Factory.StartNew(state1 => ((ImageAccessor)state1).MakeSpace(2), neighborhood);
+                Task.Factory.StartNew(
+                    state1 =>
+                    {
+                        using (var accessor1 = (ImageAccessor)state1)
+                        {
+                            accessor1.MakeSpace(2);
+                        }
+                    },
+                    neighborhood);
             }
 
             #endregion
@@ -714,6 +727,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                     var imageAccessor = accessor.CreateAccessor(bounds);
                     var subBlocks = imageAccessor.GetSubBlocks();
                     var subBlockSize = subBlocks.TotalMemorySize;
+                    imageAccessor.Dispose();
 
                     // are we pretty close to the limit?
                     if ((memoryInfo.AvailablePhysicalMemory - subBlockSize) < 0.15 * memoryInfo.TotalPhysicalMemory)
@@ -723,8 +737,10 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                         if (document != null)
                         {
                             // If we have a global document, makespace on that to optimize recycling
-                            var docAccessor = document.CreateAccessor();
-                            docAccessor.MakeSpace(2);
+                            using (var docAccessor = document.CreateAccessor())
+                            {
+                                docAccessor.MakeSpace(2);
+                            }
                         }
                         else
                         {
@@ -783,8 +799,10 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             {
                 foreach (var bounds in boundses1)
                 {
-                    var imageAccessor = accessor1.CreateAccessor(bounds);
-                    imageAccessor.MakeSpace(0); // == remove
+                    using (var imageAccessor = accessor1.CreateAccessor(bounds))
+                    {
+                        imageAccessor.MakeSpace(0); // == remove
+                    }
                 }
             }
 

@@ -22,7 +22,11 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         {
             // A GPU without OpenGL 3.3 or barrier support gets null instead of a profile, and
             // callers then treat it as class 0.
-            GpuProperties gpuProperties = GpuPropertiesCollector.CollectFullGpuInfo(GetRibForEve(), new Control());
+            GpuProperties gpuProperties;
+            using (var control = new Control())
+            {
+                gpuProperties = GpuPropertiesCollector.CollectFullGpuInfo(GetRibForEve(), control);
+            }
 
             if (!gpuProperties.OGL33 || !gpuProperties.Barrier)
             {
@@ -59,7 +63,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
             object runtime;
             if (perfAssessmentResult.TryGetValue(GfxHwPerformanceTestResultFields.RunTimeOfTest, out runtime) &&
-                Convert.ToInt32(runtime) <= 0)
+                Convert.ToDouble(runtime) <= 0)
             {
                 return 0;
             }
@@ -96,7 +100,10 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
         public static GpuProperties RequirementsFulFilled(int minFreeRamRequired)
         {
-            return GpuPropertiesCollector.CollectFullGpuInfo(GetRibForEve(), new Control());
+            using (var control = new Control())
+            {
+                return GpuPropertiesCollector.CollectFullGpuInfo(GetRibForEve(), control);
+            }
         }
 
     }

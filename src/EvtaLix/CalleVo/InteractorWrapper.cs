@@ -213,6 +213,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             {
                 // save interactor to properly restore on left mouse up
                 currentInteractor = model.Interactors.FPSInteractor;
+                UpdateCursor();
                 // trigger interaction as if left mouse button was pressed
                 currentInteractor.handleMouseDown(location, MouseButtons.Left);
             }
@@ -253,9 +254,15 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         void EveInteractor.handleMouseUp(Point location, MouseButtons button)
         {
             // A release without a recorded press is ignored, for example after Alt cleared
-            // mouseDown.
+            // mouseDown; a middle release still ends flying.
             if (!mouseDown)
             {
+                if (button == MouseButtons.Middle)
+                {
+                    currentInteractor = activeInteractor;
+                    UpdateCursor();
+                }
+
                 return;
             }
             mouseDown = false;
@@ -267,6 +274,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 currentInteractor.handleMouseUp(location, MouseButtons.Left);
                 // restore interactor
                 currentInteractor = activeInteractor;
+                UpdateCursor();
             }
             else if (currentInteractor != null)
             {

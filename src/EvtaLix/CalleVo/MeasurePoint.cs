@@ -35,7 +35,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             set
             {
                 geometryColor = (sharpDX.Color3)value.ToVector3();
-                geoRepresentation.SurfaceColor = geometryColor;
+                this.UpdateSelectionState();
             }
         }
 

@@ -168,6 +168,10 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 			int dataH = (int)(model.DataSource.SizeY * scaleFactor);
 			int dataD = (int)(model.DataSource.SizeZ * scaleFactor) + 1;
 
+			dataW = Math.Max(2, dataW);
+			dataH = Math.Max(2, dataH);
+			dataD = Math.Max(2, dataD);
+
 			float zScale = (float)model.DataSource.SizeZ / dataD;
 
 			int numSurfaceExtractions = extractionChannels.Count;
@@ -246,12 +250,15 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 			float vy = vol3.Y;
 			float vz = vol3.Z;
 
+			// The sampling read grid slice z from source slice z * zScale.
+			float zScale = (float)model.DataSource.SizeZ / depth;
+
 			foreach (Mesh.Vertex mv in mesh.Vertices)
 			{
 				// Dividing by scaleFactor returns reduced-grid positions to full-resolution voxel
-				// coordinates.
+				// coordinates; Z is scaled back as it was sampled.
 				go.addVertex(new Vertex((float)mv.Position.X / scaleFactor, (float)mv.Position.Y / scaleFactor,
-				                        (float)mv.Position.Z / scaleFactor));
+				                        (float)mv.Position.Z * zScale));
 				go.addNormal(new Normal((float)mv.Normal.X, (float)mv.Normal.Y, (float)mv.Normal.Z));
 			}
 

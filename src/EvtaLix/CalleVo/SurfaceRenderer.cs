@@ -320,6 +320,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 // starts.
                 if (!appendJob) CancelMeshing();
 
+                bool aborted = false;
                 try
                 {
                     await Task.WhenAll(meshingTasks);
@@ -331,10 +332,12 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
                 finally
                 {
+                    // AbortSurfaceExtraction clears the flag while this waits.
+                    aborted = !isSurfaceExtractionPending;
                     isSurfaceExtractionPending = false;
                 }
 
-                if (IsDisposed) return;
+                if (IsDisposed || aborted) return;
             }
 
             var qualitySettings = MeshQuality.GetMappedQuality(Precision);

@@ -88,6 +88,9 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.EvtaLix
             });
             Assert.Throws<InvalidOperationException>(() => reader.GetDataSetProperties());
             Assert.Throws<InvalidOperationException>(() => reader.ReadUInt8(new System.Drawing.Rectangle(0, 0, 4, 3), new System.Drawing.Rectangle(0, 0, 4, 3), 0, 0, 0, new byte[12]));
+
+            var roi = new SubsetBounds { StartX = 1, SizeX = 2, SizeY = 3, SizeZ = 2, SizeC = 1 };
+            Assert.Equal(1, new EveDataReader(image, roi).GetChannelCount());
         }
 
         [Fact]
