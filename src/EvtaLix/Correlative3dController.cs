@@ -655,7 +655,7 @@ namespace Zenlelio.Micro.EvtaLix
 					// The master is added before the slave, and mappedVolumes keeps that order,
 					// matching Volumes[0] as master and Volumes[1] as slave.
 					IVolume bottomVolume = await AmberController.AddVolume (master.DataSource, master.StackRotation);
-					IVolume volumeEntity = await AmberController.AddVolume (slave.DataSource, newTransform);
+					IVolume volumeEntity = await AmberController.AddVolume (slave.DataSource, newTransform * slave.TransformDelta);
 
 					mappedVolumes.Add (new MappedVolume (master, bottomVolume));
 					mappedVolumes.Add (new MappedVolume (slave, volumeEntity));

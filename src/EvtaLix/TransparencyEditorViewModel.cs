@@ -172,8 +172,6 @@ namespace Zenlelio.Micro.EvtaLix
                 return this.CurrentChannel.TransparencyRamp * defaultTransparencyMaximum;
             }
 
-            // Unlike threshold and maximum, the all-channels branch returns early and raises no
-            // change notification.
             set
             {
                 if (this.AreAllChannelsSelected == true)
@@ -183,8 +181,6 @@ namespace Zenlelio.Micro.EvtaLix
                     {
                         channel.TransparencyRamp = value / defaultTransparencyMaximum;
                     }
-
-                    return;
                 }
                 else if(this.CurrentChannel != null)
                 {

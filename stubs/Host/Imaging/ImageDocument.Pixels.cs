@@ -9,14 +9,15 @@ namespace Zenlelio.Micro.Imaging
         Gray8,
         Gray16,
         Rgb32,
-        Bgra8888
+        Bgra8888,
+        Gray32Float
     }
 
     public static class PixelTypeExtensions
     {
         public static int GetComponentBitCount(this PixelType pixelType)
         {
-            return pixelType == PixelType.Gray16 ? 16 : 8;
+            return pixelType == PixelType.Gray16 ? 16 : pixelType == PixelType.Gray32Float ? 32 : 8;
         }
 
         internal static int GetBytesPerPixel(this PixelType pixelType)

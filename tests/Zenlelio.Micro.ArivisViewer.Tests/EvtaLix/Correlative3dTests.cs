@@ -71,6 +71,15 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.EvtaLix
                 var read = new byte[48];
                 Marshal.Copy(buffer, read, 0, 48);
                 Assert.Equal(image.Pixels.Skip(48).Take(48), read);
+
+                var floats = new ImageDocument(PixelType.Gray32Float, new SubsetBounds(2, 1) { SizeZ = 2 });
+                floats.Metadata.Scaling[ImageDimension.Width] = new DistanceUnitItem(1);
+                floats.Metadata.Scaling[ImageDimension.Height] = new DistanceUnitItem(1);
+                BitConverter.GetBytes(0.5f).Concat(BitConverter.GetBytes(2f)).ToArray().CopyTo(floats.Pixels, 8);
+                var floatSource = new ImageDataSource(floats);
+                floatSource.Read(new DataSourceRequest(new DataRegion(new Int3(0), floatSource.Size), 0, 0, new RequestResult(buffer)));
+                Marshal.Copy(buffer, read, 0, 16);
+                Assert.Equal(floats.Pixels, read.Take(16));
             }
             finally
             {
@@ -128,7 +137,11 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.EvtaLix
 
             editor.AreAllChannelsSelected = true;
             editor.TransparencyMaximum = 80;
+            editor.TransparencyRamp = 20;
             Assert.All(channels, c => Assert.Equal(0.8, c.TransparencyMaximum, 6));
+            Assert.All(channels, c => Assert.Equal(0.2, c.TransparencyRamp, 6));
+            Assert.Contains("TransparencyMaximum", raised);
+            Assert.Contains("TransparencyRamp", raised);
         }
 
         [Fact]
@@ -202,6 +215,21 @@ namespace Zenlelio.Micro.ArivisViewer.Tests.EvtaLix
 
             var cancelled = new RenderseriesProgress(new CancellationToken(true));
             Assert.Null(CwsRenderseriesCreator.CreateRenderseriesAsync(this.controller, series, cancelled).Result);
+
+            // Four keyframes over five frames: the frames past the last transition show the last keyframe.
+            series.Add(Keyframe(7f, new ChannelEntry(0, 0, 1, 0)));
+            scales.Clear();
+            CwsRenderseriesCreator.CreateRenderseriesAsync(this.controller, series, new RenderseriesProgress(CancellationToken.None)).Wait();
+            Assert.Equal(new[] { 1f, 3f, 5f, 7f, 7f }, scales);
+
+            while (series.Count > 1)
+            {
+                series.RemoveAt(1);
+            }
+
+            scales.Clear();
+            CwsRenderseriesCreator.CreateRenderseriesAsync(this.controller, series, new RenderseriesProgress(CancellationToken.None)).Wait();
+            Assert.Equal(new[] { 1f }, scales.Distinct());
         }
 
         [Fact]

@@ -26,6 +26,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
                 // rendered bitmap for the copy below to fill it.
                 var newDocument = CreateImageDocument("Cws3d_Snapshot", "Cws3d_Snapshot", viewController.Model.Volumes, width, height);
                 WriteBitmapToImageDocument(newDocument, bitmap);
+                bitmap.Dispose();
                 return newDocument;
             });
         }

@@ -38,9 +38,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
             int numEntries = renderseries.Count;
             int frames = renderseries.FrameCount;
             // Frames are split evenly over the gaps between keyframes; e.g. 90 frames and 4
-            // entries give 30 frames per transition. Fewer than two entries, or fewer frames than
-            // gaps, make this a division by zero.
-            var framePerTransition = frames / (numEntries - 1);
+            // entries give 30 frames per transition. A single entry, or fewer frames than gaps,
+            // still gives one frame per transition.
+            var framePerTransition = Math.Max(1, frames / Math.Max(1, numEntries - 1));
             
             progress.BeginTask("Exporting render series", frames);
             for (int frame = 0; frame < frames; frame++)
@@ -51,7 +51,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
                 }
                 // Frames past the last full transition take the last entry as idx1; e.g. 100
                 // frames at 33 per gap give idx1 3 for frame 99.
-                var idx1 = frame / framePerTransition;
+                var idx1 = Math.Min(frame / framePerTransition, numEntries - 1);
                 // Clamped so the last transition blends toward the last entry and never past the
                 // end.
                 var idx2 = SharpDX.MathUtil.Clamp(idx1 + 1, 0, numEntries - 1);
@@ -69,6 +69,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
                 
                 var bmp = CreateCwsSnapshotCommand.CreateSceneSnapshot(viewController, renderseries.Width, renderseries.Height);
                 CreateCwsSnapshotCommand.WriteBitmapToImageDocument(newDocument, bmp, new ImageDimensionRange(ImageDimension.TimePoints, frame, 1));
+                bmp.Dispose();
                 progress.Worked(1);
             }
 
@@ -126,8 +127,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
             {
                 OpenDocumentsManager.Instance.AddDocument(resultSeries.WithAppDispatcher());
             }
-            catch
+            catch (Exception e)
             {
+                LocalEventLog.Instance.Add(new UserInformation(UserInformationType.UserError, e.Message));
             }
 
             ApplicationJobManager.Instance.Remove(newJob);

@@ -148,7 +148,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
                     {
                         subsetSingleChannel.StartZ = z;
                         imageAccessor.CopyPixelsToBuffer(subsetSingleChannel, System.Windows.Int32Rect.Empty,
-                            ptr, region.Size.X * region.Size.Y * DataTypeExtensions.SizeInBytes(DataType), region.Size.X * DataTypeExtensions.SizeInBytes(DataType), DataType == DataType.byteType ? Zenlelio.Micro.Imaging.PixelType.Gray8 : Zenlelio.Micro.Imaging.PixelType.Gray16,
+                            ptr, region.Size.X * region.Size.Y * DataTypeExtensions.SizeInBytes(DataType), region.Size.X * DataTypeExtensions.SizeInBytes(DataType), DataType == DataType.byteType ? Zenlelio.Micro.Imaging.PixelType.Gray8 : DataType == DataType.shortType ? Zenlelio.Micro.Imaging.PixelType.Gray16 : Zenlelio.Micro.Imaging.PixelType.Gray32Float,
                             new System.Windows.Int32Rect(0, 0, region.Size.X, region.Size.Y), System.Windows.Int32Rect.Empty, datamapping);
 
                         // Moves the output pointer to the next slice, so slices end up packed in Z
