@@ -33,12 +33,12 @@ namespace Zenlelio.Micro.AlraNor
             DocumentContainer container = containerService.CurrentDocumentContainer;
 
             string descriptionMsg;            
+            var msg = "Image can't be transfered!";
+            var caption = Localizer.Instance.GetString("Vision4DRemoting_ImageNotSupportedCaption", msg);
             // The transfer is refused with a warning when the container's file cannot be imported.
             // descriptionMsg gives the reason to the user.
             if (ImportHelper.CanImportFile(container, out descriptionMsg) == false)
             {
-                var msg = "Image can't be transfered!";
-                var caption = Localizer.Instance.GetString("Vision4DRemoting_ImageNotSupportedCaption", msg);
                 ExtendedMessageBox.Show(descriptionMsg, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
@@ -53,7 +53,6 @@ namespace Zenlelio.Micro.AlraNor
             }
             catch (Exception ex)
             {              
-                var caption = Localizer.Instance.GetString("Vision4DRemoting_ImageNotSupportedCaption", "Image can't be transfered!");
                 ExtendedMessageBox.Show(ex.Message, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }

@@ -22,11 +22,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         {
             // A GPU without OpenGL 3.3 or barrier support gets null instead of a profile, and
             // callers then treat it as class 0.
-            GpuProperties gpuProperties;
-            using (var control = new Control())
-            {
-                gpuProperties = GpuPropertiesCollector.CollectFullGpuInfo(GetRibForEve(), control);
-            }
+            GpuProperties gpuProperties = RequirementsFulFilled(0);
 
             if (!gpuProperties.OGL33 || !gpuProperties.Barrier)
             {

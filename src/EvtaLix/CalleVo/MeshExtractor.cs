@@ -100,7 +100,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
 					token.ThrowIfCancellationRequested();
 
-					var geometricRepresentation = ConvertMeshToGeometricObject(model, mesh, dataW, dataH, dataD, scaleFactor);
+					var geometricRepresentation = ConvertMeshToGeometricObject(model, mesh, dataW, dataH, dataD, scaleFactor, zScale);
 
 					var surface = new Surface
 					{
@@ -192,7 +192,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 				Mesher.Input input = new Mesher.Input(datasource, dataW, dataH, dataD);
 				Mesh mesh = mesher.Run(input, new NullProgressMonitor(), Logger);
 
-				var geometricRepresentation = ConvertMeshToGeometricObject(model, mesh, dataW, dataH, dataD, scaleFactor);
+				var geometricRepresentation = ConvertMeshToGeometricObject(model, mesh, dataW, dataH, dataD, scaleFactor, zScale);
 
 				var surface = new Surface
 				{
@@ -218,7 +218,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 		}
 
 		private static GeometryInstance ConvertMeshToGeometricObject(arivis.eve.model.EveModel model, Mesh mesh,
-		                                                  int width, int height, int depth, float scaleFactor)
+		                                                  int width, int height, int depth, float scaleFactor, float zScale)
 		{
 			// A null or empty mesh yields no geometry; callers must accept a null representation.
 			if (mesh == null || mesh.FaceCount == 0) return null;
@@ -250,13 +250,11 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 			float vy = vol3.Y;
 			float vz = vol3.Z;
 
-			// The sampling read grid slice z from source slice z * zScale.
-			float zScale = (float)model.DataSource.SizeZ / depth;
-
 			foreach (Mesh.Vertex mv in mesh.Vertices)
 			{
 				// Dividing by scaleFactor returns reduced-grid positions to full-resolution voxel
-				// coordinates; Z is scaled back as it was sampled.
+				// coordinates; Z is scaled back by zScale, as the sampling read grid slice z from
+				// source slice z * zScale.
 				go.addVertex(new Vertex((float)mv.Position.X / scaleFactor, (float)mv.Position.Y / scaleFactor,
 				                        (float)mv.Position.Z * zScale));
 				go.addNormal(new Normal((float)mv.Normal.X, (float)mv.Normal.Y, (float)mv.Normal.Z));
