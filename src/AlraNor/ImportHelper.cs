@@ -1,21 +1,6 @@
-using System;
-using System.IO;
 using System.Linq;
-using System.Windows;
-using arivis.browser.remote.interop;
 using Zenlelio.Micro.Application;
-using Zenlelio.Micro.Controls;
 using Zenlelio.Micro.Imaging;
-using Zenlelio.Micro.Interfaces;
-using Zenlelio.Micro.Reflection;
-using Zenlelio.Micro.Imaging.ViewModels;
-using Zenlelio.Micro.Controls.Interfaces;
-using Zenlelio.Micro.Frameserver.Interface.Services;
-using Zenlelio.Micro.Frameserver.Interface;
-using Zenlelio.Micro.ImageR;
-using InteropBits = Zenlelio.Micro.Frameserver.Interface.InteropBits;
-
-using Imaging = Zenlelio.Micro.Imaging;
 
 namespace Zenlelio.Micro.AlraNor
 {

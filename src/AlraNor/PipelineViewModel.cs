@@ -1,7 +1,6 @@
 namespace Zenlelio.Micro.AlraNor
 {
     using System;
-    using System.Collections;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
@@ -11,20 +10,15 @@ namespace Zenlelio.Micro.AlraNor
     using System.Threading;
     using Zenlelio.Micro.Application.Configuration;
     using Zenlelio.Micro.Document;
-    using Zenlelio.Micro.Interfaces;
     using Zenlelio.Micro.Processing;
-    using Zenlelio.Micro.Processing.Reflection;
     using Zenlelio.Micro.Processing.ViewModels;
     using Zenlelio.Micro.Reflection;
     using Zenlelio.Micro.Utilities;
     using System.Windows.Data;
-    using System.Windows.Input;
     using System.ComponentModel;
     using System.Windows.Threading;
-    using Zenlelio.Micro.Eve.Utilities;
     using Zenlelio.Micro.AlraNor.GUI;
 
-    using Zenlelio.Micro.Application;
 
     public class PipelineViewModel : ProcessingViewModelBase, IDisposable
     {

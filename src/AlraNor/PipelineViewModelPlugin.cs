@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Concurrent;
 using arivis.browser.remote.interop;
-using Zenlelio.Micro.Application;
 using Zenlelio.Micro.Interfaces;
 using Zenlelio.Micro.Reflection;
 using Zenlelio.Micro.Processing.ViewModels;

@@ -1,4 +1,3 @@
-using Zenlelio.Micro.Application.ViewModels;
 using Zenlelio.Micro.Reflection;
 
 namespace Zenlelio.Micro.AlraNor

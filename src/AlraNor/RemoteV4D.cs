@@ -8,7 +8,6 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using Zenlelio.Micro.AlraNor.Interop;
 using Zenlelio.Micro.Diagnostics;
-using Zenlelio.Micro.GUI.ViewEngine;
 using Zenlelio.Micro.Imaging.ViewModels;
 using Zenlelio.Micro.Imaging3D.ViewModels;
 

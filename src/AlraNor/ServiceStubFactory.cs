@@ -3,7 +3,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.Xml;
 using Zenlelio.Micro.Diagnostics;
-using Zenlelio.Micro.Processing;
 
 namespace Zenlelio.Micro.AlraNor
 {

@@ -1,5 +1,4 @@
 using arivis.browser.remote.interop;
-using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;

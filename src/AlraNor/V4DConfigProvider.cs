@@ -1,4 +1,3 @@
-using Zenlelio.Micro.Application;
 using Zenlelio.Micro.Interfaces;
 
 namespace Zenlelio.Micro.AlraNor

@@ -1,12 +1,9 @@
 using System;
-using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 
 using Zenlelio.Micro.CoreControls;
 using Zenlelio.Micro.CoreControls.CommonFileDialog;
-using Zenlelio.Micro.Processing.GUI;
 using Zenlelio.Micro.Processing.ViewModels;
 
 namespace Zenlelio.Micro.AlraNor.Controls

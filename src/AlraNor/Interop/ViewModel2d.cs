@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using Point = System.Windows.Point;
 using Zenlelio.Micro.Imaging;
 using Zenlelio.Micro.Imaging.View;
 using Zenlelio.Micro.Imaging.ViewModels;
