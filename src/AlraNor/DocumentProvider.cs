@@ -18,7 +18,7 @@ namespace Zenlelio.Micro.AlraNor
     {
         private static readonly ILog2 Logger = Log4NetWrapper.GetLogger(typeof(DocumentProvider));
 
-        private IApplicationServiceProvider asp;
+        private IApplicationServiceProvider serviceProvider;
 
         /// <summary>
         /// Plain dictionary, so every access goes through settingsLock.
@@ -37,16 +37,16 @@ namespace Zenlelio.Micro.AlraNor
         /// <summary>
         /// Throws if no document is open or the document has no file.
         /// </summary>
-        public string CurrentDocument => ASP.GetService<IDocumentContainerService>().CurrentDocumentContainer.Document.FileInfo.FullName;
+        public string CurrentDocument => ServiceProvider.GetService<IDocumentContainerService>().CurrentDocumentContainer.Document.FileInfo.FullName;
 
         /// <summary>
         /// Throws NullReferenceException when the current viewer is not an ImageViewModel.
         /// </summary>
-        public string CurrentViewName => (ASP.GetService<IDocumentService>().CurrentDocumentViewer as ImageViewModel).CurrentViewName;
+        public string CurrentViewName => (ServiceProvider.GetService<IDocumentService>().CurrentDocumentViewer as ImageViewModel).CurrentViewName;
 
-        public ImageViewModel CurrentDocumentViewer => ASP.GetService<IDocumentService>().CurrentDocumentViewer as ImageViewModel;
+        public ImageViewModel CurrentDocumentViewer => ServiceProvider.GetService<IDocumentService>().CurrentDocumentViewer as ImageViewModel;
 
-        public DocumentContainer CurrentDocumentContainer => ASP.GetService<IDocumentContainerService>().CurrentDocumentContainer;
+        public DocumentContainer CurrentDocumentContainer => ServiceProvider.GetService<IDocumentContainerService>().CurrentDocumentContainer;
 
         public void SetRemainingRemoteSetting(ContextAwareSetting setting)
         {
@@ -140,11 +140,11 @@ namespace Zenlelio.Micro.AlraNor
             try
             {
                 var info = new FileInfo(originalFileName);
-                var filenameWOE = Path.GetFileNameWithoutExtension(info.Name);
+                var filenameWithoutExtension = Path.GetFileNameWithoutExtension(info.Name);
                 var ext = Path.GetExtension(info.Name);
                 var workfolder = info.DirectoryName;
 
-                var filename = workfolder + Path.DirectorySeparatorChar + filenameWOE;
+                var filename = workfolder + Path.DirectorySeparatorChar + filenameWithoutExtension;
                 var uniqueFilename = Path.GetFullPath(filename + ext);
                 var unique = 1;
                 while (File.Exists(uniqueFilename))
@@ -166,16 +166,16 @@ namespace Zenlelio.Micro.AlraNor
         /// <summary>
         /// Resolves the service provider lazily on first use.
         /// </summary>
-        private IApplicationServiceProvider ASP
+        private IApplicationServiceProvider ServiceProvider
         {
             get
             {
-                if (this.asp == null)
+                if (this.serviceProvider == null)
                 {
-                    this.asp = ApplicationServiceProvider.Instance;
+                    this.serviceProvider = ApplicationServiceProvider.Instance;
                 }
 
-                return this.asp;
+                return this.serviceProvider;
             }
         }
 

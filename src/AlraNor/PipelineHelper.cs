@@ -23,7 +23,7 @@ namespace Zenlelio.Micro.AlraNor
             public const string CellsOrParticlesCompartmentalization = "Cells or Particles Compartmentalization.xml";
             public const string DetectBigStructuresAuto = "Detect Big Structures Auto.xml";
             public const string DetectBigStructuresManual = "Detect Big Structures Manual.xml";
-            public const string DetectCellsorParticles = "Detect Cells or Particles.xml";
+            public const string DetectCellsOrParticles = "Detect Cells or Particles.xml";
             public const string DetectMembraneWithEnhancement = "Detect Membrane with Enhancement.xml";
             public const string DetectMembraneWithoutEnhancement = "Detect Membrane without Enhancement.xml";
             public const string TrackCellsOrParticlesWithLineage = "Track Cells or Particles with Lineage.xml";
@@ -67,7 +67,7 @@ namespace Zenlelio.Micro.AlraNor
                 new Pipeline("Cells or Particles Compartmentalization", GetSample(SampleFile.CellsOrParticlesCompartmentalization)),
                 new Pipeline("Detect Big Structures Auto", GetSample(SampleFile.DetectBigStructuresAuto)),
                 new Pipeline("Detect Big Structures Manual", GetSample(SampleFile.DetectBigStructuresManual)),
-                new Pipeline("Detect Cells or Particles", GetSample(SampleFile.DetectCellsorParticles)),
+                new Pipeline("Detect Cells or Particles", GetSample(SampleFile.DetectCellsOrParticles)),
                 new Pipeline("Detect Membrane with Enhancement", GetSample(SampleFile.DetectMembraneWithEnhancement)),
                 new Pipeline("Detect Membrane without Enhancement", GetSample(SampleFile.DetectMembraneWithoutEnhancement)),
                 new Pipeline("Track Cells or Particles with Lineage", GetSample(SampleFile.TrackCellsOrParticlesWithLineage)),
@@ -93,8 +93,8 @@ namespace Zenlelio.Micro.AlraNor
                 // content.
                 if (info.Length > 1048576)
                 {
-                    var isReferenceIdenfifier = string.Join(string.Empty, File.ReadLines(path).Take(10).ToArray());
-                    var isReference = isReferenceIdenfifier.Contains("arivis.analysis.selection");
+                    var firstLines = string.Join(string.Empty, File.ReadLines(path).Take(10).ToArray());
+                    var isReference = firstLines.Contains("arivis.analysis.selection");
                     if (!isReference)
                         return null;
                     return new Pipeline(name, string.Empty, path);

@@ -1006,10 +1006,10 @@ namespace Zenlelio.Micro.AlraNor
             public GeneralizedFunctionBuilder Decorate(
                 GeneralizedFunctionBuilder builder)
             {
-                FunctionBase function1 = builder.GetFunction().CoreFunction as FunctionBase;
-                if (function1 != null)
+                FunctionBase coreFunction = builder.GetFunction().CoreFunction as FunctionBase;
+                if (coreFunction != null)
                 {
-                    this.key = function1.Key;
+                    this.key = coreFunction.Key;
                 }
 
                 return builder.WithIntermediateResults(
@@ -1023,10 +1023,10 @@ namespace Zenlelio.Micro.AlraNor
                 return null;
             }
 
-            private object GetIntermediateResult(string key1)
+            private object GetIntermediateResult(string resultKey)
             {
                 object obj;
-                this.intermediateResultsStore.TryGetValue(key1, out obj);
+                this.intermediateResultsStore.TryGetValue(resultKey, out obj);
 
                 return obj;
             }
@@ -1038,7 +1038,7 @@ namespace Zenlelio.Micro.AlraNor
             /// and leaves {"B": r2}; setting ("B", r2) again keeps r2 undisposed. A null result
             /// leaves the store empty.
             /// </summary>
-            private void SetIntermediateResult(string key1, object intermediateResult)
+            private void SetIntermediateResult(string resultKey, object intermediateResult)
             {
                 var disposables = from anObject in this.intermediateResultsStore.Values.OfType<IDisposable>()
                                   where anObject != intermediateResult
@@ -1051,7 +1051,7 @@ namespace Zenlelio.Micro.AlraNor
                 this.intermediateResultsStore.Clear();
                 if (intermediateResult != null)
                 {
-                    this.intermediateResultsStore.Add(key1, intermediateResult);
+                    this.intermediateResultsStore.Add(resultKey, intermediateResult);
                 }
             }
         }

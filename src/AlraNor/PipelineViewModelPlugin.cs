@@ -39,8 +39,8 @@ namespace Zenlelio.Micro.AlraNor
 
             if (PipelineDirectories != string.Empty)
             {
-                var pipelineDirectoryPathes = PipelineDirectories.Split(';');
-                foreach (var directory in pipelineDirectoryPathes)
+                var directories = PipelineDirectories.Split(';');
+                foreach (var directory in directories)
                 {
                     if (directory != string.Empty)
                     {
@@ -93,7 +93,7 @@ namespace Zenlelio.Micro.AlraNor
             {
                 // The value names the function type as "assembly;type" text, which the tree uses
                 // to run the pipeline.
-                var pi = new PipelineTreeItem(
+                var pipelineItem = new PipelineTreeItem(
                     value: "Zenlelio.Micro.ArivisViewer;Zenlelio.Micro.AlraNor.PipelineFunction",
                     name: groupFullName + p.Name,
                     isAvailable: true,
@@ -106,7 +106,7 @@ namespace Zenlelio.Micro.AlraNor
                     Pipeline = p,
                     IsAvailable = true
                 };
-                result.Add(pi);
+                result.Add(pipelineItem);
             }
 
             // Groups without direct pipelines are shown as unavailable and disabled, even when

@@ -24,7 +24,7 @@ namespace Zenlelio.Micro.AlraNor
 
         private NotifiableClient notifiableClient;
 
-        private static readonly Lazy<RemoteV4D> Lazy = new Lazy<RemoteV4D>(() => new RemoteV4D());
+        private static readonly Lazy<RemoteV4D> LazyInstance = new Lazy<RemoteV4D>(() => new RemoteV4D());
 
         private static readonly ILog2 Logger = Log4NetWrapper.GetLogger(typeof(RemoteV4D));
         private delegate Task<bool> ApplySettingDelegate(DocumentContext context, ViewSetting setting);
@@ -50,7 +50,7 @@ namespace Zenlelio.Micro.AlraNor
         /// <summary>
         ///     The Singelton Instance
         /// </summary>
-        public static RemoteV4D Instance => Lazy.Value;
+        public static RemoteV4D Instance => LazyInstance.Value;
 
         /// <summary>
         ///     The V4DHelper Service, handles the whole control of V4D.
@@ -89,20 +89,20 @@ namespace Zenlelio.Micro.AlraNor
             {
                 documentContext =
                     HelperService.DocumentProvider.CreateOrGetDocumentContext(ViewerType.Viewer2d, currentFile);
-                var imageviewerarivis2d =
+                var viewModel2d =
                     new ViewModel2d(HelperService.DocumentProvider.CurrentDocumentViewer as Image2dViewModel);
                 // The setting is cloned, so later changes in the viewer do not alter what is sent
                 // or stored for a deferred apply.
-                viewSetting = ((IViewModel2d)imageviewerarivis2d).Setting.Clone();
+                viewSetting = ((IViewModel2d)viewModel2d).Setting.Clone();
                 applySetting = V4DRemoteApply2DSettings;
             }
             else if (HelperService.DocumentProvider.CurrentViewName == "3D")
             {
                 documentContext =
                     HelperService.DocumentProvider.CreateOrGetDocumentContext(ViewerType.Viewer3d, currentFile);
-                var imageviewerarivis3d =
+                var viewModel3d =
                     new ViewModel3d(HelperService.DocumentProvider.CurrentDocumentViewer as Image3dViewModel);
-                viewSetting = ((IViewModel3d)imageviewerarivis3d).Setting.Clone();
+                viewSetting = ((IViewModel3d)viewModel3d).Setting.Clone();
                 applySetting = V4DRemoteApply3DSettings;
             }
             else return false;
@@ -212,10 +212,10 @@ namespace Zenlelio.Micro.AlraNor
                 Logger.ErrorFormat("Ping on Vision4D timed out: {0}", ex.Message);
                 return false;
             }
-            catch (CommunicationException cex2)
+            catch (CommunicationException cex)
             {
                 stub.Abort();
-                Logger.ErrorFormat("Communication error while attempting to ping V4D: {0}", cex2.Message);
+                Logger.ErrorFormat("Communication error while attempting to ping V4D: {0}", cex.Message);
                 return false;
             }
             finally
@@ -264,8 +264,8 @@ namespace Zenlelio.Micro.AlraNor
             // later does not get stale settings.
             var copyFileCandidate = args.DocumentContext.CopyFile;
             HelperService.DocumentProvider.TryTakeRemainingRemoteSetting(args.DocumentContext, out var setting);
-            // Collect all Uris related to CopyFile
-            var urisToRemove = HelperService.DocumentProvider.DocumentContexts
+            // Collect the keys of all contexts of this copy file
+            var keysToRemove = HelperService.DocumentProvider.DocumentContexts
                 .Where(kvp =>
                     Path.GetFullPath(kvp.Value.CopyFile)
                         .Equals(Path.GetFullPath(copyFileCandidate)))
@@ -273,9 +273,9 @@ namespace Zenlelio.Micro.AlraNor
                 .ToList();
 
             // Remove
-            urisToRemove.ForEach(uri =>
+            keysToRemove.ForEach(key =>
             {
-                HelperService.DocumentProvider.DocumentContexts.TryRemove(uri, out _);
+                HelperService.DocumentProvider.DocumentContexts.TryRemove(key, out _);
             });
         }
 

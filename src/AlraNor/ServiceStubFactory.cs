@@ -25,12 +25,12 @@ namespace Zenlelio.Micro.AlraNor
             get
             {
                 // if no address is configured 'net.pipe://localhost/arivis.browser.remote/' will be used.
-                var originalValue = @"net.pipe://localhost/arivis.browser.remote/";
+                var defaultAddress = @"net.pipe://localhost/arivis.browser.remote/";
                 // The options are read on every access, so a changed address applies to the next
                 // channel created.
-                var processingOptions = ApplicationServiceProvider.Instance.GetService<Interfaces.IOptionsService>();
+                var options = ApplicationServiceProvider.Instance.GetService<Interfaces.IOptionsService>();
                 var address =
-                    processingOptions.GetValue(Interfaces.OptionCategory.Plugin, "V4D_RemoteAddress", originalValue);
+                    options.GetValue(Interfaces.OptionCategory.Plugin, "V4D_RemoteAddress", defaultAddress);
 
                 return address;
             }

@@ -186,13 +186,13 @@ namespace Zenlelio.Micro.AlraNor
             if (functionRootItem == null)
                 return null;
 
-            var selectedItems = functionRootItem.Descendants();
-            if (selectedItems == null)
+            var descendants = functionRootItem.Descendants();
+            if (descendants == null)
                 return null;
 
             // Descendants is walked in its own order and the first selected item is returned, at
             // any depth.
-            return selectedItems.FirstOrDefault(item => item.IsSelected);
+            return descendants.FirstOrDefault(item => item.IsSelected);
         }
 
         #region Commands
@@ -203,22 +203,22 @@ namespace Zenlelio.Micro.AlraNor
         {
             get
             {
-                PipelineTreeItem routedItem = GetSelectedTreeItem() as PipelineTreeItem;
-                if (routedItem == null)
+                PipelineTreeItem selectedItem = GetSelectedTreeItem() as PipelineTreeItem;
+                if (selectedItem == null)
                 {
                     return false;
                 }
 
-                if (routedItem.Visibility == Visibility.Collapsed)
+                if (selectedItem.Visibility == Visibility.Collapsed)
                 {
                     return false;
                 }
 
-                if (routedItem.Pipeline != null)
+                if (selectedItem.Pipeline != null)
                 {
                     // Either an inline definition or a file path is enough to run. Both are
                     // compared with string.Empty, so a null value counts as present.
-                    if (routedItem.Pipeline.Definition != string.Empty || routedItem.Pipeline.Path != string.Empty)
+                    if (selectedItem.Pipeline.Definition != string.Empty || selectedItem.Pipeline.Path != string.Empty)
                     {
                         return true;
                     }
@@ -380,10 +380,10 @@ namespace Zenlelio.Micro.AlraNor
             bool result = false;
             // A null result means the folder yielded nothing, and the caller then leaves the saved
             // list unchanged.
-            var pglist = PipelineHelper.GetPipelinesFromDirectory(directory, null);
-            if (pglist != null)
+            var pipelineGroup = PipelineHelper.GetPipelinesFromDirectory(directory, null);
+            if (pipelineGroup != null)
             {
-                var funcTreeItem = CreateFunctionTreeItem(pglist, directory, 0);
+                var funcTreeItem = CreateFunctionTreeItem(pipelineGroup, directory, 0);
                 ProcessingViewModel.AddMethodAtRoot(funcTreeItem);
 
                 result = true;
@@ -413,10 +413,10 @@ namespace Zenlelio.Micro.AlraNor
                 // the list keeps no items whose tree is gone.
                 foreach (var item in ((FunctionTreeItem)itemToRemove).Descendants())
                 {
-                    var foundRent = ProcessingViewModel.RecentlyUsed.Where(i => (i as PipelineTreeItem).InternalName == (item as PipelineTreeItem).InternalName).FirstOrDefault();
-                    if (foundRent != null)
+                    var foundRecent = ProcessingViewModel.RecentlyUsed.Where(i => (i as PipelineTreeItem).InternalName == (item as PipelineTreeItem).InternalName).FirstOrDefault();
+                    if (foundRecent != null)
                     {
-                        ProcessingViewModel.RecentlyUsed.Remove(foundRent);
+                        ProcessingViewModel.RecentlyUsed.Remove(foundRecent);
                     }
                 }
 

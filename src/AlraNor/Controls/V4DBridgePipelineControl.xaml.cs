@@ -100,15 +100,15 @@ namespace Zenlelio.Micro.AlraNor.Controls
             {
                 // PipelineDirectories holds a ';'-separated list, and Split always returns at
                 // least one element.
-                string[] pdirectories = ( DataContext as V4DBridgePipelineToolViewModel ).PipelineDirectories.Split(';' );
+                string[] directories = ( DataContext as V4DBridgePipelineToolViewModel ).PipelineDirectories.Split(';' );
 
                 string dir = "";
                 // A trailing ';' leaves the last entry empty, and then the dialog keeps its own
                 // default folder.
-                if ( pdirectories.Length > 0 )
+                if ( directories.Length > 0 )
                 {
                     // Use the last directory as initial directory for the browser
-                    dir = pdirectories[pdirectories.Length-1];
+                    dir = directories[directories.Length-1];
                 }
                 CommonOpenFileDialog dialog = new CommonOpenFileDialog();
                 dialog.IsFolderPicker = true;
@@ -130,10 +130,10 @@ namespace Zenlelio.Micro.AlraNor.Controls
                 var item = vm.GetSelectedTopLevelTreeItem();
                 // Only PipelineTreeItem entries carry a Directory; any other top-level item is
                 // skipped without a removal.
-                var pipeline_item = item as PipelineTreeItem;
-                if ( pipeline_item != null )
+                var pipelineItem = item as PipelineTreeItem;
+                if ( pipelineItem != null )
                 {
-                    vm.RemovePipelineDirectory( pipeline_item.Directory );
+                    vm.RemovePipelineDirectory( pipelineItem.Directory );
                 }
             }
             else if ( e.Command == UpdatePipelinesCommand )

@@ -102,13 +102,13 @@ namespace Zenlelio.Micro.AlraNor.Interop
 
         private ServiceHost CreateLocalServiceHost(object serviceInstance, Type serviceInterface)
         {
-            var cs = RemoteV4D.Instance.HelperService.ConfigProvider.GetZenAddress();
-            var baseAddress = new Uri(cs);
-            var serviceHost = new ServiceHost(serviceInstance, baseAddress);
+            var address = RemoteV4D.Instance.HelperService.ConfigProvider.GetZenAddress();
+            var baseAddress = new Uri(address);
+            var host = new ServiceHost(serviceInstance, baseAddress);
             // The address comes from the configuration provider and must suit a net.pipe binding,
             // because the endpoint uses NetNamedPipeBinding.
-            serviceHost.AddServiceEndpoint(serviceInterface, new NetNamedPipeBinding(), baseAddress);
-            return serviceHost;
+            host.AddServiceEndpoint(serviceInterface, new NetNamedPipeBinding(), baseAddress);
+            return host;
         }
     }
 }

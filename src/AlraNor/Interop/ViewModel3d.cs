@@ -48,7 +48,7 @@ namespace Zenlelio.Micro.AlraNor.Interop
                 worldTransform.Rotate(rotation);
                 // Matrix3D keeps its translation in OffsetX/Y/Z instead of M41-M43, so those
                 // fields fill the fourth row here.
-                var inter = new interop.Matrix((float)worldTransform.M11, (float)worldTransform.M12, (float)worldTransform.M13, (float)worldTransform.M14,
+                var modelTransform = new interop.Matrix((float)worldTransform.M11, (float)worldTransform.M12, (float)worldTransform.M13, (float)worldTransform.M14,
                                                (float)worldTransform.M21, (float)worldTransform.M22, (float)worldTransform.M23, (float)worldTransform.M24,
                                                (float)worldTransform.M31, (float)worldTransform.M32, (float)worldTransform.M33, (float)worldTransform.M34,
                                                (float)worldTransform.OffsetX, (float)worldTransform.OffsetY, (float)worldTransform.OffsetZ, (float)worldTransform.M44);
@@ -60,7 +60,7 @@ namespace Zenlelio.Micro.AlraNor.Interop
                     Up = new interop.Vector3((float)up.X, (float)up.Y, (float)up.Z),
                     Right = new interop.Vector3((float)right.X, (float)right.Y, (float)right.Z),
                     Front = new interop.Vector3((float)front.X, (float)front.Y, (float)front.Z),
-                    ModelTransform = inter,
+                    ModelTransform = modelTransform,
                     ModelCenter = new interop.Vector3(0f, 0f, 0f),
                     FOV = (float)this.viewModel.RenderSettings.Projection.ProjectionAngle
                 };
