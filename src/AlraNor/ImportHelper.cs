@@ -85,9 +85,7 @@ namespace Zenlelio.Micro.AlraNor
             }
 
 
-            // Non-short-circuit OR; both operands are plain booleans, so the result is the same as
-            // with ||.
-            if (hasPhase | isRaw)
+            if (hasPhase || isRaw)
             {
                 string sMessage = "This image contains raw data and can't be transfered. Please process the image with ZEN processing and then send the result.";
                 message = Localizer.Instance.GetString("Vision4DRemoting_ImageContainsRawDataMessage", sMessage);

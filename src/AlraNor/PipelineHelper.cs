@@ -145,7 +145,7 @@ namespace Zenlelio.Micro.AlraNor
                         ExtendedMessageBox.Show(message, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return null;
                     }
-                    string pipelineName = "";
+                    string pipelineName;
                     // A folder directly under the root shows its full path, for example
                     // "C:\Pipelines". Deeper folders are shortened, for example "C:\ ...
                     // \Pipelines".

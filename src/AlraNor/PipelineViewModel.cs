@@ -89,8 +89,7 @@ namespace Zenlelio.Micro.AlraNor
                 throw new ArgumentNullException("recentlyUsedSettingsKey");
             }
 
-            // Same string as ObjectNamespaceDictionaryKey.
-            ObjectNamespaceDictionary.Instance.RegisterDataContext("PipelineViewModel", this);
+            ObjectNamespaceDictionary.Instance.RegisterDataContext(ObjectNamespaceDictionaryKey, this);
             this.recentlyUsedSettingsKey = recentlyUsedSettingsKey;
 
             // Set before anything else so that the cache extension is attached from the start.
@@ -533,26 +532,19 @@ namespace Zenlelio.Micro.AlraNor
                 return true;
             }
 
-            int matchLee = functionTreeItem.Name.IndexOf(this.filterString, StringComparison.OrdinalIgnoreCase);
-
-            if (matchLee >= 0)
+            if (functionTreeItem.Name.IndexOf(this.filterString, StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                ushort firstMatchLetterIndex = checked((ushort)matchLee);
-                ushort lastCharIndex = checked((ushort)(functionTreeItem.Name.Length - this.filterString.Length));
-            }
-            else
-            {
-                if (functionTreeItem.InternalName.IndexOf(
-                        this.filterString,
-                        StringComparison.OrdinalIgnoreCase) >= 0)
-                {
-                    return true;
-                }
-
-                return false;
+                return true;
             }
 
-            return true;
+            if (functionTreeItem.InternalName.IndexOf(
+                    this.filterString,
+                    StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                return true;
+            }
+
+            return false;
         }
 
         private void InitializeCollections()
@@ -868,15 +860,10 @@ namespace Zenlelio.Micro.AlraNor
 
             public static FunctionBase InstantiateFunction(string functionString)
             {
-                FunctionBase function;
-               
-                    // Tries the function manager first and falls back to building the object from
-                    // the string; a result that is not a FunctionBase gives null.
-                    function = FunctionManager.Instance.CreateFunctionInstance(functionString)
-                               ?? Helpers.ObjectFromSource(functionString) as FunctionBase;
-               
-
-                return function;
+                // Tries the function manager first and falls back to building the object from
+                // the string; a result that is not a FunctionBase gives null.
+                return FunctionManager.Instance.CreateFunctionInstance(functionString)
+                       ?? Helpers.ObjectFromSource(functionString) as FunctionBase;
             }
 
             public Tuple<FunctionBase, object> InstantiateFunctionAndViewModel(FunctionTreeItem value, ref FunctionViewModel functionViewModel)
@@ -884,8 +871,7 @@ namespace Zenlelio.Micro.AlraNor
                 string key = value.Value as string;
                 string viewKey = value.DataContext;
 
-                Tuple<FunctionBase, object> result = this.InstantiateFunctionAndViewModel(key, viewKey, ref functionViewModel);
-                return result;
+                return this.InstantiateFunctionAndViewModel(key, viewKey, ref functionViewModel);
             }
 
             private static FunctionViewModel GetDefaultFunctionViewModel(FunctionViewModel functionViewModel)
@@ -985,8 +971,7 @@ namespace Zenlelio.Micro.AlraNor
                     }
                 }
 
-                var result = Tuple.Create(function, viewModel);
-                return result;
+                return Tuple.Create(function, viewModel);
             }
         }
 

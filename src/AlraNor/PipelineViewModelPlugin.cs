@@ -7,7 +7,7 @@ using System.IO;
 
 namespace Zenlelio.Micro.AlraNor
 {
-    [PlugIn(typeof(FunctionTreePlugInBase), "PipelineViewModel")]
+    [PlugIn(typeof(FunctionTreePlugInBase), PipelineViewModel.FunctionTreePlugInKey)]
     public class PipelineViewModelPlugin : FunctionTreePlugInBase
     {
         private const int MaxDirectoryDepth = 10;
@@ -72,7 +72,7 @@ namespace Zenlelio.Micro.AlraNor
         {
             // Item names are prefixed with the root folder and a separator, which keeps entries
             // from different roots distinct.
-            var groupFullName = directory != string.Empty ? directory + System.IO.Path.DirectorySeparatorChar : "";
+            var groupFullName = directory != string.Empty ? directory + Path.DirectorySeparatorChar : "";
 
             var result = new PipelineTreeItem(groupFullName + pg.Name)
             {

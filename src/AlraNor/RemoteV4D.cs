@@ -119,9 +119,7 @@ namespace Zenlelio.Micro.AlraNor
 
             // EnsureAccessRights may hand back a different path, such as a copy the application
             // can read; on failure nothing is stored or started.
-            var targetFileWithRights = string.Empty;
-            var success = HelperService.EnsureAccessRights(documentContext.CopyFile, out targetFileWithRights);
-            if (!success)
+            if (!HelperService.EnsureAccessRights(documentContext.CopyFile, out var targetFileWithRights))
                 return false;
             // When the usable file differs, a new context takes its place under the same key, so
             // the close handler and later lookups see the copy path.
@@ -193,10 +191,9 @@ namespace Zenlelio.Micro.AlraNor
 
             try
             {
-                var result = false;
                 // A channel is closed after success and aborted after any failure, since closing a
                 // faulted WCF channel throws.
-                result = stub.Ping();
+                var result = stub.Ping();
                 stub.Close();
                 return result;
             }
@@ -263,7 +260,7 @@ namespace Zenlelio.Micro.AlraNor
             // The parked setting is dropped before the mapping is cleared, so a document reopened
             // later does not get stale settings.
             var copyFileCandidate = args.DocumentContext.CopyFile;
-            HelperService.DocumentProvider.TryTakeRemainingRemoteSetting(args.DocumentContext, out var setting);
+            HelperService.DocumentProvider.TryTakeRemainingRemoteSetting(args.DocumentContext, out _);
             // Collect the keys of all contexts of this copy file
             var keysToRemove = HelperService.DocumentProvider.DocumentContexts
                 .Where(kvp =>
@@ -306,8 +303,7 @@ namespace Zenlelio.Micro.AlraNor
             {
                 // Only documents that still have a parked setting, meaning still waiting to open,
                 // are imported; the setting stays parked for V4DDocumentOpened.
-                if (!HelperService.DocumentProvider.TryGetRemainingRemoteSetting(docContext,
-                    out var documentContextSetting))
+                if (!HelperService.DocumentProvider.TryGetRemainingRemoteSetting(docContext, out _))
                     continue;
 
                 await V4DRemoteImportImage(docContext);

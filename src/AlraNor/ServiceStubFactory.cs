@@ -50,8 +50,7 @@ namespace Zenlelio.Micro.AlraNor
             // and a contract named IRemoteApp, the result is
             // ".../arivis.browser.remote/IRemoteApp". The base needs its trailing slash.
             var ea = new EndpointAddress(V4DBaseAddress + qname.Name);
-            var channel = factory.CreateChannel(ea);
-            return channel;
+            return factory.CreateChannel(ea);
         }
 
         public static ChannelFactory<IService> CreateServiceStubFactory<IService>()
@@ -59,10 +58,7 @@ namespace Zenlelio.Micro.AlraNor
         {
             // Named-pipe binding only works with local endpoints, which matches the net.pipe base
             // address.
-            var channelFac = new ChannelFactory<IService>(
-                new NetNamedPipeBinding()
-            );
-            return channelFac;
+            return new ChannelFactory<IService>(new NetNamedPipeBinding());
         }
 
         public static void DisposeFactory<IService>(ChannelFactory<IService> factory)

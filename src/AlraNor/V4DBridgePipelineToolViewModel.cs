@@ -126,8 +126,7 @@ namespace Zenlelio.Micro.AlraNor
             RemovePipelineDirectoryFromItemRoot(directory);
             // Only entries equal to the directory are dropped, so a stored path that contains it
             // stays whole.
-            var tmp = string.Join(";", PipelineDirectories.Split(';').Where(d => d != directory));
-            PipelineDirectories = tmp;
+            PipelineDirectories = string.Join(";", PipelineDirectories.Split(';').Where(d => d != directory));
         }
 
         /// <summary>

@@ -6,10 +6,6 @@ namespace Zenlelio.Micro.AlraNor
     {
         private readonly string defaultZenAddress = "net.pipe://localhost/zenlelio.zen.remote/V4D/";
 
-        public V4DConfigProvider()
-        {
-        }
-
         public string GetV4DPath()
         {
             var options = ApplicationServiceProvider.Instance.GetService<IOptionsService>();
@@ -18,7 +14,7 @@ namespace Zenlelio.Micro.AlraNor
 
         /// <summary>
         /// Returns null when no path is configured, its version info cannot be read or its product
-        /// version is not a dotted version. The version info is read again on return.
+        /// version is not a dotted version.
         /// </summary>
         public System.Version GetV4DVersion()
         {
@@ -37,18 +33,15 @@ namespace Zenlelio.Micro.AlraNor
             {
                 return null;
             }
-            System.Version.TryParse(System.Diagnostics.FileVersionInfo.GetVersionInfo(path).ProductVersion, out var version);
+            System.Version.TryParse(info.ProductVersion, out var version);
             return version;
         }
 
         public string GetZenAddress()
         {
-            string address;
             var options = ApplicationServiceProvider.Instance.GetService<IOptionsService>();
             // Falls back to the local named-pipe address when no address is configured.
-            address = options.GetValue(OptionCategory.Processing, "Zen_RemoteAddress", this.defaultZenAddress);
-
-            return address;
+            return options.GetValue(OptionCategory.Processing, "Zen_RemoteAddress", this.defaultZenAddress);
         }
     }
 }

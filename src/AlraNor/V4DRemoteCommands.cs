@@ -19,13 +19,13 @@ namespace Zenlelio.Micro.AlraNor
         //This is the name which will be displayed when the command is shown in the context menu of a Control (e.g. Experiment Manager .. Assign tasks to selection)
         public static string SendToV4DLocalizerID => "Command_SendToV4D";
 
-        public static ICommand SendToV4DCommand => Zenlelio.Micro.Application.ApplicationCommandManager.Instance.OpenRoutedCommand(V4DRemoteCommands.SendToV4DCommandName);
+        public static ICommand SendToV4DCommand => ApplicationCommandManager.Instance.OpenRoutedCommand(SendToV4DCommandName);
 
         /// <summary>
         /// Sends the current image document to Vision4D
         /// </summary>
         /// <param name="sender">Sender of the query</param>
-        /// <param name="e">Event argumens</param>
+        /// <param name="e">Event arguments</param>
         public static async void SendToVision4D(object sender, ExecutedRoutedEventArgs e)
         {
             var provider = ApplicationServiceProvider.Instance;
@@ -61,7 +61,7 @@ namespace Zenlelio.Micro.AlraNor
         /// Queries for the capability of sending the image to Vision4D
         /// </summary>
         /// <param name="sender">Sender of the query</param>
-        /// <param name="e">Event argumens</param>
+        /// <param name="e">Event arguments</param>
         public static void CanSendToVision4D(object sender, CanExecuteRoutedEventArgs e)
         {
             RemoteV4D remote = RemoteV4D.Instance;

@@ -16,7 +16,7 @@ namespace Zenlelio.Micro.AlraNor.Interop
     int arivis.browser.remote.IViewModel2d.Plane
     {
       // The current Z plane, or 1 when the image has no Z dimension.
-      get => (viewModel.Dimensions.Where(d => d.Dimension == ImageDimension.Z).Select(d => d.Current).FirstOrDefault(1));
+      get => viewModel.Dimensions.Where(d => d.Dimension == ImageDimension.Z).Select(d => d.Current).FirstOrDefault(1);
       // The setters here are empty, so the remote side can read the 2D settings but never change
       // them.
       set { }
@@ -25,7 +25,7 @@ namespace Zenlelio.Micro.AlraNor.Interop
     int arivis.browser.remote.IViewModel2d.Time
     {
       // The current time point, or 1 when the image has no time dimension.
-      get => (viewModel.Dimensions.Where(d => d.Dimension == ImageDimension.Time).Select(d => d.Current).FirstOrDefault(1));
+      get => viewModel.Dimensions.Where(d => d.Dimension == ImageDimension.Time).Select(d => d.Current).FirstOrDefault(1);
       set { }
     }
 
@@ -53,13 +53,13 @@ namespace Zenlelio.Micro.AlraNor.Interop
 
     float arivis.browser.remote.IViewModel2d.Zoom
     {
-      get => ((float)viewModel.Zoom);
+      get => (float)viewModel.Zoom;
       set { }
     }
 
     Rect arivis.browser.remote.IViewModel2d.Viewport
     {
-      get => (viewModel.Viewport);
+      get => viewModel.Viewport;
       set { }
     }
 
