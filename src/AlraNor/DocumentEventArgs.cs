@@ -8,16 +8,16 @@ namespace Zenlelio.Micro.AlraNor
     /// construction and exposed read-only.
     /// </summary>
     public class DocumentEventArgs : EventArgs
-    {        /// <summary>
-             /// Initialises a new instance of the <see cref="DocumentEventArgs" /> class.
-             /// </summary>
-             /// <param name="documentContext">The document context.</param>
+    {
+        /// <summary>
+        /// Initialises a new instance of the <see cref="DocumentEventArgs" /> class.
+        /// </summary>
+        /// <param name="documentContext">The document context.</param>
         public DocumentEventArgs(DocumentContext documentContext)
         {
             DocumentContext = documentContext;
         }
 
         public DocumentContext DocumentContext { get; }
-
     }
 }

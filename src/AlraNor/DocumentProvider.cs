@@ -26,8 +26,6 @@ namespace Zenlelio.Micro.AlraNor
         private readonly Dictionary<string, ContextAwareSetting> remainingRemoteSettings;
         private readonly object settingsLock = new object();
 
-
-
         public DocumentProvider()
         {
             this.remainingRemoteSettings = new Dictionary<string, ContextAwareSetting>();
@@ -102,7 +100,6 @@ namespace Zenlelio.Micro.AlraNor
         /// <returns>The document context.</returns>
         public DocumentContext CreateOrGetDocumentContext(ViewerType viewerType, string file)
         {
-
             // The unique name is computed on every call, even when an existing context is
             // returned, and it probes the file system each time. For "a.czi" it yields
             // "a.czi.sis", or "a.czi(2).sis" if that exists.
@@ -113,8 +110,6 @@ namespace Zenlelio.Micro.AlraNor
             }
             else
             {
-
-
                 var doc = new DocumentContext
                 {
                     ViewerType = viewerType,
@@ -125,7 +120,6 @@ namespace Zenlelio.Micro.AlraNor
                 // If another thread added the file first, its stored context is returned instead.
                 return DocumentContexts.GetOrAdd(file, doc);
             }
-
         }
 
         public ConcurrentDictionary<string, DocumentContext> DocumentContexts { get; }

@@ -48,7 +48,7 @@ namespace Zenlelio.Micro.AlraNor
         #region Static Members
 
         /// <summary>
-        ///     The Singelton Instance
+        ///     The singleton instance
         /// </summary>
         public static RemoteV4D Instance => LazyInstance.Value;
 
@@ -226,7 +226,7 @@ namespace Zenlelio.Micro.AlraNor
         #region private Methods (eventhandler)
 
         /// <summary>
-        ///     Eventhandler if a document is opend and sends the save settings to V4D.
+        ///     Eventhandler if a document is opened and sends the saved settings to V4D.
         /// </summary>
         /// <param name="sender">The Sender</param>
         /// <param name="args">The Document context</param>

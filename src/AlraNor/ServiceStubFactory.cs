@@ -37,7 +37,7 @@ namespace Zenlelio.Micro.AlraNor
         }
 
         /// <summary>
-        ///     Returns a generic type of the service interface, that calls the remote methodes over wcf.
+        ///     Returns a generic type of the service interface, that calls the remote methods over WCF.
         /// </summary>
         /// <remarks>ServiceModel.Metadata need to be added, so all Classes are called</remarks>
         /// <typeparam name="IService">The service needed</typeparam>
