@@ -1,4 +1,3 @@
-using SharpDX;
 using System.Numerics;
 using System.Windows.Media.Media3D;
 

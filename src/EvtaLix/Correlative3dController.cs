@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using arivis.amber;
 using arivis.amber.contracts;
-using arivis.amber.CommandExtensions;
 using arivis.amber.data;
 using arivis.amber.desktop.Tools;
 using arivis.amber.scene;
@@ -17,9 +15,7 @@ using Zenlelio.Micro.CorrelativeWorkspace;
 using Zenlelio.Micro.Frameserver.Interface;
 using Zenlelio.Micro.Imaging;
 using Zenlelio.Micro.Imaging.View;
-using Zenlelio.Micro.xClr.Core.Metadata;
 using System.Xml.Linq;
-using Zenlelio.Micro.Interfaces;
 using Zenlelio.Micro.CorrelativeWorkspace.GUI.ViewModels;
 using System.IO;
 

@@ -5,10 +5,7 @@ namespace Zenlelio.Micro.EvtaLix
     using System;
     using System.ComponentModel;
     using Zenlelio.Micro.EvtaLix.CalleVo.Correlative;
-    using System.Windows;
-    using AmberContracts.Rendering.Overlay;
     using SharpDX;
-    using arivis.amber;
 
     /// <summary>
     /// Image volume placed in the correlative workspace; persists per-channel transparency and

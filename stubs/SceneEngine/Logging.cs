@@ -1,5 +1,4 @@
-// Stand-in for the scene engine's logging and progress interfaces (arivis.amber), and for the
-// namespaces the plug-in imports without using a type from them.
+// Stand-in for the scene engine's logging and progress interfaces (arivis.amber).
 using System;
 using System.Threading;
 
@@ -41,7 +40,3 @@ namespace arivis.amber
         CancellationToken Token { get; }
     }
 }
-
-namespace arivis.amber.CommandExtensions { internal static class NamespaceMarker { } }
-namespace AmberContracts.Rendering.Overlay { internal static class NamespaceMarker { } }
-namespace arivis.common.library { internal static class NamespaceMarker { } }

@@ -2,24 +2,18 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 {
   using System;
   using System.Collections.Generic;
-  using System.Diagnostics;
   using System.Globalization;
   using System.Linq;
-  using System.Reflection;
   using System.Runtime.InteropServices;
   using System.Text;
   using System.Threading.Tasks;
-  using System.Windows;
   using System.Windows.Media;
   using System.Windows.Threading;
   using ArivisViewer.Controller;
   using SharpDX;
   using Zenlelio.Micro.EvtaLix.Properties;
-  using Zenlelio.Micro.CustomActivities;
   using Zenlelio.Micro.Diagnostics;
-  using Zenlelio.Micro.Document;
   using Zenlelio.Micro.Imaging;
-  using Zenlelio.Micro.Imaging.ViewModels;
   using Zenlelio.Micro.Imaging.View;
   using Zenlelio.Micro.Imaging3D.ViewModels;
   using Zenlelio.Micro.Interfaces;

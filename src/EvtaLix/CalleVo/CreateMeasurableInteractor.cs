@@ -1,11 +1,8 @@
 using System;
-using System.Drawing;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using System.Windows.Media.Media3D;
 using arivis.eve;
 using arivis.eve.model;
-using Zenlelio.Micro.Imaging3D.ViewModels;
 using MouseButtons = System.Windows.Forms.MouseButtons;
 using Point = System.Drawing.Point;
 using Render3dMeasurable = Zenlelio.Micro.Imaging3D.ViewModels.Render3dMeasurable;

@@ -3,10 +3,8 @@ using arivis.eve.model;
 using arivis.eve.support;
 using SharpDX;
 using System;
-using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Zenlelio.Micro.Imaging3D.ViewModels;
 using Point = System.Drawing.Point;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo

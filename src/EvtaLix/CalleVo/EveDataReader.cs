@@ -10,7 +10,6 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
     using System.Windows;
 
     using Zenlelio.Micro.Diagnostics;
-    using Zenlelio.Micro.Document;
     using Zenlelio.Micro.Imaging;
     using Zenlelio.Micro.Imaging.View;
     using Zenlelio.Micro.Reflection;

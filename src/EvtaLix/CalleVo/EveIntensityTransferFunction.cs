@@ -2,7 +2,6 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 {
     using System;
     using System.Diagnostics;
-    using System.Drawing;
     using System.Windows.Media;
 
     using Zenlelio.Micro.Imaging;

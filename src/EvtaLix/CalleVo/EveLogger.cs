@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 
 using Zenlelio.Micro.Diagnostics;
-using Zenlelio.Micro.Imaging.SystemEvents;
 
 using arivis.eve;
 using arivis.eve.meshing;

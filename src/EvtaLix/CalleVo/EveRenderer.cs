@@ -1,14 +1,11 @@
 using System;
 using System.Runtime.InteropServices;
 using arivis.eve;
-using arivis.eve.diva.core;
 using arivis.eve.model;
 using arivis.eve.Rendering.Interfacing;
 using DRECT3D;
-using Microsoft.Win32.SafeHandles;
 using SharpDX.WinForms;
 using Zenlelio.Micro.Imaging;
-using Zenlelio.Micro.Imaging3D.ViewModels;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo
 {

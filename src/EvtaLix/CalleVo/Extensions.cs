@@ -1,8 +1,6 @@
-using System.Drawing;
 using arivis.eve;
 using arivis.eve.Rendering.Geometry;
 using SharpDX;
-using Color = System.Drawing.Color;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo
 {

@@ -1,6 +1,5 @@
 using arivis.eve;
 using arivis.eve.Rendering.Interfacing;
-using arivis.eve.support;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 
 using arivis.eve.model;
-using arivis.IO;
 
 using Zenlelio.Micro.Imaging;
 using Zenlelio.Micro.Reflection;

@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using System.Windows.Input;
 
 using Zenlelio.Micro.Imaging3D.ViewModels;

@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 
-using arivis.eve.model;
-using arivis.IO;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo
 {

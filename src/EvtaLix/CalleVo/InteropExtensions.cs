@@ -1,16 +1,13 @@
 using System;
 using System.ComponentModel;
-using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using arivis.eve;
 using arivis.eve.model;
 using arivis.eve.support;
 using Zenlelio.Micro.Imaging;
-using Zenlelio.Micro.Imaging.View;
 using Zenlelio.Micro.Imaging.ViewModels;
 using Zenlelio.Micro.Imaging3D.ViewModels;
 using Point3D = System.Windows.Media.Media3D.Point3D;
-using Quaternion = System.Windows.Media.Media3D.Quaternion;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
 using Vector3 = SharpDX.Vector3;
 

@@ -2,7 +2,6 @@ using arivis.eve;
 using arivis.eve.support;
 using System;
 using System.Collections.Generic;
-using System.Windows.Media.Media3D;
 using Zenlelio.Micro.Imaging3D.ViewModels;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo

@@ -2,12 +2,10 @@ using arivis.eve.model;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using Zenlelio.Micro.Imaging3D.ViewModels;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo
 {
     using arivis.eve;
-    using arivis.eve.support;
     using Zenlelio.Micro.Imaging3D;
 
     /// <summary>

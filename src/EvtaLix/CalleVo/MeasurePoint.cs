@@ -1,16 +1,9 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
-using Zenlelio.Micro.Interop.External;
 using Zenlelio.Micro.Imaging;
-using Zenlelio.Micro.Imaging.GUI;
-using Zenlelio.Micro.Imaging.Connectivity;
-using Zenlelio.Micro.Imaging.Properties;
-using Zenlelio.Micro.Imaging.Processing.Parameterization;
 
 using sharpDX = SharpDX;
-using arivis.eve;
 using arivis.eve.support;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo

@@ -1,4 +1,3 @@
-using arivis.eve;
 using Zenlelio.Micro.Imaging3D.ViewModels;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo

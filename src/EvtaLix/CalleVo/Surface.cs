@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using arivis.eve;
-using arivis.eve.Rendering.Geometry;
 using SharpDX;
 using Zenlelio.Micro.Reflection;
 using MediaColor = System.Windows.Media.Color;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using arivis.eve;
 using arivis.eve.model;
-using SharpDX;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo
 {

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Linq;
 using System.Windows.Input;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative

@@ -1,15 +1,10 @@
-using arivis.common.library;
 using System;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Zenlelio.Micro.EvtaLix.Controls;
 using Zenlelio.Micro.EvtaLix.Controls.Cws;
 using Zenlelio.Micro.EvtaLix.Controls.Cws.Shared;
-using Zenlelio.Micro.Controls;
 using Zenlelio.Micro.Imaging;
-using Zenlelio.Micro.Processing.GUI.Jobs;
 using Zenlelio.Micro.Utilities;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative

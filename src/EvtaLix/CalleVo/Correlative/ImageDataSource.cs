@@ -3,7 +3,6 @@ using SharpDX;
 using System;
 using System.Runtime.InteropServices;
 using Zenlelio.Micro.Imaging;
-using Zenlelio.Micro.Imaging.View;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
 {

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using arivis.amber;
 using Zenlelio.Micro.Diagnostics;
 

@@ -1,5 +1,4 @@
 using arivis.amber;
-using Zenlelio.Micro.Processing.Analysis.Logger;
 
 namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
 {

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Windows;
-using Zenlelio.Micro.Frameserver.Interface;
 
 namespace Zenlelio.Micro.EvtaLix.Controls.Cws
 {
