@@ -29,7 +29,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
   {
     public const int MaxNumberOfVolumeChannels = 8;
 
-    private const float MaxProjectionAngle = 80;
+    internal const float MaxProjectionAngle = 80;
 
     private const int MaxRayCountWithoutScissoring = 70000;
 

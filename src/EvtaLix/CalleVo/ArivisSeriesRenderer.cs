@@ -305,7 +305,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         [NotNull]
         private static string GenerateUniqueName(
             [NotNull] string firstName,
-            [NotNull] string numberedNameformat)
+            [NotNull] string numberedNameFormat)
         {
             var generatedName = firstName;
             var names = OpenDocumentsManager.Instance.OpenDocuments
@@ -322,7 +322,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             while (names.Contains(generatedName.ToUpperInvariant()))
             {
                 // The format's {0:D} placeholder gets the counter, which starts at 1.
-                generatedName = string.Format(CultureInfo.InvariantCulture, numberedNameformat, genericNameNumber);
+                generatedName = string.Format(CultureInfo.InvariantCulture, numberedNameFormat, genericNameNumber);
                 genericNameNumber++;
             }
 
@@ -555,9 +555,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                     screenshot = newBitmap;
                 }
 
-                var documentName = Localizer.Instance.GetString("Render3dSeries_Snapshot", "Snapshot");
+                var snapshotName = Localizer.Instance.GetString("Render3dSeries_Snapshot", "Snapshot");
                 var sourceDocumentName = GetName(this.owner.Image);
-                var uniqueDocumentName = BuildUniqueDocumentName(sourceDocumentName, documentName);
+                var uniqueDocumentName = BuildUniqueDocumentName(sourceDocumentName, snapshotName);
 
                 // Snapshots use the default depth of 1, so the document holds a single frame.
                 var imd = CreateNewImageDocument(uniqueDocumentName, screenshot.Width, screenshot.Height, this.owner.Image.Metadata);
@@ -897,7 +897,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 offlineModel.RaiseModelChanges(EveModelChanges.GeometryInstances);
             }
 
-            private static void ApplySettingsToModel(EveModel offlineModel, EveModel offlineModel1, EveDataReader dataReader, Render3dSettings settings, int lastTimepoint)
+            private static void ApplySettingsToModel(EveModel offlineModel, EveModel templateModel, EveDataReader dataReader, Render3dSettings settings, int lastTimepoint)
             {
                 // Data settings are raised only on the first frame, when the volume is loaded. -1
                 // marks that nothing has been loaded yet.
@@ -913,7 +913,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 // this step.
                 if (dataReader != null && lastTimepoint != settings.Bounds.StartT)
                 {
-                    offlineModel1.CloneRenderSettings(offlineModel, false);
+                    templateModel.CloneRenderSettings(offlineModel, false);
                     offlineModel.RenderSettings.CurrentFrame = settings.Bounds.StartT;
                     flags |= EveModelChanges.DataSlices;
                 }
@@ -939,9 +939,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 {
                     var color = System.Drawing.Color.FromArgb(
                         255,
-                        (int)settings.Background.R,
-                        (int)settings.Background.G,
-                        (int)settings.Background.B);
+                        settings.Background.R,
+                        settings.Background.G,
+                        settings.Background.B);
                     // Both background colours are set to the same opaque colour, which gives a
                     // flat background.
                     offlineModel.RenderSettings.UI.BackgroundColor1 = color;
@@ -952,7 +952,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 {
                     // The angle is mapped onto 0..1 with 80 as the maximum. An angle of 40 gives
                     // 0.5, and 100 is clamped to 1.
-                    offlineModel.RenderSettings.Camera.ProjectionFactor = (float)Math.Min(1.0, Math.Max(0.0, settings.Projection.ProjectionAngle / 80.0));
+                    offlineModel.RenderSettings.Camera.ProjectionFactor = (float)Math.Min(1.0, Math.Max(0.0, settings.Projection.ProjectionAngle / ArivisRenderer.MaxProjectionAngle));
                     var eveProperties = offlineModel.RenderSettings.Camera.getCameraProperties();
                     offlineModel.RenderSettings.Camera.setCameraProperties(settings.Camera.ToCameraProperties(eveProperties));
                 }
@@ -1037,13 +1037,13 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 OfflineEveController controller = null;
                 System.Windows.Forms.Control dummyControl = null;
                 ISet<Surface> isoSurfaces = new HashSet<Surface>();
-                EveModel offModel = null;
+                EveModel templateModel = null;
                 try
                 {
                     // Iso-surfaces copied from the live view are removed so that only surfaces
                     // extracted for each frame are rendered.
                     RemoveIsoSurfaces(this.offlineModel.RenderSettings.Geometry);
-                    offModel = this.offlineModel.CreateOfflineModel(false);
+                    templateModel = this.offlineModel.CreateOfflineModel(false);
                     // The controller needs a host control. The control's size does not set the
                     // output size, which is passed to each render call.
                     dummyControl = new System.Windows.Forms.Control() { Width = 100, Height = 100 };
@@ -1054,7 +1054,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
                     // Loop over all given frames
                     var progressFactor = 1.0 / this.frames.Count * 100.0;
-                    IList<double> progressPositions = new List<double>();
+                    IList<double> timePositions = new List<double>();
                     var timing = imageDocument.Metadata.Information.Image.Dimensions.T;
                     // Frame times are stored as seconds relative to the source acquisition time.
                     timing.StartTime = dataReader.Image.CreateAccessor().AcquisitionTime;
@@ -1070,7 +1070,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                         var currentSettings = this.frames[i];
 
                         // Prepare offline model with current settings
-                        ApplySettingsToModel(this.offlineModel, offModel, dataReader, currentSettings, lastTimepoint);
+                        ApplySettingsToModel(this.offlineModel, templateModel, dataReader, currentSettings, lastTimepoint);
                         lastTimepoint = currentSettings.Bounds.StartT;
                         controller.refreshInternalSettings(1024);
                         // The GPU cache is reset after the settings change, so the frame does not
@@ -1092,7 +1092,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                             this.ProgressMessage = backupMessage;
                             // Surface extraction reports the middle of the frame. With 4 frames,
                             // frame 1 reports 37.
-                            this.ProgressPercentage = (int)(((float)i + 0.5) * progressFactor);
+                            this.ProgressPercentage = (int)((i + 0.5) * progressFactor);
                         }
 
                         // Render
@@ -1105,14 +1105,14 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                         // Write progress meta
                         var timingAccessor = GetTimingImageAccessor(dataReader, currentSettings.ChannelSettings);
                         var relativeTimeSpan = timingAccessor.AcquisitionTime - timing.StartTime;
-                        progressPositions.Add(relativeTimeSpan.TotalSeconds);
+                        timePositions.Add(relativeTimeSpan.TotalSeconds);
 
                         // Report progress
                         this.ProgressPercentage = (int)((i + 1) * progressFactor);
                     }
 
                     // Store progress meta
-                    timing.Positions.List.SetValues(progressPositions);
+                    timing.Positions.List.SetValues(timePositions);
                 }
                 finally
                 {
@@ -1125,7 +1125,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
                     // Both models are deactivated even after a failure. A model is null only if
                     // its creation did not run.
-                    foreach (var model in new[] { this.offlineModel, offModel })
+                    foreach (var model in new[] { this.offlineModel, templateModel })
                     {
                         if (model != null)
                         {
@@ -1145,7 +1145,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 /// <summary>
                 /// The token
                 /// </summary>
-                private CancellationToken Token;
+                private CancellationToken token;
 
                 /// <summary>
                 /// Gets or sets the progress information in the range from 0 (no progress) to 1 (progress complete).
@@ -1173,7 +1173,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 {
                     get
                     {
-                        return this.Token.IsCancellationRequested;
+                        return this.token.IsCancellationRequested;
                     }
                 }
 
@@ -1183,7 +1183,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 /// <param name="token">The cancellation token.</param>
                 public RenderProgress(CancellationToken token)
                 {
-                    this.Token = token;
+                    this.token = token;
                 }
             }
         }
