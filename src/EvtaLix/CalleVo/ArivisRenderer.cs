@@ -1635,7 +1635,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
       this.baseRainbowItf.LowerThreshold = 0;
       this.baseRainbowItf.Maximum = 1;
       this.baseRainbowItf.Ramp = 1;
-      this.baseRainbowItf.BuildRaindbowItf();
+      this.baseRainbowItf.BuildRainbowItf();
 
       this.BuildRainbowLegend();
 

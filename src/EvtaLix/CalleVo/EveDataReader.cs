@@ -401,10 +401,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         public DataSetProperties GetDataSetProperties()
         {
             this.VerifyFrozen();
-            var hmm = this.CloneBounds();
-            var frameCount = this.FixedToThisFrame == null ? hmm.SizeT : 1;
-            var result = new DataSetProperties { ChannelCount = hmm.SizeC, Depth = hmm.SizeZ, Width = hmm.SizeX, Height = hmm.SizeY, FrameCount = frameCount };
-            return result;
+            var bounds = this.CloneBounds();
+            var frameCount = this.FixedToThisFrame == null ? bounds.SizeT : 1;
+            return new DataSetProperties { ChannelCount = bounds.SizeC, Depth = bounds.SizeZ, Width = bounds.SizeX, Height = bounds.SizeY, FrameCount = frameCount };
         }
 
         /// <summary>
@@ -665,11 +664,11 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             {
                 var neighborhood = accessor.CreateAccessor(bounds);
                 Task.Factory.StartNew(
-                    state1 =>
+                    state =>
                     {
-                        using (var accessor1 = (ImageAccessor)state1)
+                        using (var neighborhoodAccessor = (ImageAccessor)state)
                         {
-                            accessor1.MakeSpace(2);
+                            neighborhoodAccessor.MakeSpace(2);
                         }
                     },
                     neighborhood);
@@ -788,17 +787,17 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             /// <summary>
             /// Purges the specified bounds from the  accessor.
             /// </summary>
-            /// <param name="accessor1">
+            /// <param name="accessor">
             /// The accessor to purge.
             /// </param>
-            /// <param name="boundses1">
+            /// <param name="boundsToPurge">
             /// The bounds to purge.
             /// </param>
-            private static void Purge(ImageAccessor accessor1, SubsetBounds[] boundses1)
+            private static void Purge(ImageAccessor accessor, SubsetBounds[] boundsToPurge)
             {
-                foreach (var bounds in boundses1)
+                foreach (var bounds in boundsToPurge)
                 {
-                    using (var imageAccessor = accessor1.CreateAccessor(bounds))
+                    using (var imageAccessor = accessor.CreateAccessor(bounds))
                     {
                         imageAccessor.MakeSpace(0); // == remove
                     }
@@ -811,16 +810,16 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             [PublicAPI]
             private Task PurgeAsync()
             {
-                var boundses1 = this.boundses;
-                if (boundses1 != null && boundses1.Count != 0)
+                var boundsToPurge = this.boundses;
+                if (boundsToPurge != null && boundsToPurge.Count != 0)
                 {
-                    var tuple = Tuple.Create(this.oldAccessor, boundses1.ToArray());
-                    boundses1.Clear();
+                    var tuple = Tuple.Create(this.oldAccessor, boundsToPurge.ToArray());
+                    boundsToPurge.Clear();
                     return Task.Factory.StartNew(
                         state =>
                         {
-                            var state1 = (Tuple<ImageAccessor, SubsetBounds[]>)state;
-                            Purge(state1.Item1, state1.Item2);
+                            var purgeState = (Tuple<ImageAccessor, SubsetBounds[]>)state;
+                            Purge(purgeState.Item1, purgeState.Item2);
                         },
                         tuple);
                 }

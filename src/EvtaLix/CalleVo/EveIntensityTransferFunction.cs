@@ -140,7 +140,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             var slope = (high > low) ? ((max * 1.0f) / checked(high - low)) : 0f;
             for (var i = 0; i < 256; i = checked(i + 1))
             {
-                var lock1 = checked(i * 4);
+                var index = checked(i * 4);
                 var alpha = (byte)0;
                 if (i >= high)
                 {
@@ -151,7 +151,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                     alpha = checked((byte)((i - low) * slope));
                 }
 
-                this.itfBuffer[checked(lock1 + 3)] = alpha;
+                this.itfBuffer[checked(index + 3)] = alpha;
             }
         }
 
@@ -182,14 +182,14 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         {
             this.ChannelColor = channelColor;
             this.DataMapping = dataMapping;
-            var xyToByteTable = dataMapping.GetByteToByteTransformationTable();
-            Trace.Assert(xyToByteTable.Length == 256, "Unexpected length of byte-to-byte transformation table.");
+            var byteToByteTable = dataMapping.GetByteToByteTransformationTable();
+            Trace.Assert(byteToByteTable.Length == 256, "Unexpected length of byte-to-byte transformation table.");
             for (var i = 0; i < 256; i++)
             {
                 var index = i * 4;
-                this.itfBuffer[index] = (byte)(channelColor.B * (xyToByteTable[i] / 255.0f));
-                this.itfBuffer[index + 1] = (byte)(channelColor.G * (xyToByteTable[i] / 255.0f));
-                this.itfBuffer[index + 2] = (byte)(channelColor.R * (xyToByteTable[i] / 255.0f));
+                this.itfBuffer[index] = (byte)(channelColor.B * (byteToByteTable[i] / 255.0f));
+                this.itfBuffer[index + 1] = (byte)(channelColor.G * (byteToByteTable[i] / 255.0f));
+                this.itfBuffer[index + 2] = (byte)(channelColor.R * (byteToByteTable[i] / 255.0f));
             }
 
             this.BuildAtf();
@@ -198,7 +198,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         /// <summary>
         /// Builds the ITF for rainbow color mapping.
         /// </summary>
-        internal void BuildRaindbowItf()
+        internal void BuildRainbowItf()
         {
             this.itfBuffer = CreateRainbowLookup(0, 250, 256);
             this.BuildAtf();
@@ -219,11 +219,11 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             {
                 var hue = hueRangeStart + (int)(((float)i / width) * (hueRangeEnd - hueRangeStart));
                 System.Drawing.Color rgbhue = Utilities.HSLtoRGB(hue, 1.0f, 0.5f);
-                var base1 = i * 4;
-                lookup[base1] = rgbhue.B;
-                lookup[base1 + 1] = rgbhue.G;
-                lookup[base1 + 2] = rgbhue.R;
-                lookup[base1 + 3] = 255;
+                var index = i * 4;
+                lookup[index] = rgbhue.B;
+                lookup[index + 1] = rgbhue.G;
+                lookup[index + 2] = rgbhue.R;
+                lookup[index + 3] = 255;
             }
 
             return lookup;

@@ -30,12 +30,12 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
         public EveRenderer(HandleRef parent, bool useDirectX)
         {
-            var imageService = new EveLogger(VideoHardwareInfoService);
+            var eveLogger = new EveLogger(VideoHardwareInfoService);
 
             // May be null when no class factory service is registered or it returns no utilities;
             // the null is passed on to EveModel as is.
             var rib = GetRibForEve();
-            model = new EveModel(rib, imageService, false);
+            model = new EveModel(rib, eveLogger, false);
             model.RenderSettings.DataSettings.DataQuality = DataQualitySetting.High;
             // The camera is reset before the controller is built, so the first rendered frame
             // starts from the default view.

@@ -114,10 +114,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             var clippingPosDataspace = l * (pos / 100);
 
             var clippingVectorDataspace = scaledNormal * (float)clippingPosDataspace;
-            var clippingVectorWorldspace = new Point3D(clippingVectorDataspace.X * modelExtent.X,
-                                                 clippingVectorDataspace.Y * modelExtent.Y,
-                                                 clippingVectorDataspace.Z * modelExtent.Z);
-            return clippingVectorWorldspace;
+            return new Point3D(clippingVectorDataspace.X * modelExtent.X,
+                               clippingVectorDataspace.Y * modelExtent.Y,
+                               clippingVectorDataspace.Z * modelExtent.Z);
         }
 
 
@@ -336,8 +335,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
         public static Vector3 ToVector3(this System.Windows.Media.Color color)
         {
-            var rVal = new Vector3() { X = (float)color.R / 255.0f, Y = (float)color.G / 255.0f, Z = (float)color.B / 255.0f };
-            return rVal;
+            return new Vector3() { X = color.R / 255.0f, Y = color.G / 255.0f, Z = color.B / 255.0f };
         }
 
         public static Point3D ToPoint3D(this Vector3 vector)

@@ -91,10 +91,10 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 					// gives 127.
 					int iso = (int) ((channelSettings[channel].SurfaceLevel / 100.0) * 255);
 
-					IImplicitModel datasource = new MeshDataProvider(dataSource, dataW, dataH, dataD,
+					IImplicitModel implicitModel = new MeshDataProvider(dataSource, dataW, dataH, dataD,
 					                                                 zScale, iso, channel, frame);
 
-					Mesher.Input input = new Mesher.Input(datasource, dataW, dataH, dataD);
+					Mesher.Input input = new Mesher.Input(implicitModel, dataW, dataH, dataD);
 
 					Mesh mesh = mesher.Run(input, subMonitors[extractionIndex], Logger);
 
@@ -102,15 +102,13 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
 					var geometricRepresentation = ConvertMeshToGeometricObject(model, mesh, dataW, dataH, dataD, scaleFactor, zScale);
 
-					var surface = new Surface
+					return new Surface
 					{
 						GeometricRepresentation = geometricRepresentation,
 						Channel = channel,
 						Frame = frame,
 						Threshold = iso
 					};
-
-					return surface;
 				}, token, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
 
 				// Reporting continuation; it is not part of the returned chain, so the returned
@@ -188,8 +186,8 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 				int channel = extractionChannels[i];
 				int iso = (int)(channelSettings[channel].SurfaceLevel / 100.0 * 255);
 
-				IImplicitModel datasource = new MeshDataProvider(dataSource, dataW, dataH, dataD, zScale, iso, channel, frame);
-				Mesher.Input input = new Mesher.Input(datasource, dataW, dataH, dataD);
+				IImplicitModel implicitModel = new MeshDataProvider(dataSource, dataW, dataH, dataD, zScale, iso, channel, frame);
+				Mesher.Input input = new Mesher.Input(implicitModel, dataW, dataH, dataD);
 				Mesh mesh = mesher.Run(input, new NullProgressMonitor(), Logger);
 
 				var geometricRepresentation = ConvertMeshToGeometricObject(model, mesh, dataW, dataH, dataD, scaleFactor, zScale);
@@ -230,7 +228,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
 			var instance = new GeometryInstance(go)
 			{
-				Name = "IsoSurface",
+				Name = Surface.GeometricObjectName,
 				AmbientStrength = 0.2f,
 				Shininess = 0.8f,
 				Visible = true,
@@ -244,11 +242,6 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 					ClipOnPlane3 = true,
 				}
 			};
-
-			var vol3 = model.RenderSettings.VolumeDimension;
-			float vx = vol3.X;
-			float vy = vol3.Y;
-			float vz = vol3.Z;
 
 			foreach (Mesh.Vertex mv in mesh.Vertices)
 			{

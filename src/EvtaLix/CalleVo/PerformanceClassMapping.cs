@@ -33,8 +33,8 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             // The input is multiplied by 1024, the inverse of MemoryPerChannel's division, so it
             // is taken to be in KB-like units. Example: 8589934 gives about 2048 after the cube
             // root.
-            var memPerChannelInMB = maxMemPerChannel*1024;
-            long roughQualityEstimate = (long)System.Math.Pow(memPerChannelInMB, (1.0 / 3.0));
+            var memPerChannelInBytes = maxMemPerChannel*1024;
+            long roughQualityEstimate = (long)System.Math.Pow(memPerChannelInBytes, (1.0 / 3.0));
             roughQualityEstimate+=150;//to compensate the oversized rendering volume by arivis to approx equal the actually used res within the data
 
 

@@ -403,8 +403,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             if (c >= channelSettings.Count) return;
 
             Channel channel = channelSettings[c];
-            SharpDX.Color3 color = (SharpDX.Color3)channel.Color.ToVector3();
-            surface.GeometricRepresentation.SurfaceColor = color;
+            surface.GeometricRepresentation.SurfaceColor = (SharpDX.Color3)channel.Color.ToVector3();
         }
 
         private void UpdateMaterialProperties(Surface surface)
