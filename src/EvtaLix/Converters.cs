@@ -11,7 +11,7 @@ namespace Zenlelio.Micro.EvtaLix
     {
         public static SharpDX.Matrix ToSharpDx(this System.Numerics.Matrix4x4 m)
         {
-            var ret = new SharpDX.Matrix()
+            return new SharpDX.Matrix()
             {
                 M11 = m.M11,
                 M12 = m.M12,
@@ -30,13 +30,11 @@ namespace Zenlelio.Micro.EvtaLix
                 M43 = m.M43,
                 M44 = m.M44,
             };
-
-            return ret;
         }
 
         public static System.Numerics.Matrix4x4 ToMatrix4x4(this SharpDX.Matrix m)
         {
-            var ret = new System.Numerics.Matrix4x4()
+            return new System.Numerics.Matrix4x4()
             {
                 M11 = m.M11,
                 M12 = m.M12,
@@ -55,8 +53,6 @@ namespace Zenlelio.Micro.EvtaLix
                 M43 = m.M43,
                 M44 = m.M44,
             };
-
-            return ret;
         }
     }
 }

@@ -284,10 +284,11 @@ namespace Zenlelio.Micro.EvtaLix
 			case "IsSelected":
 				// The indices of selected channels are collected; with channels 0 and 2 selected
 				// this gives {0, 2}.
-				var channelsActivation = Enumerable.ToArray (volume.Channels
+				var channelsActivation = volume.Channels
 					.Select((item, i) => new { Index = i, IsVisible = item.ChannelSetting.IsSelected })
 					.Where(c => c.IsVisible)
-					.Select(c => c.Index));
+					.Select(c => c.Index)
+					.ToArray();
 
 				if (entity == null) {
 					break;
@@ -689,10 +690,6 @@ namespace Zenlelio.Micro.EvtaLix
 				}
 			}
 
-            OutlineStyle flippedOutlineStyle = new OutlineStyle (System.Drawing.Color.LightGray, 1f, LineStyle.Solid);
-
-            OutlineStyle normalOutlineStyle = new OutlineStyle (System.Drawing.Color.LightGray, 1f, LineStyle.Dashed);
-
 			UpdateSelectingVisualisation ();
 
 		}
@@ -706,12 +703,12 @@ namespace Zenlelio.Micro.EvtaLix
 
 			foreach (var volume in mappedVolumes) {
 
-				bool isHightLighted = volume.CorrelativeVolume == viewModel.SelectedVolume;
+				bool isHighlighted = volume.CorrelativeVolume == viewModel.SelectedVolume;
 				// The selected volume gets a thicker, highlighted outline; the movable volume is
 				// dashed and the reference is solid, and when boxes are hidden the outline is
 				// invisible.
-				float width = isHightLighted ? 3f : 2f;
-				System.Drawing.Color color = isHightLighted ? System.Drawing.Color.LightSkyBlue : System.Drawing.Color.LightGray;
+				float width = isHighlighted ? 3f : 2f;
+				System.Drawing.Color color = isHighlighted ? System.Drawing.Color.LightSkyBlue : System.Drawing.Color.LightGray;
 				arivis.amber.scene.LineStyle lineStyle = LineStyle.Invisible;
 
 				if (Model.IsBoxVisible) {
@@ -792,15 +789,13 @@ namespace Zenlelio.Micro.EvtaLix
 
 			// The opacity and colour functions are sampled at 256 points over intensity 0 to 1
 			// into the transfer data sent to the scene.
-			ColorTransferData sampledData = ColorTransferData.Sample (
+			return ColorTransferData.Sample (
 				opacityFunction,
 				colorFunction,
 				inMinIntensity: minIntensity,
 				inMaxIntensity: maxIntensity,
 				numSamples: 256
 			);
-
-			return sampledData;
 		}
 	}
 }

@@ -105,7 +105,7 @@ namespace Zenlelio.Micro.EvtaLix
         private void Channel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             Channel channel = sender as Channel;
-            var data = channel.ChannelSetting.Color;
+            var color = channel.ChannelSetting.Color;
             var index = Channels.IndexOf(channel);
 
             if (index < 0)
@@ -119,7 +119,7 @@ namespace Zenlelio.Micro.EvtaLix
 
             this.ColorSettingsChanged?.Invoke(
                 this,
-                new ColorSettingsChangedEventArgs(index, e.PropertyName, data, channel.TransparencyThreshold, channel.TransparencyRamp, channel.TransparencyMaximum));
+                new ColorSettingsChangedEventArgs(index, e.PropertyName, color, channel.TransparencyThreshold, channel.TransparencyRamp, channel.TransparencyMaximum));
         }
 
         public override string ToString()

@@ -15,9 +15,9 @@ namespace Zenlelio.Micro.EvtaLix
         private const double defaultTransparencyThreshold = 0d;
         private const double defaultTransparencyMaximum = 100d;
         private const double defaultTransparencyRamp = 50d;
-        private double allTransparencyThreshold = 0d;
-        private double allTransparencyMaximum = 100d;
-        private double allTransparencyRamp = 50d;
+        private double allTransparencyThreshold = defaultTransparencyThreshold;
+        private double allTransparencyMaximum = defaultTransparencyMaximum;
+        private double allTransparencyRamp = defaultTransparencyRamp;
 
         /// <summary>
         /// Requires at least one channel; an empty collection throws when the first channel is
@@ -28,9 +28,9 @@ namespace Zenlelio.Micro.EvtaLix
         {
             this.Channels = channels;
             this.CurrentSetting = Channels[0].ChannelSetting;
-            this.TransparencyMaximum = Channels[0].TransparencyMaximum * 100d;
-            this.TransparencyRamp = Channels[0].TransparencyRamp * 100d;
-            this.TransparencyThreshold = Channels[0].TransparencyThreshold * 100d;
+            this.TransparencyMaximum = Channels[0].TransparencyMaximum * defaultTransparencyMaximum;
+            this.TransparencyRamp = Channels[0].TransparencyRamp * defaultTransparencyMaximum;
+            this.TransparencyThreshold = Channels[0].TransparencyThreshold * defaultTransparencyMaximum;
         }
 
         public ChannelCollection Channels { get; private set; }

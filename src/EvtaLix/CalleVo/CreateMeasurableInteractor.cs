@@ -16,14 +16,14 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
     /// </summary>
     class CreateMeasurableInteractor : MeasurableInteractor
     {
-        private Render3dMeasurable currentMeasureable;
+        private Render3dMeasurable currentMeasurable;
         private Render3dMeasurementTool measurableType;
         private bool preventAbort;
 
         public CreateMeasurableInteractor(EveModel model, EveController controller, MeasurableCollection measurableCollection)
             : base(model, controller, measurableCollection)
         {
-            this.currentMeasureable = null;
+            this.currentMeasurable = null;
         }
 
         public event EventHandler<Render3dMeasurable> MeasurableCreationCompleted;
@@ -67,13 +67,13 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
             // The pick closer to the camera wins, either the volume data or the geometry.
             var point = pr.DataDistance < pr.GeoDistance ? pr.DataPosInStack.ToPoint3D() : pr.GeoPosInStack.ToPoint3D();
 
-            if(this.currentMeasureable != null)
+            if(this.currentMeasurable != null)
             {
-                this.currentMeasureable.Add(this.MeasurableCollection.NormalizedDataspaceToWorldspace(point));
+                this.currentMeasurable.Add(this.MeasurableCollection.NormalizedDataspaceToWorldspace(point));
                 if(this.MeasurableType == Render3dMeasurementTool.Distance)
                 {
                     this.CompleteMeasurableCreation(true);
-                } else if(this.MeasurableType == Render3dMeasurementTool.Angle && this.currentMeasureable.Count == 3)
+                } else if(this.MeasurableType == Render3dMeasurementTool.Angle && this.currentMeasurable.Count == 3)
                 {
                     this.CompleteMeasurableCreation(true);
                 }
@@ -84,22 +84,22 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
                 this.preventAbort = true;
                 try
                 {
-                    this.currentMeasureable = this.MeasurableCollection.ZenCollection.AddMeasurable(this.MeasurableType);
+                    this.currentMeasurable = this.MeasurableCollection.ZenCollection.AddMeasurable(this.MeasurableType);
                 }
                 finally
                 {
                     this.preventAbort = false;
                 }
-                this.currentMeasureable.Add(this.MeasurableCollection.NormalizedDataspaceToWorldspace(point));
+                this.currentMeasurable.Add(this.MeasurableCollection.NormalizedDataspaceToWorldspace(point));
             }
         }
 
         private void CompleteMeasurableCreation(bool isMouseEvent)
         {
-            if(this.currentMeasureable == null)
+            if(this.currentMeasurable == null)
                 return;
             int minimalPointCount;
-            switch(this.currentMeasureable.Tool)
+            switch(this.currentMeasurable.Tool)
             {
                 case Render3dMeasurementTool.Distance:
                 case Render3dMeasurementTool.Polygon:
@@ -116,15 +116,15 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
             // A measurement with too few points is discarded. Removal runs synchronously for mouse
             // events and deferred otherwise.
-            if(this.currentMeasureable.Count < minimalPointCount)
+            if(this.currentMeasurable.Count < minimalPointCount)
             {
                 this.Abort(!isMouseEvent);
                 return;
             }
-            var measurable = this.currentMeasureable;
+            var measurable = this.currentMeasurable;
             // The field is cleared before the event is raised, so handlers see no measurement in
             // progress.
-            this.currentMeasureable = null;
+            this.currentMeasurable = null;
             if(this.MeasurableCreationCompleted != null)
             {
                 this.MeasurableCreationCompleted(this, measurable);
@@ -133,13 +133,13 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
         private async void Abort(bool @async)
         {
-            if(preventAbort || this.currentMeasureable == null)
+            if(preventAbort || this.currentMeasurable == null)
                 return;
 
             // The field is cleared before the yield, so a new measurement can start while the old
             // one is still waiting to be removed.
-            Render3dMeasurable measurable = this.currentMeasureable;
-            this.currentMeasureable = null;
+            Render3dMeasurable measurable = this.currentMeasurable;
+            this.currentMeasurable = null;
             if(@async)
                 await Task.Yield();
             this.MeasurableCollection.ZenCollection.Remove(measurable);

@@ -19,8 +19,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
         {
             return Task.Factory.StartNew(() =>
             {
-                var bmp = CreateRenderseries(viewController, renderseries, progress);
-                return bmp;
+                return CreateRenderseries(viewController, renderseries, progress);
             });
         }
 
@@ -81,7 +80,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
             dialog.Owner = Window.GetWindow(control);
             // The dialog is shown on the control's dispatcher; the export below starts at once and
             // does not wait for it.
-            var t = Task.Factory.StartNew(new Action(() =>
+            Task.Factory.StartNew(new Action(() =>
             {
                 if (control.Dispatcher.CheckAccess())
                 {
@@ -107,8 +106,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
             ApplicationJobManager.Instance.Add(newJob);
             newJob.Update();
 
-            ImageDocument resultSeries = null;
-            resultSeries = await CreateRenderseriesAsync(control.ViewController, control.ViewController.Model.CurrentRenderseries, rsProgress);
+            var resultSeries = await CreateRenderseriesAsync(control.ViewController, control.ViewController.Model.CurrentRenderseries, rsProgress);
 
             // Null means cancelled, so the job is removed and no document is opened.
             if (resultSeries == null)

@@ -40,14 +40,14 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
             Size = new Int3(image.Bounds.SizeX, image.Bounds.SizeY, image.Bounds.SizeZ);
             var pixelSizeX = (float)((DistanceUnitItem)image.Metadata.Scaling[ImageDimension.Width]).TotalMicrometers;
             var pixelSizeY = (float)((DistanceUnitItem)image.Metadata.Scaling[ImageDimension.Height]).TotalMicrometers;
-            var pixelSizeZ = default(double);
+            double pixelSizeZ;
 
             // With no depth scaling, Z spacing is taken as three times the X pixel size.
             if (!image.Metadata.Scaling.HasScalingForDimension(ImageDimension.Depth))
             {
                 pixelSizeZ = 3 * pixelSizeX;
             }
-            else if (image.Metadata.Scaling[ImageDimension.Depth] is PixelUnitItem pui)
+            else if (image.Metadata.Scaling[ImageDimension.Depth] is PixelUnitItem)
             {
                 // A depth given in pixel units is treated as a multiple of the X pixel size.
                 pixelSizeZ = image.Metadata.Scaling[ImageDimension.Depth].Value * pixelSizeX;
@@ -59,8 +59,8 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
 
             Spacing = new Vector3()
             {
-                X = (float)pixelSizeX,
-                Y = (float)pixelSizeY,
+                X = pixelSizeX,
+                Y = pixelSizeY,
                 Z = (float)pixelSizeZ,
             };
 
@@ -124,7 +124,6 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo.Correlative
 
             var region = request.ReadRegion;
             // The subset covers the whole image plane in X and Y, one channel and one time point.
-            var voxelCount = region.Size.X * region.Size.Y * region.Size.Z;
             var subsetSingleChannel = new SubsetBounds(0, 0, Size.X, Size.Y)
             {
                 StartC = request.Channel,
