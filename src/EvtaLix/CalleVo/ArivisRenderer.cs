@@ -111,7 +111,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
     private bool isZAxisInverted;
 
-    private Render3dCamera m_camera;
+    private Render3dCamera camera;
 
     public ArivisRenderer(HandleRef parent, bool useDirectX, System.Drawing.Size? maxRenderResolution, bool followAcquisition)
     {
@@ -199,22 +199,21 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         // Both gradient background colours are set to the same opaque colour, so the background is
         // uniform.
         var backgroundColor = System.Drawing.Color.FromArgb(255, value.R, value.G, value.B);
-        var backgroundColor2 = backgroundColor;
         this.helper.Model.RenderSettings.UI.BackgroundColor1 = backgroundColor;
-        this.helper.Model.RenderSettings.UI.BackgroundColor2 = backgroundColor2;
+        this.helper.Model.RenderSettings.UI.BackgroundColor2 = backgroundColor;
 
         // A channel sum above 382, about half of 765, counts as a light background and gets dark
-        // labels. darkBackground is true for light colours despite its name.
-        var darkBackground = (value.R + value.G + value.B) > 382;
-        this.helper.Model.RenderSettings.UI.LabelForeColor = darkBackground ? System.Drawing.Color.Black : System.Drawing.Color.LightGray;
-        this.helper.Model.RenderSettings.UI.MeasureBoxMainColor = darkBackground ? System.Drawing.Color.Black : System.Drawing.Color.LightGray;
-        this.helper.Model.RenderSettings.UI.MeasureBoxGridColor = darkBackground ? System.Drawing.Color.FromArgb(255, 80, 80, 80) : System.Drawing.Color.Gray;
+        // labels.
+        var isLightBackground = (value.R + value.G + value.B) > 382;
+        this.helper.Model.RenderSettings.UI.LabelForeColor = isLightBackground ? System.Drawing.Color.Black : System.Drawing.Color.LightGray;
+        this.helper.Model.RenderSettings.UI.MeasureBoxMainColor = isLightBackground ? System.Drawing.Color.Black : System.Drawing.Color.LightGray;
+        this.helper.Model.RenderSettings.UI.MeasureBoxGridColor = isLightBackground ? System.Drawing.Color.FromArgb(255, 80, 80, 80) : System.Drawing.Color.Gray;
 
         // The legend that is replaced passes its visibility on to the new one, so depth coding
         // stays visible when the background changes.
         var visible = activeRainbowLegend.Visible;
         activeRainbowLegend.Visible = false;
-        activeRainbowLegend = darkBackground ? rainbowLegendDark : rainbowLegendBright;
+        activeRainbowLegend = isLightBackground ? rainbowLegendDark : rainbowLegendBright;
         activeRainbowLegend.Visible = visible;
 
         this.helper.Model.RaiseModelChanges(EveModelChanges.UISettingsChanged);
@@ -252,7 +251,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
     {
       get
       {
-        return this.m_camera;
+        return this.camera;
       }
 
       set
@@ -260,12 +259,12 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         this.VerifyAccess();
         // Camera values read back from the engine are stored without being re-sent, so echoing
         // them does not cause a loop.
-        if (this.m_camera == value)
+        if (this.camera == value)
         {
           return;
         }
 
-        this.m_camera = value;
+        this.camera = value;
         var cameraProperties = this.helper.Model.RenderSettings.Camera.getCameraProperties();
         var newCameraProperties = value.ToCameraProperties(cameraProperties);
         this.helper.Model.RenderSettings.Camera.setCameraProperties(newCameraProperties);
@@ -412,8 +411,8 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
     {
       get
       {
-        var elementById = this.helper.Model.RenderSettings.UI.getUIElementById(this.BrandingImageId);
-        return elementById != null && elementById.Visible;
+        var logo = this.helper.Model.RenderSettings.UI.getUIElementById(this.BrandingImageId);
+        return logo != null && logo.Visible;
       }
 
       set
@@ -913,8 +912,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
           this.IsLogoVisible = config.IsLogoInViewer;
           break;
         default:
-          var message = string.Format("Error: ArivisRenderer: Ignoring unknown Render3dConfiguration property {0}", propertyName);
-          Log.Warn(message);
+          Log.Warn(string.Format("Error: ArivisRenderer: Ignoring unknown Render3dConfiguration property {0}", propertyName));
           break;
       }
     }
@@ -956,11 +954,9 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
       // why is this code so complicated? It is structured towards the minimal operation,
       // in cases when we only want to apply a small change in the UI.
-      Channel c = null;
-
       // Channels are looked up by channel id, not by index. An unknown id adds a channel and
       // forces a full update of all its properties.
-      c = this.channels.FirstOrDefault(c_t => c_t.Id == channelSetting.Channel.Id);
+      var c = this.channels.FirstOrDefault(existing => existing.Id == channelSetting.Channel.Id);
 
       var tryUpdateAll = c == null;
       if (tryUpdateAll)
@@ -1304,8 +1300,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
     internal void WriteChannelSettingsToReader(IEnumerable<ChannelSetting> settings)
     {
-      var localReader = this.Reader;
-      localReader?.SetChannelSettings(settings);
+      this.Reader?.SetChannelSettings(settings);
     }
 
     // calculates slicePosition by: Positions and normal vector of Clipping Planes,
@@ -1316,19 +1311,19 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
       var voxelScaling = this.helper.Model.RenderSettings.VoxelScaling;
       // Dividing by the volume dimension puts the position into the engine's normalised space
       // before it is projected onto the normal.
-      var normalizedRenderEngineSpacePosition_X = absolutePosition.X / volumeDimension.X;
-      var normalizedRenderEngineSpacePosition_Y = absolutePosition.Y / volumeDimension.Y;
-      var normalizedRenderEngineSpacePosition_Z = absolutePosition.Z / volumeDimension.Z;
+      var normalizedRenderEngineSpacePositionX = absolutePosition.X / volumeDimension.X;
+      var normalizedRenderEngineSpacePositionY = absolutePosition.Y / volumeDimension.Y;
+      var normalizedRenderEngineSpacePositionZ = absolutePosition.Z / volumeDimension.Z;
       // A position at the origin returns 0 at once, so nothing is normalised or projected for it.
-      if (normalizedRenderEngineSpacePosition_X == 0 &&
-          normalizedRenderEngineSpacePosition_Y == 0 &&
-          normalizedRenderEngineSpacePosition_Z == 0)
+      if (normalizedRenderEngineSpacePositionX == 0 &&
+          normalizedRenderEngineSpacePositionY == 0 &&
+          normalizedRenderEngineSpacePositionZ == 0)
       {
         // The position is just the volume center point, no need for calculations
         return 0;
       }
 
-      var normalizedRenderEngineSpacePosition = new Vector3(normalizedRenderEngineSpacePosition_X, normalizedRenderEngineSpacePosition_Y, normalizedRenderEngineSpacePosition_Z);
+      var normalizedRenderEngineSpacePosition = new Vector3(normalizedRenderEngineSpacePositionX, normalizedRenderEngineSpacePositionY, normalizedRenderEngineSpacePositionZ);
 
       // Normalize the slice normal
       var scaledNormal = normalVector.ScaleVector(volumeDimension);
@@ -1347,9 +1342,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
       var scalarCorrectedSlicePosition = Vector3.Dot(normalizedRenderEngineSpacePosition, scaledNormal) / Vector3.Dot(scaledNormal, scaledNormal);
 
       // Recalculate relative the normalized slice position
-      var normalizedSlicePosition = scalarCorrectedSlicePosition / positionRange * 100;
-
-      return normalizedSlicePosition;
+      return scalarCorrectedSlicePosition / positionRange * 100;
     }
     
     internal void DisengageInteractor()
@@ -1359,13 +1352,11 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
     private void SetReader(ImageDocument image, SubsetBounds subsetBounds)
     {
-      var reader = new EveDataReader(image, subsetBounds)
+      this.Reader = new EveDataReader(image, subsetBounds)
       {
         Scaling = this.Scaling,
         IsXyzRightHanded = this.GetIsXyzRightHanded(image),
       };
-
-      this.Reader = reader;
       this.RequestReloadData();
     }
 
@@ -1450,8 +1441,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
       }
 
       // For Gray8 data the ramp is the width of the display window, High minus Low.
-      var mipDepthcodingRamp = channel.High - channel.Low;
-      return mipDepthcodingRamp;
+      return channel.High - channel.Low;
     }
 
     /// <summary>
@@ -1490,7 +1480,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
     private void Dispose(bool disposing)
     {
-      // Each shutdown stage waits at most 1.5 seconds. hundendFrei turns false as soon as any
+      // Each shutdown stage waits at most 1.5 seconds. finishedInTime turns false as soon as any
       // stage times out, and a timeout leads to a user warning instead of a hang.
       DiverseExtensions.DebugEntry(Log);
 
@@ -1501,7 +1491,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
           // Clearing the pending flag makes an already queued ReloadDataNow do nothing after
           // disposal.
           this.isReloadPending = false;
-          var hundendFrei = true;
+          var finishedInTime = true;
           var waitingPeriod = TimeSpan.FromMilliseconds(1500); // about 12 frames
 
           Log.Debug("Dispose(): Stopping series preview.");
@@ -1513,7 +1503,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
           {
             // AggregateException from a faulted abort is swallowed, so disposal always goes on to
             // the next stage.
-            hundendFrei = abortTask.Wait(waitingPeriod);
+            finishedInTime = abortTask.Wait(waitingPeriod);
           }
           catch (AggregateException)
           {
@@ -1523,7 +1513,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
           abortTask = this.AbortAsync();
           try
           {
-            hundendFrei = hundendFrei & abortTask.Wait(waitingPeriod);
+            finishedInTime = finishedInTime & abortTask.Wait(waitingPeriod);
           }
           catch (AggregateException)
           {
@@ -1545,13 +1535,13 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
           try
           {
-            hundendFrei = hundendFrei & abortTask.Wait(waitingPeriod);
+            finishedInTime = finishedInTime & abortTask.Wait(waitingPeriod);
           }
           catch (AggregateException)
           {
           }
 
-          if (!hundendFrei)
+          if (!finishedInTime)
           {
             var localizedMessage = Localizer.Instance.GetString(
               "3Dxl_WarnFailedShutdown",
@@ -1705,8 +1695,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
 
     private void MakeSpace()
     {
-      var image = this.Image;
-      image?.CreateAccessor().MakeSpace(0);
+      this.Image?.CreateAccessor().MakeSpace(0);
     }
 
     private void OnModelProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -1843,7 +1832,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
       {
         // The cached camera follows changes made inside the engine, for example by mouse rotation.
         var newCameraProperties = this.helper.Model.RenderSettings.Camera.getCameraProperties();
-        this.m_camera = newCameraProperties.ToCamera();
+        this.camera = newCameraProperties.ToCamera();
       }
 
       this.OnInternalRenderPropertyChanged();
@@ -2084,8 +2073,7 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         // index is turned off so that there is room for the new one.
         if (visibleChannelIndices.Count == NewMax - 1)
         {
-          var format = string.Format("ArivisRenderer:{4} reached maximum number of volume channels ({2}): {0} + {1}\n\tTurn off {3}", string.Join(",", visibleChannelIndices), channelIndex, MaxNumberOfVolumeChannels, visibleChannelIndices[0], this);
-          Log.Debug(format);
+          Log.Debug(string.Format("ArivisRenderer:{4} reached maximum number of volume channels ({2}): {0} + {1}\n\tTurn off {3}", string.Join(",", visibleChannelIndices), channelIndex, MaxNumberOfVolumeChannels, visibleChannelIndices[0], this));
 
           this.helper.Model.RenderSettings.Channels[visibleChannelIndices[0]].Visible = false;
 
@@ -2246,15 +2234,13 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
         for (int ch = 0; ch < this.helper.Model.RenderSettings.Channels.Count; ch++)
         {
           var channel = this.helper.Model.RenderSettings.Channels[ch];
-          var iTF = (EveIntensityTransferFunction)channel.ITF;
+          var itf = (EveIntensityTransferFunction)channel.ITF;
           var rainbowItf = (EveIntensityTransferFunction)((IntensityTransferFunction)baseRainbowItf).getDeepCopy();
-          rainbowItf.LowerThreshold = iTF.LowerThreshold;
-          rainbowItf.DataMapping = iTF.DataMapping;
+          rainbowItf.LowerThreshold = itf.LowerThreshold;
+          rainbowItf.DataMapping = itf.DataMapping;
           // This assumes that this.channels has at least as many entries as the engine has
           // channels.
-          var channelSettings = this.channels[ch].DataMapping;
-
-          rainbowItf.Ramp = (float)CalculateMipDepthcodingRamp(channelSettings); // see RB#80136
+          rainbowItf.Ramp = (float)CalculateMipDepthcodingRamp(this.channels[ch].DataMapping); // see RB#80136
           rainbowItf.BuildAtf();
           channel.ITFOverride = rainbowItf;
           channel.CtfMapping = CtfMapping.ITFOverride;
@@ -2281,11 +2267,11 @@ namespace Zenlelio.Micro.EvtaLix.CalleVo
       this.helper.Model.RaiseModelChanges(EveModelChanges.DataSettingsChanged | EveModelChanges.UISettingsChanged);
     }
 
-    private bool GetIsXyzRightHanded(ImageDocument value)
+    private bool GetIsXyzRightHanded(ImageDocument image)
     {
       // A Z-inverted view flips the handedness of the document, so Eve orients the normals as for
       // a left-handed volume.
-      var isXyzRightHanded = value.IsXyzRightHanded();
+      var isXyzRightHanded = image.IsXyzRightHanded();
       if (this.IsZAxisInverted)
       {
         // RB 73496: a z-inverted document is treated the same way as a left handed document by Eve, because of flipped normal vectors
