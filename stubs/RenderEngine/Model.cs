@@ -1,5 +1,6 @@
-// Stand-in for the volume rendering engine's model (arivis.eve.model, arivis.eve.data): the data loaded, its channels, slices, camera, light, scene geometry and
-// render settings, and the changes it reports. It keeps the values it is given and hands them back.
+// Stand-in for the volume rendering engine's model (arivis.eve.model, arivis.eve.data): the data
+// loaded, its channels, slices, camera, light, scene geometry and render settings, and the changes
+// it reports. It keeps the values it is given and hands them back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
